@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using SEOTool.Models;
+
+namespace SEOTool.Services
+{
+    /// <summary>
+    /// Rank Tracking & SERP Monitoring Orchestration — Feature 7 (v2.0)
+    /// Manages keyword insertion, position history, and rank analytics.
+    /// </summary>
+    public static class RankTrackingService
+    {
+        public static async Task<List<RankKeywordItem>> GetKeywordsAsync(int projectId)
+        {
+            return await DatabaseService.GetRankKeywordsForProjectAsync(projectId);
+        }
+
+        /// <summary>
+        /// keyword and domain are trimmed, so they must not be null. searchEngine and country are
+        /// stored as given. Positions start at 0 until a check updates them.
+        /// </summary>
+        public static async Task<RankKeywordItem> AddKeywordAsync(int projectId, string keyword, string domain, string searchEngine = "Google", string country = "US")
+        {
+            var item = new RankKeywordItem
+            {
+                ProjectId = projectId,
+                Keyword = keyword.Trim(),
+                TargetDomain = domain.Trim(),
+                SearchEngine = searchEngine,
+                Country = country,
+                CurrentPosition = 0,
+                PreviousPosition = 0,
+                CheckedAt = DateTime.UtcNow,
+                SerpSource = "Direct / GSC Sync"
+            };
+
+            // The database returns the new key, which is copied back so the caller can update or
+            // delete this item.
+            int id = await DatabaseService.AddRankKeywordAsync(item);
+            item.Id = id;
+            return item;
+        }
+
+        public static async Task DeleteKeywordAsync(int keywordId)
+        {
+            await DatabaseService.DeleteRankKeywordAsync(keywordId);
+        }
+
+        /// <summary>
+        /// Passes the position straight through without any range check.
+        /// </summary>
+        public static async Task UpdatePositionAsync(int keywordId, int newPosition)
+        {
+            await DatabaseService.UpdateRankKeywordPositionAsync(keywordId, newPosition);
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace SEOTool.Views
+{
+    public partial class LinkAnalysisView : UserControl
+    {
+        /// <summary>
+        /// Code-behind only loads the page layout defined in XAML.
+        /// </summary>
+        public LinkAnalysisView()
+        {
+            InitializeComponent();
+        }
+    }
+}

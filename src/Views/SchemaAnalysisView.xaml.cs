@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace SEOTool.Views
+{
+    public partial class SchemaAnalysisView : UserControl
+    {
+        /// <summary>
+        /// Code-behind only loads the markup; this view holds no logic.
+        /// </summary>
+        public SchemaAnalysisView()
+        {
+            InitializeComponent();
+        }
+    }
+}
