@@ -706,4 +706,14 @@ namespace SEOTool.Models
             ? "~" + EstimatedTimeRemaining.Value.ToString(@"hh\:mm\:ss") + " remaining" 
             : (IsDeterminate ? "Estimating..." : "");
     }
+
+    public enum CrawlMode { DeepAudit, Balanced, Fast }
+
+    public enum CrawlConcurrencyMode { Safe, Balanced, Fast }
+
+    public enum VerificationMethod { DnsTxt, MetaTag }
+
+    public enum JobExecutionState { Queued, Running, Completed, Failed, Cancelled }
+
+    public enum JsRenderMode { HttpOnly, AutoSelective, AlwaysRender }
 }

@@ -3,22 +3,6 @@ using System.Collections.Generic;
 namespace SEOTool.Models
 {
     /// <summary>
-    /// One entry per image found on a page; PageFacts.ImageAssets holds the list for that page.
-    /// </summary>
-    public class ImageAssetInfo
-    {
-        public string Src { get; set; } = "";
-        public string OriginalFileName { get; set; } = "";
-        public bool IsMissingAlt { get; set; }
-        public bool IsNotWebP { get; set; }
-        public bool HasDimensions { get; set; }
-        public bool IsLazyLoaded { get; set; }
-        public bool IsDecorative { get; set; }
-        public string DecorativeReason { get; set; } = "";
-        public long FileSizeBytes { get; set; }
-    }
-
-    /// <summary>
     /// Facts extracted from a single page. Strings start empty and lists start empty, so a fresh
     /// instance can be read without null checks.
     /// </summary>

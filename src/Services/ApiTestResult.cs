@@ -45,4 +45,6 @@ namespace SEOTool.Services
             };
         }
     }
+
+    public enum ApiConnectionState { NotConfigured, Connected, AuthenticationFailed, ProviderError, NetworkError, RateLimited }
 }

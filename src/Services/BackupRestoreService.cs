@@ -737,4 +737,43 @@ namespace SEOTool.Services
             }
         }
     }
+
+    /// <summary>
+    /// manifest.json of a backup archive: when and by which version it was made, what it holds
+    /// and the size and SHA-256 of every file in it.
+    /// </summary>
+    public class BackupManifest
+    {
+        public DateTime CreatedAtUtc { get; set; } = DateTime.UtcNow;
+        public string AppVersion { get; set; } = typeof(BackupManifest).Assembly.GetName().Version?.ToString() ?? "";
+        public BackupStats Stats { get; set; } = new();
+        public List<BackupFileEntry> Files { get; set; } = new();
+    }
+
+    public class BackupStats
+    {
+        public int ProjectCount { get; set; }
+        public int CrawlSessionCount { get; set; }
+        public int TotalPagesCount { get; set; }
+        public int ReportsCount { get; set; }
+    }
+
+    public class BackupFileEntry
+    {
+        public string RelativePath { get; set; } = "";
+        public long SizeBytes { get; set; }
+        public string Sha256 { get; set; } = "";
+    }
+
+    public class DiskSpaceInspectionResult
+    {
+        public bool IsSufficient { get; set; }
+        public string DriveName { get; set; } = "";
+        public long RequiredBytes { get; set; }
+        public long AvailableBytes { get; set; }
+        public string SuggestedWorkingDir { get; set; } = "";
+        public string ErrorMessage { get; set; } = "";
+        public string FormattedRequired => $"{RequiredBytes / (1024.0 * 1024.0):F1} MB";
+        public string FormattedAvailable => $"{AvailableBytes / (1024.0 * 1024.0):F1} MB";
+    }
 }

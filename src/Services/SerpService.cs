@@ -165,4 +165,24 @@ namespace SEOTool.Services
             catch { return null; }
         }
     }
+
+    public class SerpResult
+    {
+        public List<SerpItem> OrganicResults { get; set; } = new();
+        public long TotalResults { get; set; }
+        public int AdCount { get; set; }
+        public List<string> RelatedSearches { get; set; } = new();
+        public bool HasFeaturedSnippet { get; set; }
+        public bool HasPaa { get; set; }
+        public bool HasShopping { get; set; }
+    }
+
+    public class SerpItem
+    {
+        public int Position { get; set; }
+        public string Title { get; set; } = "";
+        public string Url { get; set; } = "";
+        public string Snippet { get; set; } = "";
+        public string Domain { get; set; } = "";
+    }
 }
