@@ -66,7 +66,6 @@ public partial class MainViewModel : INotifyPropertyChanged
         set { _broadcastId = value; OnPropertyChanged(nameof(BroadcastId)); }
     }
 
-    private string _broadcastType = "Info";
     public string BroadcastType
     {
         get => _broadcastType;
@@ -173,7 +172,6 @@ public partial class MainViewModel : INotifyPropertyChanged
         set { _backgroundOperationProgressText = value; OnPropertyChanged(nameof(BackgroundOperationProgressText)); }
     }
 
-    private bool _isBackgroundOperationIndeterminate;
     public bool IsBackgroundOperationIndeterminate
     {
         get => _isBackgroundOperationIndeterminate;
@@ -236,7 +234,6 @@ public partial class MainViewModel : INotifyPropertyChanged
     // =========================================================================
     // Navigation
     // =========================================================================
-    private int _selectedTabIndex;
     public int SelectedTabIndex
     {
         get => _selectedTabIndex;
@@ -246,7 +243,6 @@ public partial class MainViewModel : INotifyPropertyChanged
     // =========================================================================
     // Sitemap Generator
     // =========================================================================
-    private string _sitemapGenUrl = "https://";
     public string SitemapGenUrl
     {
         get => _sitemapGenUrl;
@@ -365,7 +361,6 @@ public partial class MainViewModel : INotifyPropertyChanged
         set { _selectedFixAffectedUrl = value; OnPropertyChanged(nameof(SelectedFixAffectedUrl)); }
     }
 
-    private string _fixCategoryFilter = "All Categories";
     public string FixCategoryFilter
     {
         get => _fixCategoryFilter;
@@ -374,14 +369,12 @@ public partial class MainViewModel : INotifyPropertyChanged
         set { _fixCategoryFilter = value; OnPropertyChanged(nameof(FixCategoryFilter)); ApplyFixTasksFilter(); }
     }
 
-    private string _fixSeverityFilter = "All Severities";
     public string FixSeverityFilter
     {
         get => _fixSeverityFilter;
         set { _fixSeverityFilter = value; OnPropertyChanged(nameof(FixSeverityFilter)); ApplyFixTasksFilter(); }
     }
 
-    private string _fixStatusFilter = "All Statuses";
     public string FixStatusFilter
     {
         get => _fixStatusFilter;
@@ -613,14 +606,12 @@ public partial class MainViewModel : INotifyPropertyChanged
         set { _gscOverview = value; OnPropertyChanged(nameof(GscOverview)); }
     }
 
-    private bool _isGscConnected;
     public bool IsGscConnected
     {
         get => _isGscConnected;
         set { _isGscConnected = value; OnPropertyChanged(nameof(IsGscConnected)); OnPropertyChanged(nameof(GscConnectedDisplay)); }
     }
 
-    private string _gscUserEmail = "";
     public string GscUserEmail
     {
         get => _gscUserEmail;
@@ -647,7 +638,6 @@ public partial class MainViewModel : INotifyPropertyChanged
         set { _isGscLoading = value; OnPropertyChanged(nameof(IsGscLoading)); }
     }
 
-    private string _gscDateRange = "Last 30 Days";
     public string GscDateRange
     {
         get => _gscDateRange;
@@ -710,14 +700,12 @@ public partial class MainViewModel : INotifyPropertyChanged
     }
 
     // Custom OAuth Credentials for GSC & Bing
-    private string _customGscClientId = "";
     public string CustomGscClientId
     {
         get => _customGscClientId;
         set { _customGscClientId = value; OnPropertyChanged(nameof(CustomGscClientId)); }
     }
 
-    private string _customGscClientSecret = "";
     public string CustomGscClientSecret
     {
         get => _customGscClientSecret;
@@ -731,7 +719,6 @@ public partial class MainViewModel : INotifyPropertyChanged
         set { _isGscSettingsOpen = value; OnPropertyChanged(nameof(IsGscSettingsOpen)); }
     }
 
-    private string _bingApiKeyInput = "";
     public string BingApiKeyInput
     {
         get => _bingApiKeyInput;
@@ -856,7 +843,6 @@ public partial class MainViewModel : INotifyPropertyChanged
         set { _selectedGeneratedReport = value; OnPropertyChanged(nameof(SelectedGeneratedReport)); }
     }
 
-    private string _reportsDirectory = "";
     public string ReportsDirectory
     {
         get => _reportsDirectory;

@@ -146,9 +146,6 @@ namespace SEOTool.ViewModels
         private int _lastDismissedBroadcastId = -1;
 
         // --- BACKGROUND OPERATION & NAVIGATION PROPERTIES ---
-        private string _backgroundOperationTitle = "";
-        private string _backgroundOperationStatus = "";
-        private string _backgroundOperationProgressText = "";
         private bool _isBackgroundOperationIndeterminate = true;
         /// <summary>
         /// Tab indexes used in this class: 1 is the dashboard and 2 the Site Audit workspace.
@@ -163,10 +160,8 @@ namespace SEOTool.ViewModels
 
         public SitemapGenOptions SitemapGenOptions { get; set; } = new SitemapGenOptions();
 
-        private string _sitemapGenStatus = "Ready to generate XML sitemap.";
 
 
-        private string _sitemapXmlPreview = "";
 
 
         private string _sitemapRawXml = "";
@@ -184,13 +179,9 @@ namespace SEOTool.ViewModels
         public ObservableCollection<SitemapExcludedEntry> SitemapExcludedUrls { get; } = new ObservableCollection<SitemapExcludedEntry>();
         public ObservableCollection<SitemapExcludedEntry> FilteredSitemapExcludedUrls { get; } = new ObservableCollection<SitemapExcludedEntry>();
 
-        private string _sitemapIncludedSearchText = "";
 
-        private string _sitemapExcludedSearchText = "";
 
-        private string _sitemapDurationText = "-";
 
-        private string _sitemapTargetTypeBadge = "Standard Site";
 
 
         // --- FIX LIFECYCLE & VERIFICATION ENGINE PROPERTIES ---
@@ -212,7 +203,6 @@ namespace SEOTool.ViewModels
 
 
 
-        private string _selectedFixAffectedUrl = "";
 
 
 
@@ -227,9 +217,7 @@ namespace SEOTool.ViewModels
 
         private string _fixStatusFilter = "All";
 
-        private string _fixSearchText = "";
 
-        private string _fixVerificationStatus = "";
 
 
         // --- GOOGLE SEARCH CONSOLE WORKSPACE PROPERTIES ---
@@ -242,15 +230,9 @@ namespace SEOTool.ViewModels
 
         private readonly List<GscSearchRow> _allGscTopQueries = new List<GscSearchRow>();
         private readonly List<GscSearchRow> _allGscTopPages = new List<GscSearchRow>();
-        private int _gscQueriesPage = 1;
-        private int _gscQueriesTotalPages = 1;
-        private int _gscPagesPage = 1;
-        private int _gscPagesTotalPages = 1;
 
-        private GscOverviewSummary _gscOverview = new GscOverviewSummary();
         private bool _isGscConnected = GoogleAuthService.IsAuthenticated;
         private string _gscUserEmail = GoogleAuthService.CurrentUserEmail;
-        private string _gscStatusText = "Ready to connect or fetch search analytics.";
 
 
 
@@ -268,8 +250,6 @@ namespace SEOTool.ViewModels
 
 
 
-        private PointCollection _gscClicksPoints = new PointCollection();
-        private PointCollection _gscImpressionsPoints = new PointCollection();
 
 
 
@@ -279,22 +259,18 @@ namespace SEOTool.ViewModels
 
 
 
-        private ObservableCollection<string> _gscChartDateLabels = new ObservableCollection<string>();
 
 
 
-        private string _gscClicksMaxLabel = "0";
 
 
 
-        private string _gscImpressionsMaxLabel = "0";
 
 
         public ObservableCollection<DailyPerformancePoint> GscDailyChartPoints { get; } = new ObservableCollection<DailyPerformancePoint>();
 
         public ObservableCollection<IndexationItem> GscIndexedPages { get; } = new ObservableCollection<IndexationItem>();
         public ObservableCollection<IndexationItem> GscNotIndexedPages { get; } = new ObservableCollection<IndexationItem>();
-        private IndexationSummary _gscIndexSummary = new IndexationSummary();
 
         private string _customGscClientId = ApiSettings.Instance.GscClientId;
         private string _customGscClientSecret = ApiSettings.Instance.GscClientSecret;
@@ -302,9 +278,6 @@ namespace SEOTool.ViewModels
         /// Holds the Bing key in decrypted form, read from settings once at construction.
         /// </summary>
         private string _bingApiKeyInput = ApiSettings.Instance.GetDecryptedBingApiKey();
-        private string _bingSiteInput = "";
-        private string _bingStatusText = "Enter Bing API Key to fetch search query performance.";
-        private string _gscInspectUrlInput = "";
 
         // --- ENTERPRISE REPORTING HUB PROPERTIES ---
         public ObservableCollection<GeneratedReportRecord> GeneratedReports { get; } = new ObservableCollection<GeneratedReportRecord>();
@@ -326,34 +299,25 @@ namespace SEOTool.ViewModels
 
 
 
-        private bool _ciCdGatePassed = true;
 
-        private string _ciCdGateStatusText = "PASS — Ready for Deployment";
 
-        private string _reportingStatusMessage = "Reporting Hub ready. Export executive, developer, or CI/CD documentation.";
 
         // --- ROBOTS.TXT TESTER & MANAGER PROPERTIES ---
         public ObservableCollection<string> DiscoveredRobotsSitemaps { get; } = new ObservableCollection<string>();
 
-        private string _robotsTestUserAgent = "Googlebot";
 
 
-        private string _robotsTestUrl = "/";
 
 
-        private string _robotsTestVerdictText = "";
 
 
         private System.Windows.Media.Brush _robotsTestVerdictBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(16, 185, 129));
 
 
-        private string _robotsTestMatchedRule = "";
 
 
-        private string _robotsTestReason = "";
 
 
-        private string _rawRobotsContent = "";
 
 
         public ObservableCollection<SEOTool.Models.SchemaItem> DetectedSchemas { get; } = new ObservableCollection<SEOTool.Models.SchemaItem>();

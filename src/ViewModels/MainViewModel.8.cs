@@ -118,7 +118,6 @@ namespace SEOTool.ViewModels
             set { _robotsTestVerdictText = value; OnPropertyChanged(); }
         }
 
-        private Brush _robotsTestVerdictBrush;
         public Brush RobotsTestVerdictBrush
         {
             get => _robotsTestVerdictBrush;
@@ -171,7 +170,6 @@ namespace SEOTool.ViewModels
 
         public ICommand LoadSchemasCommand { get; private set; }
 
-        private string _avgClickDepthDisplay = "0.0 Clicks deep";
         public string AvgClickDepthDisplay
         {
             get => _avgClickDepthDisplay;

@@ -956,49 +956,21 @@ namespace SEOTool.ViewModels
 
         public string BroadcastMessage { get => _broadcastMessage; set { _broadcastMessage = value; OnPropertyChanged(nameof(BroadcastMessage)); } }
 
-        private string? _broadcastActionUrl;
-
-        private string? _broadcastActionLabel;
 
 
-        private int _broadcastId;
 
 
-        private string? _broadcastImageUrl;
 
 
-        private bool _hasActiveBackgroundOperation;
 
 
-        private double _backgroundOperationProgress;
+
 
 
         private System.Threading.CancellationTokenSource? _sitemapCts;
-        private bool _isSitemapGenRunning;
-        private int _sitemapGenProgress;
-        private int _sitemapTotalIncluded;
-        private int _sitemapTotalExcluded;
-        private int _sitemapTotalImages;
 
-        private SEOTool.Models.IssueTaskItem? _selectedFixTask;
-        private bool _isFixVerifying;
-        private GscSiteProperty _selectedGscProperty = new();
-        private bool _isGscLoading;
-        private bool _hasGscChartData;
-        private bool _isGscSettingsOpen;
-        private bool _isBingLoading;
-        private GscUrlInspectionResult _gscInspectionResult = new();
-        private bool _isGscInspecting;
-        private ExecutiveReportModel _executiveReport = new();
-        private DeveloperReportModel? _developerReport;
-        private MachineAuditReport? _machineReport;
-        private GeneratedReportRecord? _selectedGeneratedReport;
-        private bool _isGeneratingReports;
         private bool _isUpdatingAccount;
         private List<GscDailyMetric> _latestGscDaily = new();
-        private bool _hasRobotsTestResult;
-        private int _parsedRobotsRulesCount;
-        private SEOTool.Models.SchemaItem? _selectedSchemaItem;
         private int _linksToRedirectsCount;
         private int _nofollowLinksCount;
         private int _bingReportedBacklinksCount;
