@@ -141,6 +141,37 @@ namespace SEOTool.ViewModels
         }
 
         // Account and license state
+        /// <summary>
+        /// Loads the countries the account form offers. A failed load leaves the list as it was.
+        /// </summary>
+        public async Task LoadAccountCountriesAsync()
+        {
+            try
+            {
+                var auth = CustomerAuthService.Instance;
+                var countries = await auth.GetCountriesAsync();
+                ApplyAccountCountries(countries, auth);
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// Fetches the upgrade-button setting and the active broadcasts. It runs from the
+        /// broadcast timer on a pool thread, so it applies them on the dispatcher and swallows its
+        /// own errors; a failed poll leaves the banner as it was until the next one.
+        /// </summary>
+        private async Task PollBroadcastsLiveAsync()
+        {
+            try
+            {
+                var auth = CustomerAuthService.Instance;
+                var showBtn = await auth.CheckUpgradeButtonConfigAsync();
+                var broadcasts = await auth.GetActiveBroadcastsAsync();
+                Application.Current?.Dispatcher?.Invoke(() => ApplyLicenseBroadcasts(showBtn, broadcasts));
+            }
+            catch { }
+        }
+
         private void ApplyAccountCountries(List<CountryOption> countries, CustomerAuthService auth)
         {
             AccountCountries.Clear();
@@ -195,6 +226,43 @@ namespace SEOTool.ViewModels
         }
 
         // Dashboard projects and history
+        /// <summary>
+        /// Registers projects for crawl sessions that have none, then loads every project and all
+        /// their crawl sessions, newest first, into Projects and CrawlHistory.
+        /// </summary>
+        public async Task LoadHistoryFromDatabaseAsync()
+        {
+            try
+            {
+                await DatabaseService.SyncProjectsFromCrawlSessionsAsync();
+                var projects = await DatabaseService.GetAllProjectsAsync();
+                var allSessions = new List<CrawlSessionRecord>();
+                foreach (var p in projects)
+                {
+                    allSessions.AddRange(await DatabaseService.GetCrawlSessionsAsync(p.Id));
+                }
+                ApplyProjects(projects);
+                ApplyCrawlHistory(allSessions.OrderByDescending(SessionCrawledAt).ToList());
+            }
+            catch (Exception) { }
+        }
+
+        /// <summary>
+        /// Compares the project's latest crawl session with the one before it for the dashboard.
+        /// </summary>
+        private async Task LoadDashboardProjectComparisonAsync(ProjectRecord project)
+        {
+            try
+            {
+                // Newest first, so the first session is the latest and the second the previous.
+                var sessions = await DatabaseService.GetCrawlSessionsForDomainAsync(project.Domain, project.Id);
+                var latest = sessions.FirstOrDefault();
+                var comp = new CrawlComparisonModel { LatestSession = latest, PreviousSession = sessions.Skip(1).FirstOrDefault() };
+                ApplyDashboardComparison(comp, latest);
+            }
+            catch (Exception) { }
+        }
+
         private void ApplyProjects(List<ProjectRecord> projects)
         {
             Projects.Clear();
@@ -301,6 +369,26 @@ namespace SEOTool.ViewModels
         }
 
         // Reporting
+        /// <summary>
+        /// The reporting suite run after an audit when auto-export is on. Its errors go to the
+        /// reporting status instead of a dialog.
+        /// </summary>
+        private async Task RunAutomatedReportingSuiteBackgroundAsync()
+        {
+            try
+            {
+                string targetDir = ReportsDirectory;
+                System.IO.Directory.CreateDirectory(targetDir);
+                string baseUrl = AuditInput?.Trim() ?? "";
+                var generated = await Task.Run(() => BuildReportingSuite(baseUrl, targetDir));
+                ApplyGeneratedReports(generated, targetDir);
+            }
+            catch (Exception ex)
+            {
+                ReportingStatusMessage = "Auto-report suite error: " + ex.Message;
+            }
+        }
+
         private List<GeneratedReportRecord> BuildReportingSuite(string baseUrl, string targetDir)
         {
             return ReportingHubService.RunFullReportingSuite(AuditSummary, AuditResults, FixTasks, baseUrl, targetDir, null, null, GscOverview, SearchOpportunities);

@@ -12,23 +12,15 @@ using System.Net.Http;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
-using iText.Kernel.Pdf;
-using iText.Kernel.Font;
-using iText.IO.Font.Constants;
-using iText.Layout;
-using iText.Layout.Element;
-using iText.Layout.Properties;
-using iText.Layout.Borders;
 using SEOTool.Models;
 using SEOTool.Services;
 using SEOTool.Services.Licensing;
-using iText.Kernel.Colors;
 
 namespace SEOTool.ViewModels
 {
     public partial class MainViewModel : INotifyPropertyChanged
     {
-        public async Task InstallBrowserCommand()
+        public async Task InstallChromiumAsync()
         {
             // Returns early while an install is running, so a repeated command does not start a
             // second install alongside the first.
@@ -46,32 +38,15 @@ namespace SEOTool.ViewModels
                     callbackMsg = msg;
                     // Invoke blocks the progress callback until the status text shows the message
                     // just received.
-                    Application.Current?.Dispatcher?.Invoke(() => 
-                    {
-                        BrowserStatusText = callbackMsg;
-                    });
+                    ReportChromiumInstallProgress(msg);
                 }).ConfigureAwait(false);
                     
-                Application.Current?.Dispatcher?.Invoke(() => 
-                {
-                    if (success) 
-                    {
-                        BrowserStatusText = "Chromium ready ✓";
-                        MessageBox.Show("Chromium successfully installed and ready to use.", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
-                    }
-                    else 
-                    {
-                        BrowserStatusText = "Install failed. Please try again.";
-                    }
-                });
+                // The last progress message explains a failure.
+                Application.Current?.Dispatcher?.Invoke(() => ShowChromiumInstallResult(success, callbackMsg));
             }
             catch (Exception ex)
             {
-                Application.Current?.Dispatcher?.Invoke(() => 
-                {
-                    BrowserStatusText = $"Install failed: {ex.Message}";
-                    MessageBox.Show($"Failed to install Chromium: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                });
+                Application.Current?.Dispatcher?.Invoke(() => ShowChromiumInstallError(ex));
             }
             finally
             {
@@ -90,11 +65,11 @@ namespace SEOTool.ViewModels
                 var countries = await auth.GetCountriesAsync();
                 Application.Current?.Dispatcher?.Invoke(() =>
                 {
-                    FranchiseCountries = countries;
+                    AccountCountries.Clear(); foreach (var c in countries) AccountCountries.Add(c);
                     // Only fills a default when nothing is selected yet, so an existing selection
                     // survives a reload. An empty country list leaves the selection unchanged.
-                    if (FranchiseCountries.Count > 0 && string.IsNullOrEmpty(FranchiseSelectedCountry))
-                        FranchiseSelectedCountry = FranchiseCountries[0].Code;
+                    if (AccountCountries.Count > 0 && SelectedAccountCountry == null)
+                        SelectedAccountCountry = AccountCountries[0];
                 });
             }
             catch { }
@@ -121,7 +96,7 @@ namespace SEOTool.ViewModels
                 Application.Current?.Dispatcher?.Invoke(() =>
                 {
                     ShowUpgradeButton = showBtn;
-                    Broadcasts = broadcasts;
+                    ApplyLicenseBroadcasts(showBtn, broadcasts);
                 });
             }
             catch { }
@@ -142,7 +117,7 @@ namespace SEOTool.ViewModels
                 {
                     // The project list is published before sessions load, so it appears while the
                     // per-project queries are still running.
-                    Projects = projects;
+                    ApplyProjects(projects);
                 });
                 
                 // STEP 3: Load crawl sessions for every project
@@ -161,8 +136,7 @@ namespace SEOTool.ViewModels
                     
                 Application.Current?.Dispatcher?.Invoke(() => 
                 {
-                    // Despite the property name, this holds sessions for all projects.
-                    CrawlSessionsForSelectedProject = new ObservableCollection<CrawlSessionRecord>(allSessions);
+                    ApplyCrawlHistory(allSessions);
                 });
             }
             catch (Exception) { }
@@ -187,8 +161,7 @@ namespace SEOTool.ViewModels
 
                 Application.Current?.Dispatcher?.Invoke(() =>
                 {
-                    LatestSession = latest;
-                    CrawlComparison = comp;
+                    ApplyDashboardComparison(comp, latest);
                 });
             }
             catch (Exception) { }
@@ -230,7 +203,7 @@ namespace SEOTool.ViewModels
                         var ext = Path.GetExtension(file).ToLower();
                         if (ext == ".pdf" || ext == ".xlsx" || ext == ".csv" || ext == ".html" || ext == ".htm")
                         {
-                            generated.Add(new GeneratedReportRecord(file, baseUrl));
+                            generated.Add(new GeneratedReportRecord { FilePath = file, FileName = Path.GetFileName(file), GeneratedAt = File.GetCreationTime(file) });
                         }
                     }
                     
@@ -249,7 +222,7 @@ namespace SEOTool.ViewModels
                                 var ext = Path.GetExtension(file).ToLower();
                                 if (ext == ".pdf" || ext == ".xlsx" || ext == ".csv" || ext == ".html" || ext == ".htm")
                                 {
-                                    generated.Add(new GeneratedReportRecord(file, baseUrl));
+                                    generated.Add(new GeneratedReportRecord { FilePath = file, FileName = Path.GetFileName(file), GeneratedAt = File.GetCreationTime(file) });
                                 }
                             }
                             
@@ -265,21 +238,21 @@ namespace SEOTool.ViewModels
                                     var ext = Path.GetExtension(file).ToLower();
                                     if (ext == ".png" || ext == ".jpg" || ext == ".jpeg" || ext == ".webp")
                                     {
-                                        generated.Add(new GeneratedReportRecord(file, baseUrl));
+                                        generated.Add(new GeneratedReportRecord { FilePath = file, FileName = Path.GetFileName(file), GeneratedAt = File.GetCreationTime(file) });
                                     }
                                 }
                             }
                         }
                     }
                     
-                    // Newest first by CreatedAt, mixing reports and images from all folders.
-                    generated = generated.OrderByDescending(f => f.CreatedAt).ToList();
+                    // Newest first by GeneratedAt, mixing reports and images from all folders.
+                    generated = generated.OrderByDescending(f => f.GeneratedAt).ToList();
                     return generated;
                 });
                 
                 Application.Current?.Dispatcher?.Invoke(() =>
                 {
-                    GeneratedReports = new ObservableCollection<GeneratedReportRecord>(generated);
+                    GeneratedReports.Clear(); foreach (var g in generated) GeneratedReports.Add(g);
                 });
             }
             catch { }

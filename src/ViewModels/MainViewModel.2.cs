@@ -16,12 +16,6 @@ using System.Xml.XPath;
 using HtmlAgilityPack;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
-using iText.Kernel.Pdf;
-using iText.Layout;
-using iText.Layout.Element;
-using iText.Layout.Properties;
-using iText.IO.Font;
-using iText.Kernel.Font;
 using System.IO.Compression;
 using System.Management;
 using SEOTool.Models;
@@ -943,4 +937,29 @@ public partial class MainViewModel : INotifyPropertyChanged
         get => _reportingStatusMessage;
         set { _reportingStatusMessage = value; OnPropertyChanged(nameof(ReportingStatusMessage)); }
     }
+
+    // =========================================================================
+    // System Resource Sampling (resource warning during an audit)
+    // =========================================================================
+    /// <summary>
+    /// Physical memory in use on the machine, in MB, read through WMI.
+    /// </summary>
+    private static long GetSystemMemoryMB()
+    {
+        using var searcher = new ManagementObjectSearcher("SELECT TotalVisibleMemorySize, FreePhysicalMemory FROM Win32_OperatingSystem");
+        var os = searcher.Get().Cast<ManagementObject>().First();
+        // Both values are in KB.
+        return (Convert.ToInt64(os["TotalVisibleMemorySize"]) - Convert.ToInt64(os["FreePhysicalMemory"])) / 1024;
+    }
+
+    /// <summary>
+    /// Average load of the machine's processors in percent, read through WMI off the calling
+    /// thread.
+    /// </summary>
+    private static Task<float> GetSystemCpuUsageAsync() => Task.Run(() =>
+    {
+        using var searcher = new ManagementObjectSearcher("SELECT LoadPercentage FROM Win32_Processor");
+        var loads = searcher.Get().Cast<ManagementObject>().Select(p => Convert.ToSingle(p["LoadPercentage"] ?? 0)).ToList();
+        return loads.Count > 0 ? loads.Average() : 0f;
+    });
 }

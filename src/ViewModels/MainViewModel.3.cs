@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SEOTool.Helpers;
 using SEOTool.Models;
 using SEOTool.Services;
 using SEOTool.Services.Licensing;

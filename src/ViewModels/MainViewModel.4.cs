@@ -543,6 +543,25 @@ namespace SEOTool.ViewModels
                     var lastFlushTime = DateTime.UtcNow;
                     var lastSummaryRefresh = DateTime.UtcNow;
 
+                    // Each audited page goes through the live-audit session, which batches the
+                    // results onto the UI thread (into rawResults and AuditResults) and watches
+                    // the program's memory until the resource monitor is cancelled.
+                    var live = new LiveAuditSession
+                    {
+                        owner = this, rawResults = rawResults, monToken = monToken,
+                        pendingQueue = flushQueue, lastFlushTime = lastFlushTime, lastSummaryRefresh = lastSummaryRefresh,
+                        rateSampleQueue = rateSampleQueue, auditStartTime = auditStartTime, isSitemapAudit = isSitemapAudit
+                    };
+                    _ = live.MonitorMemoryAsync();
+                    Task ProcessNewPage(SiteAuditResult result) => live.OnResultAsync(result);
+                    // Flushes the results still pending, so the post-crawl analysis sees every page.
+                    void refreshSummaryAndPerf()
+                    {
+                        live.FlushPendingResults();
+                        RefreshSummaryLive(rawResults);
+                        SitePerformance = PerformanceEngineService.AnalyzeSitePerformance(rawResults);
+                    }
+
                 // The spider also receives the sitemap URLs, which may be empty, and the pause
                 // semaphore; the sitemap path takes neither.
                 if (isSitemapAudit)

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using SEOTool.Models;
 using SEOTool.Services;
-using SEOTool.Helpers;
 
 namespace SEOTool.ViewModels
 {

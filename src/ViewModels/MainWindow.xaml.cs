@@ -147,7 +147,7 @@ namespace SEOTool.ViewModels
             {
                 // The scan uses the same flags as the clear below, so the counts in the
                 // confirmation describe the same set of files.
-                var scanResult = await StorageCleanupService.ScanTemporaryDataAsync(clearCache: false, clearLogs: false);
+                var scanResult = await StorageCleanupService.ScanTemporaryDataAsync(isCrawlActive: IsAuditLoading);
                 // Metrics are refreshed even when nothing is found, so the dashboard reflects
                 // current usage.
                 if (scanResult.FileCount == 0)
@@ -179,7 +179,7 @@ namespace SEOTool.ViewModels
 
                 // The result can differ from the scan. Files in use are reported as skipped, and
                 // the report lists them only when there are more than zero.
-                var cleanup = await StorageCleanupService.ClearTemporaryFilesSafelyAsync(clearCache: false, clearLogs: false);
+                var cleanup = await StorageCleanupService.ClearTemporaryFilesSafelyAsync(isCrawlActive: IsAuditLoading);
                 // Metrics are refreshed before the report, so the dashboard already shows the
                 // freed space.
                 await RefreshStorageMetricsAsync();
@@ -264,7 +264,7 @@ namespace SEOTool.ViewModels
                 {
                     CreateSafetyBackup = createSafetyBackup,
                     ResetApiCredentials = resetCredentials
-                }, isAuditLoading: IsAuditLoading, isInteractive: false, progress: progressWindow);
+                }, isCrawlActive: IsAuditLoading, progress: progressWindow);
 
                 // The progress window is completed and unregistered before Success is checked, so
                 // an aborted reset also closes it.

@@ -14,13 +14,13 @@ namespace SEOTool.Views
 
         /// <summary>
         /// The dialog gets a ToList snapshot of the audit results, so it does not track later
-        /// changes. isMeta picks descriptions over titles.
+        /// changes. openOnMetas picks descriptions over titles.
         /// </summary>
         private void BtnViewDupTitles_Click(object sender, RoutedEventArgs e)
         {
             if (DataContext is MainViewModel vm && vm.AuditResults != null)
             {
-                var window = new DuplicatesPopupWindow(vm.AuditResults.ToList(), isMeta: false, owner: Window.GetWindow(this));
+                var window = new DuplicatesPopupWindow(vm.AuditResults.ToList(), openOnMetas: false, owner: Window.GetWindow(this));
                 window.ShowDialog();
             }
         }
@@ -29,7 +29,7 @@ namespace SEOTool.Views
         {
             if (DataContext is MainViewModel vm && vm.AuditResults != null)
             {
-                var window = new DuplicatesPopupWindow(vm.AuditResults.ToList(), isMeta: true, owner: Window.GetWindow(this));
+                var window = new DuplicatesPopupWindow(vm.AuditResults.ToList(), openOnMetas: true, owner: Window.GetWindow(this));
                 window.ShowDialog();
             }
         }
