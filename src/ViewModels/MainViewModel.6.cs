@@ -126,6 +126,7 @@ namespace SEOTool.ViewModels
                         System.Windows.Application.Current?.Dispatcher.InvokeAsync(() =>
                         {
                             SitemapGenStatus = $"Crawling: {currentUrl} (Included: {incl}, Excluded: {excl})";
+                            SitemapGenProgress = Math.Min(100, (incl + excl) * 100 / Math.Max(1, SitemapGenOptions.MaxPages));
                             SitemapTotalIncluded = incl;
                             SitemapTotalExcluded = excl;
                         });
@@ -133,6 +134,7 @@ namespace SEOTool.ViewModels
                     _sitemapCts.Token);
 
                 PopulateSitemapResult(result);
+                SitemapGenProgress = 100;
                 SitemapGenStatus = $"✅ Complete! Generated {result.TotalIncluded} URLs in {result.DurationSeconds:F1}s";
             }
             catch (System.OperationCanceledException) { SitemapGenStatus = "🛑 Sitemap crawl stopped by user."; }
