@@ -489,9 +489,9 @@ namespace SEOTool.ViewModels
                 defaultFileName: fileName,
                 defaultExtension: ext,
                 filter: filter,
-                reportTitle: "Bing Indexation Report (" + format + ")",
+                formatDescription: "Bing Indexation Report (" + format + ")",
                 exportAction: exportAction,
-                ownerWindow: null
+                owner: null
             );
         }
 
