@@ -15,6 +15,8 @@ using iText.Layout.Borders;
 using iText.Layout.Element;
 using iText.Layout.Properties;
 using SEOTool.Models;
+using Path = System.IO.Path;
+using TextAlignment = iText.Layout.Properties.TextAlignment;
 
 namespace SEOTool.Services;
 
