@@ -11,7 +11,7 @@ namespace SEOTool.Services
 {
 public partial class CrawlerService
 {
-    public async Task<PageFacts> AnalyzePageFactsAsync(string html, Uri baseUri, string finalUrl)
+    public async Task<PageFacts> ExtractPageFactsAsync(string html, string finalUrl, Uri baseUri)
     {
         var facts = new PageFacts();
         // Null or empty HTML returns a PageFacts with every field at its default.

@@ -13,6 +13,227 @@ namespace SEOTool.Services
     public partial class CrawlerService
     {
         /// <summary>
+        /// The one HttpClient every piece of the crawler uses. Redirects are followed; bodies are
+        /// not decompressed by the handler, so ReadResponseStringAsync and the gzip check see the
+        /// Content-Encoding the server sent.
+        /// </summary>
+        private static readonly HttpClient _httpClient = CreateHttpClient();
+        private int _discoveredUrlsCount;
+        private readonly ConcurrentDictionary<string, List<ImageAssetInfo>> _stylesheetAssetCache = new(StringComparer.OrdinalIgnoreCase);
+        private readonly ConcurrentDictionary<string, long> _imageSizeCache = new(StringComparer.OrdinalIgnoreCase);
+
+        // State of the running spider crawl, shared by SpiderAndAuditAsync and its CrawlWorkerAsync workers.
+        private CrawlDatabaseWriter dbWriter;
+        private CrawlerResourceManager resourceManager;
+        private ConcurrentQueue<(string url, int depth)> queue = new();
+        private int activeWorkers;
+        private ConcurrentDictionary<ulong, byte> visitedHashes = new();
+        private ConcurrentDictionary<ulong, byte> queuedHashes = new();
+        private HashSet<string> sitemapUrls;
+        private Uri baseUri;
+        private Func<SiteAuditResult, Task> onPageAudited;
+
+        /// <summary>Workers wait while this is set; the view model's pause and resume set it.</summary>
+        public bool IsPaused { get; set; }
+
+        /// <summary>When pages are rendered in the headless browser; the view model sets it.</summary>
+        public JsRenderMode JsRenderMode { get; set; } = JsRenderMode.HttpOnly;
+
+        /// <summary>The robots.txt rules of the site being crawled; empty until FetchSiteInfoAsync loads them.</summary>
+        public RobotsTxtRules ActiveRobotsRules { get; private set; } = new RobotsTxtRules();
+
+        private static HttpClient CreateHttpClient()
+        {
+            var handler = new HttpClientHandler { AllowAutoRedirect = true, MaxAutomaticRedirections = 10, AutomaticDecompression = System.Net.DecompressionMethods.None };
+            var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
+            client.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (compatible; SEOTool/1.0)");
+            client.DefaultRequestHeaders.AcceptEncoding.ParseAdd("gzip, deflate, br");
+            return client;
+        }
+
+        /// <summary>Forgets what the previous crawl cached (stylesheet assets, image sizes).</summary>
+        private void ClearCrawlCaches()
+        {
+            _stylesheetAssetCache.Clear();
+            _imageSizeCache.Clear();
+        }
+
+        /// <summary>Hosts are the same site when they are equal once a leading "www." is dropped.</summary>
+        private bool IsSameSiteHost(string host, string siteHost) =>
+            string.Equals(NormalizeHost(host ?? ""), NormalizeHost(siteHost ?? ""), StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// 64-bit FNV-1a hash of the URL's characters, a trailing slash left out, so "/a/" and the
+        /// "/a" that page links are queued as count as one page.
+        /// </summary>
+        private static ulong GetUrlHash64(string url)
+        {
+            ulong hash = 14695981039346656037UL;
+            foreach (char c in (url ?? "").TrimEnd('/')) { hash ^= c; hash *= 1099511628211UL; }
+            return hash;
+        }
+
+        /// <summary>Queues a URL for the spider unless it was queued before.</summary>
+        private void EnqueueUrl(string url, int depth)
+        {
+            if (string.IsNullOrWhiteSpace(url) || !queuedHashes.TryAdd(GetUrlHash64(NormalizeUrl(url)), 0)) return;
+            queue.Enqueue((url, depth));
+            Interlocked.Increment(ref _discoveredUrlsCount);
+            resourceManager?.UpdateQueueDepth(queue.Count);
+        }
+
+        /// <summary>Queues a link found on a page when it is an absolute URL on the crawled site.</summary>
+        private void EnqueueCandidate(string url, int depth)
+        {
+            if (Uri.TryCreate(url, UriKind.Absolute, out var u) && IsSameSiteHost(u.Host, baseUri.Host)) EnqueueUrl(url, depth);
+        }
+
+        /// <summary>
+        /// GETs the URL, retrying network errors, 429 and 5xx answers up to maxRetries times. Returns
+        /// the last response (null when none came), its decoded body, the seconds the whole fetch
+        /// took, the milliseconds to the response headers, the retries used and the last error.
+        /// </summary>
+        private async Task<(HttpResponseMessage response, string html, double elapsedSec, double ttfbMs, int retries, string error)> FetchUrlWithRetryAsync(string url, CancellationToken ct, int maxRetries)
+        {
+            string error = "";
+            for (int attempt = 0; ; attempt++)
+            {
+                var sw = System.Diagnostics.Stopwatch.StartNew();
+                HttpResponseMessage response = null;
+                try
+                {
+                    response = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+                    double ttfbMs = sw.Elapsed.TotalMilliseconds;
+                    int code = (int)response.StatusCode;
+                    if ((code == 429 || code >= 500) && attempt < maxRetries)
+                    {
+                        error = "HTTP " + code;
+                        response.Dispose();
+                    }
+                    else
+                    {
+                        string html = await ReadResponseStringAsync(response).ConfigureAwait(false);
+                        return (response, html, sw.Elapsed.TotalSeconds, ttfbMs, attempt, "");
+                    }
+                }
+                catch (Exception ex) when (!ct.IsCancellationRequested)
+                {
+                    response?.Dispose();
+                    error = ex.Message;
+                    if (attempt >= maxRetries) return (null, null, sw.Elapsed.TotalSeconds, 0, attempt, error);
+                }
+                await Task.Delay(300 * (attempt + 1), ct).ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>
+        /// Fetches and audits one page on its own (no crawl state): the spider's sitemap pass and
+        /// the verification engine use it. A page that cannot be fetched gives a FetchError result.
+        /// </summary>
+        public async Task<SiteAuditResult> AuditPageAsync(string url, int? depth, HashSet<string> sitemapUrls = null, HashSet<string> allSiteUrls = null, JsRenderResult? jsRenderResult = null)
+        {
+            var (response, html, elapsedSec, ttfbMs, retries, error) = await FetchUrlWithRetryAsync(url, CancellationToken.None, 3).ConfigureAwait(false);
+            using (response)
+            {
+                if (response == null) throw new HttpRequestException("Fetch error: " + error);
+                string effectiveHtml = jsRenderResult != null && jsRenderResult.Success && !string.IsNullOrEmpty(jsRenderResult.RenderedHtml) ? jsRenderResult.RenderedHtml : html ?? "";
+                var facts = await ExtractPageFactsAsync(effectiveHtml, url, new Uri(url)).ConfigureAwait(false);
+                var result = await AuditPageFromResponseWithFactsAsync(url, depth ?? 0, response, facts, effectiveHtml.Length, sitemapUrls, allSiteUrls ?? EmptyUrlSet, elapsedSec, ttfbMs, jsRenderResult).ConfigureAwait(false);
+                result.CrawlDepth = depth;
+                result.RetryCount = retries;
+                return result;
+            }
+        }
+
+        /// <summary>
+        /// Builds a page's result: first the fields only the response gives (status, redirects,
+        /// HTTPS, compression, headers, size, timings, image sizes, JS rendering), then the facts
+        /// through AnalyseWithFacts, then the scores and issues through FinalizeResult.
+        /// </summary>
+        private async Task<SiteAuditResult> AuditPageFromResponseWithFactsAsync(string url, int depth, HttpResponseMessage response, PageFacts facts, int htmlLength, HashSet<string> sitemapUrls, HashSet<string> allSiteUrls, double elapsedSec, double ttfbMs, JsRenderResult? jsRenderResult = null)
+        {
+            string finalUrl = response.RequestMessage?.RequestUri?.ToString() ?? url;
+            var finalUri = new Uri(finalUrl);
+            string norm = NormalizeUrl(url);
+            var result = new SiteAuditResult
+            {
+                Url = url,
+                CrawlDepth = depth,
+                StatusCode = (int)response.StatusCode,
+                InSitemap = sitemapUrls != null && (sitemapUrls.Contains(norm) || sitemapUrls.Contains(url.TrimEnd('/'))),
+                LoadTime = Math.Round(elapsedSec, 2),
+                TtfbMs = Math.Round(ttfbMs),
+                PageSizeBytes = htmlLength,
+                IsHttps = finalUri.Scheme == Uri.UriSchemeHttps,
+            };
+            if (NormalizeUrl(finalUrl).TrimEnd('/') != norm.TrimEnd('/'))
+            {
+                result.RedirectCount = 1;
+                result.RedirectChain = url + " → " + finalUrl;
+            }
+            // A page that ends on https was served over a certificate the handler accepted.
+            result.HttpsRedirectWorks = result.IsHttps;
+            result.SslValid = result.IsHttps;
+
+            string Header(string name) =>
+                response.Headers.TryGetValues(name, out var v) || response.Content.Headers.TryGetValues(name, out v) ? string.Join(", ", v) : "";
+            result.ContentEncodingHeader = string.Join(", ", response.Content.Headers.ContentEncoding);
+            result.GzipEnabled = response.Content.Headers.ContentEncoding.Any(e => e is "gzip" or "br" or "deflate");
+            result.ServerHeader = Header("Server");
+            result.ContentTypeHeader = Header("Content-Type");
+            result.CacheControlHeader = Header("Cache-Control");
+            result.XFrameOptions = Header("X-Frame-Options");
+            result.XContentTypeOptions = Header("X-Content-Type-Options");
+            result.StrictTransportSecurity = Header("Strict-Transport-Security");
+            result.ContentSecurityPolicy = Header("Content-Security-Policy");
+            result.ETagHeader = Header("ETag");
+            result.LastModifiedHeader = Header("Last-Modified");
+            result.VaryHeader = Header("Vary");
+            result.XXssProtection = Header("X-XSS-Protection");
+            result.PermissionsPolicy = Header("Permissions-Policy");
+            result.ReferrerPolicy = Header("Referrer-Policy");
+            result.AgeHeader = Header("Age");
+            result.PragmaHeader = Header("Pragma");
+            result.XDnsPrefetchControl = Header("X-DNS-Prefetch-Control");
+            result.DateHeader = Header("Date");
+
+            // Mixed content: an https page whose images load over plain http.
+            result.HasMixedContent = result.IsHttps && facts.ImageAssets.Any(a => a.SourceUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase));
+
+            // Large images: over 200 KB by the Content-Length their HEAD answer gives, asked once per image.
+            foreach (var asset in facts.ImageAssets)
+            {
+                if (!_imageSizeCache.TryGetValue(asset.SourceUrl, out long size))
+                {
+                    try
+                    {
+                        using var head = await _httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Head, asset.SourceUrl)).ConfigureAwait(false);
+                        size = head.Content.Headers.ContentLength ?? 0;
+                    }
+                    catch { size = 0; }
+                    _imageSizeCache[asset.SourceUrl] = size;
+                }
+                if (size > 0) asset.FileSizeBytes = size;
+                if (size > 200 * 1024) result.LargeImageCount++;
+            }
+
+            if (jsRenderResult != null)
+            {
+                result.WasJsRendered = jsRenderResult.Success;
+                result.JsRenderTimeMs = jsRenderResult.RenderDurationMs;
+                result.JsConsoleErrorsCount = jsRenderResult.ConsoleErrors.Count;
+                result.JsConsoleErrorsSummary = string.Join("\n", jsRenderResult.ConsoleErrors.Take(5));
+                result.JsDynamicLinksDiscovered = jsRenderResult.DynamicLinks.Count;
+                result.IsClientSideRenderedOnly = jsRenderResult.IsClientRenderedOnly;
+                result.HydrationDiffNotes = jsRenderResult.Success ? jsRenderResult.HydrationDiffSummary : jsRenderResult.ErrorMessage;
+            }
+
+            AnalyseWithFacts(result, facts, finalUrl, htmlLength);
+            FinalizeResult(result);
+            return result;
+        }
+
+        /// <summary>
         /// Copies the extracted facts onto the result and derives estimated metrics. TtfbMs,
         /// LoadTime and LargeImageCount are read from the result, not from facts, so they must be
         /// set before this runs. If they are not set, the estimates fall back to their defaults.
@@ -712,100 +933,24 @@ namespace SEOTool.Services
             ClearCrawlCaches();
             Interlocked.Exchange(ref _discoveredUrlsCount, 0);
 
-            var resourceManager = new CrawlerResourceManager(crawlMode);
+            this.sitemapUrls = sitemapUrls;
+            this.onPageAudited = onPageAudited;
+            this.dbWriter = dbWriter;
+            resourceManager = new CrawlerResourceManager(crawlMode);
             // Keyed by a 64-bit hash of the normalized URL, so two different URLs with equal
             // hashes count as one.
-            var visitedHashes = new ConcurrentDictionary<ulong, byte>();
-            var queuedHashes = new ConcurrentDictionary<ulong, byte>();
-            var queue = new ConcurrentQueue<(string url, int depth)>();
-            var baseUri = new Uri(baseUrl.TrimEnd('/') + "/");
+            visitedHashes = new ConcurrentDictionary<ulong, byte>();
+            queuedHashes = new ConcurrentDictionary<ulong, byte>();
+            queue = new ConcurrentQueue<(string url, int depth)>();
+            baseUri = new Uri(baseUrl.TrimEnd('/') + "/");
+            activeWorkers = 0;
             EnqueueUrl(baseUrl, 0);
-            int activeWorkers = 0;
 
             int maxWorkers = resourceManager.MaxWorkers;
             var workers = new List<Task>();
             for (int i = 0; i < maxWorkers; i++)
             {
-                workers.Add(Task.Run(async () =>
-                {
-                    while (!ct.IsCancellationRequested)
-                    {
-                        (string url, int depth) task;
-                        while (!queue.TryDequeue(out task))
-                        {
-                            // A worker facing an empty queue exits once no worker is auditing a
-                            // page. Otherwise it polls every 150 ms.
-                            if (Interlocked.CompareExchange(ref activeWorkers, 0, 0) <= 0)
-                            {
-                                break;
-                            }
-                            // Cancellation during this delay throws OperationCanceledException out
-                            // of the worker. Task.WhenAll rethrows it, so the sitemap pass does
-                            // not run.
-                            await Task.Delay(150, ct).ConfigureAwait(false);
-                            if (ct.IsCancellationRequested)
-                            {
-                                break;
-                            }
-                        }
-
-                        if (ct.IsCancellationRequested)
-                        {
-                            break;
-                        }
-
-                        if (string.IsNullOrWhiteSpace(task.url))
-                        {
-                            break;
-                        }
-
-                        // The worker is counted as active before the visited check, and the
-                        // finally block decrements even when continue skips the page.
-                        Interlocked.Increment(ref activeWorkers);
-                        var normUrl = NormalizeUrl(task.url);
-                        ulong hash = GetUrlHash64(normUrl);
-
-                        // Any exception in the audit, the database enqueue or the callback is
-                        // swallowed. The page produces no result, stays marked as visited, and is
-                        // never retried.
-                        try
-                        {
-                            if (visitedHashes.ContainsKey(hash))
-                            {
-                                continue;
-                            }
-
-                            // TryAdd is what claims the URL, so two workers holding the same URL
-                            // audit it only once.
-                            if (!visitedHashes.TryAdd(hash, 0))
-                            {
-                                continue;
-                            }
-
-                            SiteAuditResult result = await AuditPageAsync(normUrl, task.depth, sitemapUrls, EmptyUrlSet, null).ConfigureAwait(false);
-                            // Links are queued at depth + 1 before reporting, so idle workers can
-                            // pick them up immediately.
-                            foreach (var link in result.ShuffledInternalLinks)
-                            {
-                                EnqueueUrl(link, task.depth + 1);
-                            }
-
-                            if (dbWriter != null)
-                            {
-                                await dbWriter.EnqueueAsync(result, ct).ConfigureAwait(false);
-                            }
-
-                            await onPageAudited(result).ConfigureAwait(false);
-                        }
-                        catch
-                        {
-                        }
-                        finally
-                        {
-                            Interlocked.Decrement(ref activeWorkers);
-                        }
-                    }
-                }));
+                workers.Add(Task.Run(() => CrawlWorkerAsync(ct)));
             }
             await Task.WhenAll(workers).ConfigureAwait(false);
 

@@ -455,6 +455,7 @@ namespace SEOTool.ViewModels
             // _apiSettings, an instance field, and a field initializer cannot reference one.
             _keywordService = new KeywordService(_apiSettings);
             _competitorService = new CompetitorService(_apiSettings);
+            _crawlerService.JsRenderMode = _selectedJsRenderMode;
 
             KeywordSearchCommand = new RelayCommand(async _ => await RunKeywordSearch());
             BacklinkCheckCommand = new RelayCommand(async _ => await RunBacklinkCheck());
