@@ -183,6 +183,14 @@ namespace SEOTool.Models
                 OnPropertyChanged(nameof(AllowLocalhostDevMode)); 
             }
         }
+        // JavaScript rendering: a Chromium executable to launch instead of the downloaded browser
+        // (empty means the one InstallChromiumAsync downloads).
+        private string _chromiumExecutablePath = "";
+        public string ChromiumExecutablePath
+        {
+            get => _chromiumExecutablePath;
+            set { _chromiumExecutablePath = value; OnPropertyChanged(nameof(ChromiumExecutablePath)); }
+        }
         // Play sound on audit completion
         private bool _playAuditCompleteSound = true;
         public bool PlayAuditCompleteSound { get => _playAuditCompleteSound; set { _playAuditCompleteSound = value; OnPropertyChanged(nameof(PlayAuditCompleteSound)); } }
