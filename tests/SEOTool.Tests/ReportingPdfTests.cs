@@ -35,7 +35,7 @@ public class ReportingPdfTests
     }).ToList();
 
     /// <summary>The page count and the text drawn on every page, read back with iTextSharp's reader.</summary>
-    private static (int Pages, string Text) ReadPdf(string path)
+    internal static (int Pages, string Text) ReadPdf(string path)
     {
         var reader = new PdfReader(path);
         var text = new StringBuilder();
