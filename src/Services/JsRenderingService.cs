@@ -55,19 +55,25 @@ namespace SEOTool.Services
 
             var doc = new HtmlDocument();
             doc.LoadHtml(html);
-            var root = doc.DocumentNode.SelectSingleNode("//body") ?? doc.DocumentNode;
 
             int scriptCount = doc.DocumentNode.SelectNodes("//script")?.Count ?? 0;
             bool hasShellRoot = _appShellRootIds.Any(id => doc.GetElementbyId(id) != null)
                 || doc.DocumentNode.SelectSingleNode("//*[@ng-app or @ng-version or @data-reactroot or @data-server-rendered]") != null;
 
-            // Visible text only: script, style, template and noscript content does not count.
-            var text = string.Concat(root.DescendantsAndSelf()
+            return VisibleTextLength(doc) < 200 && (hasShellRoot || scriptCount > 0);
+        }
+
+        /// <summary>
+        /// Length of the body's visible text: script, style, template and noscript content does
+        /// not count.
+        /// </summary>
+        private static int VisibleTextLength(HtmlDocument doc)
+        {
+            var root = doc.DocumentNode.SelectSingleNode("//body") ?? doc.DocumentNode;
+            return root.DescendantsAndSelf()
                 .Where(n => n.NodeType == HtmlNodeType.Text
                     && !n.Ancestors().Any(a => a.Name is "script" or "style" or "template" or "noscript"))
-                .Select(n => HtmlEntity.DeEntitize(n.InnerText).Trim()));
-
-            return text.Length < 200 && (hasShellRoot || scriptCount > 0);
+                .Sum(n => HtmlEntity.DeEntitize(n.InnerText).Trim().Length);
         }
 
         /// <summary>
@@ -97,11 +103,11 @@ namespace SEOTool.Services
                 }).WaitAsync(ct).ConfigureAwait(false);
 
                 var facts = await page.EvaluateFunctionAsync<RenderedFacts>(@"() => ({
-                    Title: document.title || '',
-                    Description: document.querySelector('meta[name=""description"" i]')?.getAttribute('content') || '',
-                    Canonical: document.querySelector('link[rel=""canonical"" i]')?.href || '',
-                    H1: document.querySelector('h1')?.innerText.trim() || '',
-                    Links: Array.from(document.querySelectorAll('a[href]'), a => a.href)
+                    title: document.title || '',
+                    description: document.querySelector('meta[name=""description"" i]')?.getAttribute('content') || '',
+                    canonical: document.querySelector('link[rel=""canonical"" i]')?.href || '',
+                    h1: document.querySelector('h1')?.innerText.trim() || '',
+                    links: Array.from(document.querySelectorAll('a[href]'), a => a.href)
                 })").WaitAsync(ct).ConfigureAwait(false);
 
                 result.RenderedHtml = await page.GetContentAsync().WaitAsync(ct).ConfigureAwait(false);
@@ -134,7 +140,10 @@ namespace SEOTool.Services
                 result.TitleInjectedByJs = result.RenderedTitle.Length > 0 && result.RenderedTitle.Trim() != rawTitle;
                 result.MetaInjectedByJs = result.RenderedMetaDescription.Length > 0 && rawDescription.Length == 0;
                 result.CanonicalInjectedByJs = result.RenderedCanonical.Length > 0 && !rawHasCanonical;
-                result.IsClientRenderedOnly = IsSpaCandidate(html, result.StatusCode, url) && !IsSpaCandidate(result.RenderedHtml, result.StatusCode, url);
+                // An app shell whose visible text appears only once its script has run.
+                var rendered = new HtmlDocument();
+                rendered.LoadHtml(result.RenderedHtml);
+                result.IsClientRenderedOnly = IsSpaCandidate(html, result.StatusCode, url) && VisibleTextLength(rendered) > VisibleTextLength(raw);
 
                 var diff = new List<string>();
                 if (result.TitleInjectedByJs) diff.Add("title set by JS");
