@@ -49,6 +49,32 @@ public class JsRenderingTests
         Assert.Contains("href=\"/js-two\"", result.RenderedHtml);
     }
 
+    [Theory]
+    [InlineData(JsRenderMode.AlwaysRender)]
+    [InlineData(JsRenderMode.AutoSelective)]
+    public async Task CrawlRendersTheScriptBuiltPageAndFollowsItsLinks(JsRenderMode mode)
+    {
+        UseDebianChromium();
+        const string plain = "<html><head><title>Plain page</title></head><body><h1>Plain</h1><p>Served ready-made.</p></body></html>";
+        using var site = new LocalSite().Html("/", ScriptBuiltPage).Html("/js-one", plain).Html("/js-two", plain);
+        var crawler = new CrawlerService { JsRenderMode = mode };
+        var results = new System.Collections.Concurrent.ConcurrentBag<SiteAuditResult>();
+
+        await crawler.SpiderAndAuditAsync(site.Url("/"), new HashSet<string>(), r => { results.Add(r); return Task.CompletedTask; },
+            new SemaphoreSlim(1), CancellationToken.None);
+
+        var home = Assert.Single(results, r => r.Url.TrimEnd('/') == site.BaseUrl);
+        Assert.Equal("Built by script", home.Title);
+        Assert.True(home.WasJsRendered);
+        Assert.Equal(2, home.JsDynamicLinksDiscovered);
+        Assert.Contains(home.OutboundInternalLinkTargets, l => l.EndsWith("/js-one"));
+        Assert.Contains(home.OutboundInternalLinkTargets, l => l.EndsWith("/js-two"));
+        var one = Assert.Single(results, r => r.Url.EndsWith("/js-one"));
+        Assert.Contains(results, r => r.Url.EndsWith("/js-two"));
+        // The selective mode leaves a server-rendered page to plain HTTP.
+        Assert.Equal(mode == JsRenderMode.AlwaysRender, one.WasJsRendered);
+    }
+
     [Fact]
     public async Task UnreachablePageIsAFailedRenderNotAnException()
     {
