@@ -134,7 +134,7 @@ namespace SEOTool.Views
 
         private void BtnCancel_Click(object sender, RoutedEventArgs e)
         {
-            if (BraveVexDialog.ShowConfirmation(
+            if (NestSeoDialog.ShowConfirmation(
                 "Cancel Operation",
                 "Are you sure you want to cancel this operation?\nAny partial progress may be rolled back.",
                 "Yes, Cancel",

@@ -99,7 +99,7 @@ namespace SEOTool.Views
                 BingStatusLabel.Text = "🔒 Key encrypted via Windows DPAPI and saved successfully.";
                 BingStatusLabel.Foreground = (Brush)Application.Current.FindResource("AccentGreen");
                 BingStatusLabel.Visibility = Visibility.Visible;
-                BraveVexDialog.ShowInfo("Credentials Saved", "Bing Webmaster API key was securely encrypted via Windows DPAPI and saved.", Window.GetWindow(this));
+                NestSeoDialog.ShowInfo("Credentials Saved", "Bing Webmaster API key was securely encrypted via Windows DPAPI and saved.", Window.GetWindow(this));
             }
             else
             {
