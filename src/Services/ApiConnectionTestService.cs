@@ -53,7 +53,7 @@ namespace SEOTool.Services
 
             try
             {
-                using var req = new HttpRequestMessage(HttpMethod.Get, "https://api.dataforseo.com/v3/appendix/user_data");
+                using var req = new HttpRequestMessage(HttpMethod.Get, ServiceEndpoints.Resolve("https://api.dataforseo.com/v3/appendix/user_data"));
                 // Basic credentials are the UTF-8 bytes of "login:password", with each part
                 // trimmed, encoded as Base64.
                 var cred = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{login.Trim()}:{password.Trim()}"));
@@ -149,7 +149,7 @@ namespace SEOTool.Services
             {
                 // The key goes into the query string, so it is escaped. Reserved characters in it
                 // would otherwise corrupt the URL.
-                string url = $"https://api.valueserp.com/account?api_key={Uri.EscapeDataString(apiKey.Trim())}";
+                string url = ServiceEndpoints.Resolve($"https://api.valueserp.com/account?api_key={Uri.EscapeDataString(apiKey.Trim())}");
                 using var resp = await _http.GetAsync(url).ConfigureAwait(false);
                 string json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
 
@@ -211,7 +211,7 @@ namespace SEOTool.Services
             try
             {
                 // Perform a dummy domain lookup test (google.com)
-                string url = "https://openpagerank.com/api/v1.0/getPageRank?domains[0]=google.com";
+                string url = ServiceEndpoints.Resolve("https://openpagerank.com/api/v1.0/getPageRank?domains[0]=google.com");
                 using var req = new HttpRequestMessage(HttpMethod.Get, url);
                 // The key travels in the API-OPR header rather than the URL, so it is not escaped.
                 req.Headers.Add("API-OPR", apiKey.Trim());
@@ -277,7 +277,7 @@ namespace SEOTool.Services
             {
                 // A timeout on this request lands in the general catch and is reported as a
                 // provider error.
-                string url = $"https://ssl.bing.com/webmaster/api.svc/json/GetUserSites?apikey={Uri.EscapeDataString(cleanKey)}";
+                string url = ServiceEndpoints.Resolve($"https://ssl.bing.com/webmaster/api.svc/json/GetUserSites?apikey={Uri.EscapeDataString(cleanKey)}");
                 using var resp = await _http.GetAsync(url).ConfigureAwait(false);
 
                 // Bing's 400 is treated as a rejected key alongside 401 and 403.
@@ -334,7 +334,7 @@ namespace SEOTool.Services
             try
             {
                 // Perform a simple ping for example.com to check Google API auth
-                string url = $"https://www.googleapis.com/pagespeedonline/v5/runPagespeed?url=https://example.com&category=PERFORMANCE&key={Uri.EscapeDataString(apiKey.Trim())}";
+                string url = ServiceEndpoints.Resolve($"https://www.googleapis.com/pagespeedonline/v5/runPagespeed?url=https://example.com&category=PERFORMANCE&key={Uri.EscapeDataString(apiKey.Trim())}");
                 using var resp = await _http.GetAsync(url).ConfigureAwait(false);
                 string json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
 

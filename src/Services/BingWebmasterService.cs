@@ -18,7 +18,7 @@ namespace SEOTool.Services {
     /// call.
     /// </summary>
     public static class BingWebmasterService {
-        private const string BaseApiUrl = "https://ssl.bing.com/webmaster/api.svc/json";
+        private static string BaseApiUrl => ServiceEndpoints.Resolve("https://ssl.bing.com/webmaster/api.svc/json");
         private static readonly HttpClient _httpClient = new() { Timeout = TimeSpan.FromSeconds(25) };
         private static readonly SemaphoreSlim _rateLimiter = new SemaphoreSlim(2, 2); // 2 concurrent calls
 

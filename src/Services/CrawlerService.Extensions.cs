@@ -254,7 +254,7 @@ namespace SEOTool.Services
                 foreach (var q in queries)
                 {
                     // count asks for 50 results per page, and setlang fixes the result language.
-                    var url = "https://www.bing.com/search?q=" + Uri.EscapeDataString(q) + "&count=50&setlang=en-US";
+                    var url = ServiceEndpoints.Resolve("https://www.bing.com/search?q=" + Uri.EscapeDataString(q) + "&count=50&setlang=en-US");
                     var resp = await _httpClient.GetAsync(url);
                     var html = await ReadResponseStringAsync(resp);
                     var doc = new HtmlDocument();
@@ -313,7 +313,7 @@ namespace SEOTool.Services
             try
             {
                 var query = $"link:{domain}";
-                var url = $"https://www.google.com/search?q={query}&hl=en&num=20";
+                var url = ServiceEndpoints.Resolve($"https://www.google.com/search?q={query}&hl=en&num=20");
                 var resp = await _httpClient.GetAsync(url);
                 var html = await ReadResponseStringAsync(resp);
                 var doc = new HtmlDocument();
@@ -363,7 +363,7 @@ namespace SEOTool.Services
                 // The brand is the text before the first dot, e.g. "example" for "example.com".
                 // The query searches for it quoted while excluding the quoted domain.
                 var brand = nameParts[0];
-                var url = $"https://www.bing.com/search?q=%22{Uri.EscapeDataString(brand)}%22+-%22{Uri.EscapeDataString(domain)}%22&count=20";
+                var url = ServiceEndpoints.Resolve($"https://www.bing.com/search?q=%22{Uri.EscapeDataString(brand)}%22+-%22{Uri.EscapeDataString(domain)}%22&count=20");
                 var resp = await _httpClient.GetAsync(url);
                 var html = await ReadResponseStringAsync(resp);
                 var doc = new HtmlDocument();

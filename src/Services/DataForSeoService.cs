@@ -16,7 +16,7 @@ namespace SEOTool.Services
     public class DataForSeoService
     {
         private readonly HttpClient _http;
-        private const string BaseUrl = "https://api.dataforseo.com/v3";
+        private static string BaseUrl => ServiceEndpoints.Resolve("https://api.dataforseo.com/v3");
 
         /// <summary>
         /// Each instance owns its own HttpClient. Every request carries Basic credentials built

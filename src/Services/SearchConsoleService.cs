@@ -16,7 +16,7 @@ namespace SEOTool.Services
     /// </summary>
     public static class SearchConsoleService
     {
-        private const string BaseApiUrl = "https://www.googleapis.com/webmasters/v3/sites";
+        private static string BaseApiUrl => ServiceEndpoints.Resolve("https://www.googleapis.com/webmasters/v3/sites");
 
         /// <summary>
         /// One client instance serves every call. The bearer token goes on each request message
@@ -104,7 +104,7 @@ namespace SEOTool.Services
             try
             {
                 string encodedSite = Uri.EscapeDataString(siteUrl);
-                string endpoint = $"https://www.googleapis.com/webmasters/v3/sites/{encodedSite}/searchAnalytics/query";
+                string endpoint = ServiceEndpoints.Resolve($"https://www.googleapis.com/webmasters/v3/sites/{encodedSite}/searchAnalytics/query");
 
                 // This query does not page. rowLimit is fixed at 500, so with one row per day it
                 // covers at most 500 days. Grouping by date with byProperty aggregation gives one
@@ -208,7 +208,7 @@ namespace SEOTool.Services
             {
                 // The property is escaped into a single path segment, as in the daily query.
                 string encodedSite = Uri.EscapeDataString(siteUrl);
-                string url = $"https://www.googleapis.com/webmasters/v3/sites/{encodedSite}/searchAnalytics/query";
+                string url = ServiceEndpoints.Resolve($"https://www.googleapis.com/webmasters/v3/sites/{encodedSite}/searchAnalytics/query");
 
                 // Clamp the requested row count to 1..25000 and fetch it in chunks of at most 5000 rows
                 int targetLimit = Math.Clamp(rowLimit, 1, 25000);
@@ -330,7 +330,7 @@ namespace SEOTool.Services
             try
             {
                 string encodedSite = Uri.EscapeDataString(siteUrl);
-                string url = $"https://www.googleapis.com/webmasters/v3/sites/{encodedSite}/sitemaps";
+                string url = ServiceEndpoints.Resolve($"https://www.googleapis.com/webmasters/v3/sites/{encodedSite}/sitemaps");
 
                 var request = new HttpRequestMessage(HttpMethod.Get, url);
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
@@ -377,7 +377,7 @@ namespace SEOTool.Services
             try
             {
                 string encodedSite = Uri.EscapeDataString(siteUrl);
-                string url = $"https://www.googleapis.com/webmasters/v3/sites/{encodedSite}/sitemaps";
+                string url = ServiceEndpoints.Resolve($"https://www.googleapis.com/webmasters/v3/sites/{encodedSite}/sitemaps");
 
                 var request = new HttpRequestMessage(HttpMethod.Get, url);
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
@@ -476,7 +476,7 @@ namespace SEOTool.Services
 
             try
             {
-                string apiUrl = "https://searchconsole.googleapis.com/v1/urlInspection/index:inspect";
+                string apiUrl = ServiceEndpoints.Resolve("https://searchconsole.googleapis.com/v1/urlInspection/index:inspect");
                 var request = new HttpRequestMessage(HttpMethod.Post, apiUrl);
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
 

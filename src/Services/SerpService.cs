@@ -49,7 +49,7 @@ namespace SEOTool.Services
             try
             {
                 // Only the query is escaped. num=10 asks for ten organic results per call.
-                var url = $"https://api.valueserp.com/search?api_key={_valueSerpKey}&q={Uri.EscapeDataString(query)}&gl={gl}&hl={hl}&num=10&output=json";
+                var url = ServiceEndpoints.Resolve($"https://api.valueserp.com/search?api_key={_valueSerpKey}&q={Uri.EscapeDataString(query)}&gl={gl}&hl={hl}&num=10&output=json");
                 var response = await _http.GetStringAsync(url);
                 return ParseValueSerpResponse(response);
             }
@@ -111,7 +111,7 @@ namespace SEOTool.Services
         {
             try
             {
-                var url = $"https://serpapi.com/search.json?api_key={_serpApiKey}&q={Uri.EscapeDataString(query)}&gl={gl}&hl={hl}&num=10";
+                var url = ServiceEndpoints.Resolve($"https://serpapi.com/search.json?api_key={_serpApiKey}&q={Uri.EscapeDataString(query)}&gl={gl}&hl={hl}&num=10");
                 var response = await _http.GetStringAsync(url);
                 return ParseSerpApiResponse(response);
             }
