@@ -1,13 +1,14 @@
 using System.Windows;
 using SEOTool.Services;
 using SEOTool.Services.Licensing;
+using SEOTool.ViewModels;
 using SEOTool.Views;
 
 namespace SEOTool
 {
     /// <summary>
     /// The program's start: shared styles (App.xaml), the saved theme, the licence check, the
-    /// sign-in window when no account session is kept, then the main window.
+    /// sign-in window when no account session is kept, then the main window with its view model.
     /// </summary>
     public partial class App : Application
     {
@@ -26,7 +27,7 @@ namespace SEOTool
                 return;
             }
 
-            var window = new MainWindow();
+            var window = new MainWindow { DataContext = new MainViewModel() };
             MainWindow = window;
             ShutdownMode = ShutdownMode.OnLastWindowClose;
             window.Show();
