@@ -33,9 +33,9 @@ public partial class CrawlHistoryView : UserControl
             if (entry.SessionId > 0)
             {
                 await vm.LoadSessionIntoAuditAsync(entry.SessionId);
-                // Tab 1 is switched to only after loading completes, so the audit view shows the
-                // loaded session.
-                vm.SelectedTabIndex = 1;
+                // Tab 2, the Site Audit workspace, is switched to only after loading completes, so
+                // the audit view shows the loaded session.
+                vm.SelectedTabIndex = 2;
             }
         }
     }
