@@ -21,7 +21,8 @@ public class ApiConnectionTests
                 keys = dfsKeys, money = 12.5,
                 keywords = new[] { new { keyword = "seo", location_code = 2840, language_code = "en", search_volume = 1000, cpc = 2.346, competition_index = 70 } }
             },
-            valueSerp = new { keys, account = new { plan = "basic", searches_remaining = 99 } },
+            valueSerp = new { keys, account = new { plan = "basic", searches_remaining = 99 }, searches = new Dictionary<string, object> { ["test"] = Serp("domain") } },
+            serpApi = new { keys, searches = new Dictionary<string, object> { ["test"] = Serp("displayed_link") } },
             openPageRank = new { keys, ranks = new Dictionary<string, double> { ["google.com"] = 10 } },
             bing = new { keys, sites = new[] { "https://example.com/" } },
             pageSpeed = new { keys, pages = new Dictionary<string, object> { ["https://example.com"] = new { categories = new { performance = 0.93 } } } }
@@ -51,5 +52,20 @@ public class ApiConnectionTests
         var kw = Assert.Single(await new DataForSeoService("me@example.com", "good").GetKeywordDataAsync(new List<string> { "seo" }, "2840", "en"));
         Assert.Equal((1000, 2.35, "High", 600), (kw.SearchVolume, kw.CPC, kw.Competition, kw.Clicks));
         Assert.Empty(await new DataForSeoService("me@example.com", "wrong").GetKeywordDataAsync(new List<string> { "seo" }));
+
+        // ValueSERP and SerpApi searches, each on its own key, cut to ten organic results.
+        foreach (var serp in new[] { new SerpService("good", null), new SerpService(null, "good") })
+        {
+            var page = await serp.SearchAsync("test", "us", "en");
+            Assert.Equal((10, "site0.test", 123456L, true), (page!.OrganicResults.Count, page.OrganicResults[0].Domain, page.TotalResults, page.HasPaa));
+        }
+        Assert.Null(await new SerpService(null, "wrong").SearchAsync("test"));
     }
+
+    private static object Serp(string domainField) => new Dictionary<string, object>
+    {
+        ["organic_results"] = Enumerable.Range(1, 12).Select(i => new Dictionary<string, object> { ["position"] = i, ["title"] = $"Result {i}", ["link"] = $"https://site{i - 1}.test/", [domainField] = $"site{i - 1}.test" }).ToArray(),
+        ["search_information"] = new { total_results = 123456 },
+        ["people_also_ask"] = new[] { new { question = "what is a test?" } }
+    };
 }

@@ -1,0 +1,28 @@
+using SEOTool.Services;
+using Xunit;
+
+namespace SEOTool.Tests;
+
+public class RankTrackingTests
+{
+    [Fact]
+    public async Task KeywordsOfAProjectAreAddedListedUpdatedAndDeleted()
+    {
+        var project = await DatabaseService.GetOrCreateProjectAsync("https://rank.example.com/");
+        var other = await DatabaseService.GetOrCreateProjectAsync("https://other-rank.example.com/");
+        var first = await RankTrackingService.AddKeywordAsync(project.Id, " seo audit ", " rank.example.com ");
+        var second = await RankTrackingService.AddKeywordAsync(project.Id, "site crawler", "rank.example.com", "Bing", "GB");
+        await RankTrackingService.AddKeywordAsync(other.Id, "elsewhere", "other-rank.example.com");
+
+        await RankTrackingService.UpdatePositionAsync(first.Id, 7);
+        await RankTrackingService.UpdatePositionAsync(first.Id, 4);
+        var listed = await RankTrackingService.GetKeywordsAsync(project.Id);
+        Assert.Equal(new[] { ("site crawler", "Bing", "GB", 0, 0), ("seo audit", "Google", "US", 4, 7) },
+            listed.Select(k => (k.Keyword, k.SearchEngine, k.Country, k.CurrentPosition, k.PreviousPosition)));
+        Assert.Equal("rank.example.com", listed[1].TargetDomain);
+
+        await RankTrackingService.DeleteKeywordAsync(second.Id);
+        Assert.Equal(new[] { first.Id }, (await RankTrackingService.GetKeywordsAsync(project.Id)).Select(k => k.Id));
+        Assert.Single(await RankTrackingService.GetKeywordsAsync(other.Id));
+    }
+}
