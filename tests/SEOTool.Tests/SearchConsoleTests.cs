@@ -92,6 +92,37 @@ public class SearchConsoleTests
     }
 
     [Fact]
+    public async Task SignInThroughTheBrowserKeepsTheTokensAndEmail()
+    {
+        if (!OperatingSystem.IsLinux()) return;
+        using var google = Google();
+        GoogleAuthService.Disconnect();
+        // The "browser" the program opens hands the address to this test, which follows it.
+        string bin = Directory.CreateDirectory(Path.Combine(TestEnvironment.Root, "browser")).FullName, opened = Path.Combine(bin, "opened"), path = Environment.GetEnvironmentVariable("PATH")!;
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > {opened}.tmp && mv {opened}.tmp {opened}\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        async Task<GoogleAuthResult> SignIn(string secret)
+        {
+            File.Delete(opened);
+            var login = GoogleAuthService.LoginWithGoogleAsync(" cid ", secret);
+            for (int i = 0; i < 100 && !File.Exists(opened); i++) await Task.Delay(50);
+            using var browser = new HttpClient();
+            (await browser.GetAsync(File.ReadAllText(opened).Trim())).EnsureSuccessStatusCode();
+            return await login;
+        }
+        try
+        {
+            Assert.Contains("OAuth client was not found", (await SignIn("wrong")).Error);
+            var login = await SignIn("secret");
+            Assert.Equal((true, "owner@example.com"), (login.Success, login.Email));
+            Assert.Equal("owner@example.com", GoogleAuthService.CurrentUserEmail);
+            Assert.Equal(2, (await SearchConsoleService.GetVerifiedSitesAsync()).Count);
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+
+    [Fact]
     public async Task AWrongTokenGetsNothingAndARevokedRefreshTokenSignsOut()
     {
         using var google = Google();
