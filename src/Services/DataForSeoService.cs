@@ -218,7 +218,7 @@ namespace SEOTool.Services
         }
 
         // ── Private helpers ───────────────────────────────────────
-        private static string MapCompetition(double index)
+        internal static string MapCompetition(double index)
         {
             // Boundaries go to the higher band: 33 is "Medium" and 66 is "High".
             return index < 33 ? "Low" : index < 66 ? "Medium" : "High";
@@ -244,7 +244,7 @@ namespace SEOTool.Services
             return "Stable";
         }
 
-        private static string DetectIntent(string kw)
+        internal static string DetectIntent(string kw)
         {
             var lower = kw.ToLower();
             // Order decides ties: "how to buy" is Informational because that check runs first. A

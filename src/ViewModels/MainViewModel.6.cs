@@ -487,7 +487,7 @@ namespace SEOTool.ViewModels
             
             try
             {
-                var liveReport = await LighthouseService.RunLiveGoogleLighthouseAsync(targetUrl, null);
+                var liveReport = await LighthouseService.RunLiveGoogleLighthouseAsync(targetUrl, _apiSettings.GoogleApiKey);
                 // A null report leads to a locally generated report when audit results exist.
                 // Otherwise only a status message is shown.
                 if (liveReport != null)
