@@ -655,9 +655,9 @@ namespace SEOTool.ViewModels
                     AuditProgress = 100;
 
                     elapsedTimeSpan = DateTime.Now - auditStartTime;
-                    // The elapsed time is formatted as minutes and seconds; for example, 125 s
-                    // shows as "02:05".
-                    formattedElapsed = elapsedTimeSpan.ToString(@"mm\:ss");
+                    // The elapsed time is formatted as minutes and seconds, with hours once it
+                    // reaches an hour, as in the live count; for example, 125 s shows as "02:05".
+                    formattedElapsed = elapsedTimeSpan.ToString(elapsedTimeSpan.TotalHours >= 1d ? @"hh\:mm\:ss" : @"mm\:ss");
                     CrawlElapsedTimeText = formattedElapsed;
                     CrawlStateText = wasCancelled ? "Stopped" : "Complete";
                     CrawlEtaText = "--";
