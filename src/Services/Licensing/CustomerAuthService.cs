@@ -17,7 +17,7 @@ namespace SEOTool.Services.Licensing
     public class CustomerAuthService
     {
         private static readonly HttpClient _httpClient = new() { Timeout = TimeSpan.FromSeconds(20) };
-        private static readonly string SessionPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SEOTool", "customer_session.json");
+        private static readonly string SessionPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "SEOTool", "customer_session.json");
 
         public static CustomerAuthService Instance { get; } = new CustomerAuthService();
 

@@ -60,13 +60,14 @@ namespace SEOTool.Services.Licensing
             });
             if (reply == null) return;
 
-            if (reply.Success && LicenseVerificationService.VerifyEnvelope(reply.Entitlement, out _))
+            string error = null;
+            if (reply.Success && LicenseVerificationService.VerifyEnvelope(reply.Entitlement, out error))
             {
                 Store(reply.Entitlement);
                 return;
             }
             LicenseStorageService.ClearEntitlement();
-            SetState(Evaluate(null, reply.Message ?? "The licensing server did not confirm this licence."));
+            SetState(Evaluate(null, reply.Success ? error : reply.Message ?? "The licensing server did not confirm this licence."));
         }
 
         public async Task<(bool, string)> ActivateLicenseAsync(string licenseKey)
@@ -165,7 +166,7 @@ namespace SEOTool.Services.Licensing
         /// </summary>
         private static LicensingState Evaluate(SignedEntitlementEnvelope envelope, string messageWhenNone = null)
         {
-            if (LicenseStorageService.CheckClockRollback() || DateTime.UtcNow < LicenseStorageService.GetLastVerifiedUtc().AddMinutes(-5))
+            if (LicenseStorageService.CheckClockRollback() || LicenseStorageService.GetLastVerifiedUtc() > DateTime.UtcNow.AddMinutes(5))
                 return new LicensingState { ClockRollbackDetected = true, StatusMessage = "System clock rollback detected." };
 
             if (envelope == null)
