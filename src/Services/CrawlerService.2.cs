@@ -27,15 +27,15 @@ namespace SEOTool.Services
             // The start URL is always queued ahead of sitemap entries and skips the host filter
             // applied to them.
             var urlsList = new List<string> { baseUrl };
-            // A null set counts as empty. Entries that are not absolute URLs or fail the same-site
-            // host check are dropped.
+            // A null set counts as empty. Entries that are not absolute URLs or are on another host
+            // are dropped; this also drops the www / non-www twin the sitemap set holds of each URL.
             foreach (var u in sitemapUrls ?? Enumerable.Empty<string>())
-            { if (Uri.TryCreate(u, UriKind.Absolute, out var su) && IsSameSiteHost(su.Host, baseUri.Host)) urlsList.Add(u); }
+            { if (Uri.TryCreate(u, UriKind.Absolute, out var su) && string.Equals(su.Host, baseUri.Host, StringComparison.OrdinalIgnoreCase)) urlsList.Add(u); }
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            // Keeps the first URL for each normalized, case-insensitive key, so baseUrl wins over
-            // a sitemap duplicate. The original string, not the normalized one, is queued and
-            // fetched.
-            var uniqueUrls = urlsList.Where(u => seen.Add(NormalizeUrl(u))).ToList();
+            // Keeps the first URL for each normalized, case-insensitive key without a trailing
+            // slash, so baseUrl wins over a sitemap duplicate. The original string, not the
+            // normalized one, is queued and fetched.
+            var uniqueUrls = urlsList.Where(u => seen.Add(NormalizeUrl(u).TrimEnd('/'))).ToList();
             Interlocked.Exchange(ref _discoveredUrlsCount, uniqueUrls.Count);
 
             // The queue is filled once and never grows, so a failed dequeue means the work is done

@@ -965,7 +965,9 @@ namespace SEOTool.Services
                     ulong hash = GetUrlHash64(normUrl);
                     if (!visitedHashes.ContainsKey(hash))
                     {
-                        if (Uri.TryCreate(normUrl, UriKind.Absolute, out Uri sUri) && IsSameSiteHost(sUri.Host, baseUri.Host))
+                        // Only the crawled host: the www / non-www twin the sitemap set holds of
+                        // each URL is the same page.
+                        if (Uri.TryCreate(normUrl, UriKind.Absolute, out Uri sUri) && string.Equals(sUri.Host, baseUri.Host, StringComparison.OrdinalIgnoreCase))
                         {
                             SiteAuditResult sResult;
                             try

@@ -18,5 +18,7 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.Combine(Root, "documents"));
+        // The folder lookups give "" for a folder that does not exist yet.
+        foreach (var dir in new[] { "config", "data", "documents" }) Directory.CreateDirectory(Path.Combine(Root, dir));
     }
 }
