@@ -281,6 +281,8 @@ namespace SEOTool.Services
             var info = new SiteInfo();
             var baseUri = new Uri(baseUrl);
             info.RobotsUrl = new Uri(baseUri, "/robots.txt").ToString();
+            // The previous site's rules never apply to this one, also when its robots.txt fails to load.
+            ActiveRobotsRules = new RobotsTxtRules();
             try
             {
                 var resp = await _httpClient.GetAsync(info.RobotsUrl);
@@ -289,8 +291,8 @@ namespace SEOTool.Services
                     // Phase 14: Parse and populate active RobotsTxtRules
                     info.RobotsRules = RobotsTxtRules.Parse(info.RobotsRawContent, "Googlebot");
                     // The crawl guard in AuditSitemapUrlsAsync reads these rules, so crawl
-                    // blocking follows the file as parsed for Googlebot. They are assigned only
-                    // when robots.txt loads.
+                    // blocking follows the file as parsed for Googlebot. Without a robots.txt
+                    // they stay empty.
                     ActiveRobotsRules = info.RobotsRules;
                 }
                 else { info.RobotsExists = false; info.RobotsStatus = "❌ Missing — robots.txt not found"; info.RobotsIssues = "No robots.txt file found at " + info.RobotsUrl; info.RobotsSuggestedFix = BuildDefaultRobots(baseUri.Host); }

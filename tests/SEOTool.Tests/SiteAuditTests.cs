@@ -91,11 +91,17 @@ public class SiteAuditTests
     public async Task SitemapAuditVisitsEachSitemapPageOnce()
     {
         using var site = SmallSite();
-        var (_, sessionId, results) = await AuditAsync(site.BaseUrl, sitemapMode: true);
+        var crawler = new CrawlerService();
+        var (_, sessionId, results) = await AuditAsync(site.BaseUrl, sitemapMode: true, crawler: crawler);
 
         Assert.Equal(new[] { "/", "/about", "/blog", "/orphan" }, results.Select(PathOf).OrderBy(p => p, StringComparer.Ordinal));
         Assert.All(results, r => Assert.Equal(200, r.StatusCode));
         Assert.Equal(4, (await DatabaseService.GetPagesForSessionAsync(sessionId)).Count);
+
+        // The next site has no robots.txt: the first site's rules no longer apply.
+        using var bare = new LocalSite();
+        await crawler.FetchSiteInfoAsync(bare.BaseUrl);
+        Assert.False(crawler.ActiveRobotsRules.IsDisallowed("/private/secret"));
     }
 
     private static LocalSite ChainSite(int count)
