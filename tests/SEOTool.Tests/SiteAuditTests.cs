@@ -1,3 +1,5 @@
+using System.IO.Compression;
+using System.Text;
 using SEOTool.Models;
 using SEOTool.Services;
 using Xunit;
@@ -170,5 +172,25 @@ public class SiteAuditTests
         Assert.Contains(diff.ResolvedIssues, i => i.IssueName.Contains("broken internal link"));
         Assert.Contains(diff.PageScoreDiffs, d => d.Url == site.BaseUrl && d.NewScore > d.OldScore);
         Assert.Null(await SnapshotDiffService.CompareSessionsAsync(first, int.MaxValue));
+    }
+
+    [Fact]
+    public async Task AuditPageReadsWhatOnlyTheResponseGives()
+    {
+        using var site = new LocalSite();
+        var gz = new MemoryStream();
+        using (var z = new GZipStream(gz, CompressionLevel.Fastest, leaveOpen: true)) z.Write(Encoding.UTF8.GetBytes(Page("Compressed page of the small test site")));
+        site.Add("/gz", new LocalSite.Page(200, "text/html", gz.ToArray(), new Dictionary<string, string> { ["Content-Encoding"] = "gzip", ["X-Frame-Options"] = "DENY" }))
+            .Add("/old", new LocalSite.Page(301, "text/html", Array.Empty<byte>(), new Dictionary<string, string> { ["Location"] = "/gz" }));
+        var crawler = new CrawlerService();
+
+        var r = await crawler.AuditPageAsync(site.Url("/old"), 2);
+        Assert.Equal((200, "Compressed page of the small test site", 2), (r.StatusCode, r.Title, r.CrawlDepth));
+        Assert.True(r.GzipEnabled);
+        Assert.Equal("DENY", r.XFrameOptions);
+        Assert.Equal(1, r.RedirectCount);
+        Assert.EndsWith("/gz", r.RedirectChain);
+        Assert.False(r.IsHttps);
+        await Assert.ThrowsAsync<HttpRequestException>(() => crawler.AuditPageAsync("http://127.0.0.1:1/", 0));
     }
 }
