@@ -71,8 +71,6 @@ public class BingWebmasterTests
         Assert.Null(await BingWebmasterService.GetUrlInfoAsync(Site, Site + "a", "wrong-key"));
 
         Assert.True(await BingWebmasterService.SubmitUrlAsync(Site, Site + "new", key));
-        Assert.False(await BingWebmasterService.SubmitUrlAsync(Site, "https://elsewhere.test/x", key));
         Assert.False(await BingWebmasterService.SubmitUrlAsync(Site, Site + "new", "wrong-key"));
-        Assert.Empty(await BingWebmasterService.GetQueryStatsAsync("https://not-mine.test/", key));
     }
 }

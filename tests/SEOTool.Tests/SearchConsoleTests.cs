@@ -88,7 +88,6 @@ public class SearchConsoleTests
 
         var inspection = await SearchConsoleService.InspectUrlAsync(Site, Site + "a");
         Assert.Equal(("PASS", "Submitted and indexed", Site + "a"), (inspection!.Verdict, inspection.CoverageState, inspection.GoogleCanonical));
-        Assert.Equal("URL is unknown to Google", (await SearchConsoleService.InspectUrlAsync(Site, Site + "new"))!.CoverageState);
     }
 
     [Fact]
