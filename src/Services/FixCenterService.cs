@@ -87,10 +87,11 @@ namespace SEOTool.Services
 
         private static string SuggestAssignee(string implementationArea)
         {
-            // Exact, case-sensitive match. A null or unknown area falls to "Full-Stack Dev".
-            return implementationArea switch
+            // Matched on the part before any '/', so the registry's "Frontend / Templates" is
+            // Frontend. Case-sensitive; a null or unknown area falls to "Full-Stack Dev".
+            return implementationArea?.Split('/')[0].Trim() switch
             {
-                "Server/DevOps" or "Server" or "DevOps" => "DevOps / SysAdmin",
+                "Server" or "DevOps" => "DevOps / SysAdmin",
                 "Backend" => "Backend Developer",
                 "Frontend" => "Frontend Developer",
                 "Content" => "Content Team",
@@ -140,11 +141,12 @@ namespace SEOTool.Services
             // ordered by name, and a null area sorts first.
             foreach (var areaGroup in areas)
             {
-                // Grouping uses the raw area string. "Server/DevOps", "Server" and "DevOps" each
-                // form their own section, yet all three get the same heading.
-                string areaTitle = areaGroup.Key switch
+                // Grouping uses the raw area string. "Server / DevOps", "Server" and "DevOps" each
+                // form their own section, yet all three get the same heading (matched on the part
+                // before any '/').
+                string areaTitle = areaGroup.Key?.Split('/')[0].Trim() switch
                 {
-                    "Server/DevOps" or "Server" or "DevOps" => "🖥️ Server Configuration & DevOps",
+                    "Server" or "DevOps" => "🖥️ Server Configuration & DevOps",
                     "Backend" => "⚙️ Backend Architecture & Routing",
                     "Frontend" => "🎨 Frontend Templates & Meta Tags",
                     "Content" => "📝 Content, Headings & Editorial",

@@ -73,6 +73,9 @@ namespace SEOTool.ViewModels
             _ = RefreshRankingsAsync();
         }
 
+        /// <summary>The site whose robots.txt was fetched last; the tester resolves a path against it.</summary>
+        private string _robotsSiteUrl = "";
+
         private async Task FetchRobotsTxtAsync()
         {
             // A typed audit URL wins over the selected project's base URL. With neither, the
@@ -88,6 +91,7 @@ namespace SEOTool.ViewModels
             {
                 string content = await RobotsTxtService.GetOrFetchRobotsTxtAsync(target);
                 RawRobotsContent = content;
+                _robotsSiteUrl = target;
                 var (rules, sitemaps) = RobotsTxtService.ParseRobotsContent(content);
                 ParsedRobotsRulesCount = rules.Count;
 
@@ -113,7 +117,8 @@ namespace SEOTool.ViewModels
             string testUrl = string.IsNullOrWhiteSpace(RobotsTestUrl) ? "/" : RobotsTestUrl.Trim();
             string ua = string.IsNullOrWhiteSpace(RobotsTestUserAgent) ? "Googlebot" : RobotsTestUserAgent.Trim();
 
-            var result = RobotsTxtService.TestUrlAccess(testUrl, ua, RawRobotsContent);
+            // A path is tested against the site the robots.txt was fetched for; a full URL stays as typed.
+            var result = RobotsTxtService.TestUrlAccess(Uri.TryCreate(new Uri(_robotsSiteUrl), testUrl, out var absoluteUrl) ? absoluteUrl.AbsoluteUri : testUrl, ua, RawRobotsContent);
 
             HasRobotsTestResult = true;
             if (result.IsAllowed)

@@ -6,12 +6,12 @@ namespace SEOTool.Tests;
 
 public class SiteAuditTests
 {
-    private static string Page(string title, params string[] links) =>
+    internal static string Page(string title, params string[] links) =>
         $"<html><head><title>{title}</title></head><body><h1>{title}</h1>" +
         string.Concat(links.Select(l => $"<a href=\"{l}\">link {l.Trim('/')}</a>")) + "</body></html>";
 
     /// <summary>A small site: a broken link, two pages with one title, a disallowed path, a sitemap-only page.</summary>
-    private static LocalSite SmallSite()
+    internal static LocalSite SmallSite()
     {
         var site = new LocalSite();
         site.Html("/", Page("Home of the small test site for crawling", "/about", "/blog", "/contact", "/private/secret", "/missing"))
@@ -27,7 +27,7 @@ public class SiteAuditTests
     }
 
     /// <summary>Crawls the site the way MainViewModel.RunSiteAudit joins the crawler and the database.</summary>
-    private static async Task<(int projectId, int sessionId, List<SiteAuditResult> results)> AuditAsync(
+    internal static async Task<(int projectId, int sessionId, List<SiteAuditResult> results)> AuditAsync(
         string baseUrl, bool sitemapMode = false, CrawlerService? crawler = null, Action<SiteAuditResult>? onPage = null, CancellationToken ct = default)
     {
         crawler ??= new CrawlerService();
