@@ -27,7 +27,7 @@ namespace SEOTool.Models
         public MachineSummary Summary { get; set; } = new();
         public MachineCiCdGate CiCdQualityGate { get; set; } = new();
         public MachineCategoryScores CategoryScores { get; set; } = new();
-        public MachinePerformanceLab PerformanceLab { get; set; } = new();
+        public MachinePerformanceLab? PerformanceLab { get; set; }
         public List<IssueTaskItem> IssuesAndFixPlans { get; set; } = new();
         public List<MachinePageItem> Pages { get; set; } = new();
     }

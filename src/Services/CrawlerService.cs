@@ -524,7 +524,10 @@ namespace SEOTool.Services
                         SourcePageUrl = pageUrl ?? string.Empty,
                         SourceUrl = normalizedAssetUrl,
                         RelativeOutputPath = BuildRelativeImagePath(baseUri, resolvedUri),
-                        OriginalExtension = GetImageExtension(resolvedUri)
+                        OriginalExtension = GetImageExtension(resolvedUri),
+                        Alt = imageNode.GetAttributeValue("alt", ""),
+                        Width = int.TryParse(imageNode.GetAttributeValue("width", ""), out var width) ? width : null,
+                        Height = int.TryParse(imageNode.GetAttributeValue("height", ""), out var height) ? height : null
                     });
                 }
             }
