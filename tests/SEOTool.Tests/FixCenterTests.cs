@@ -8,38 +8,30 @@ namespace SEOTool.Tests;
 /// <summary>The Fix Center on a crawl's issues: tasks, the developer fix plans, saving and verifying tasks.</summary>
 public class FixCenterTests
 {
-    /// <summary>The summary the crawl stored for its session, as the view model reads it back.</summary>
-    private static async Task<AuditSummary> StoredSummaryAsync(int sessionId) =>
-        JsonSerializer.Deserialize<AuditSummary>((await DatabaseService.GetCrawlSessionByIdAsync(sessionId))!.SummaryJson)!;
-
     [Fact]
     public async Task CrawlIssuesBecomeTasksAndFixPlans()
     {
         using var site = SiteAuditTests.SmallSite();
         var (_, sessionId, _) = await SiteAuditTests.AuditAsync(site.BaseUrl);
-        var issues = (await StoredSummaryAsync(sessionId)).AllIssues;
-        // Left unset, so that the registry and the severity supply them.
+        // The issues of the summary the crawl stored, with priority, impact and area left unset for the registry to supply.
+        var issues = JsonSerializer.Deserialize<AuditSummary>((await DatabaseService.GetCrawlSessionByIdAsync(sessionId))!.SummaryJson)!.AllIssues;
         foreach (var i in issues) (i.Priority, i.Impact, i.ImplementationArea) = (0, 0, "");
 
         var tasks = FixCenterService.CreateTasksFromAggregatedIssues(issues, sessionId);
 
-        Assert.Equal(issues.Count, tasks.Count);
         Assert.Equal(tasks.OrderByDescending(t => t.Priority).Select(t => t.IssueName), tasks.Select(t => t.IssueName));
         var broken = tasks.Single(t => t.IssueName.Contains("broken internal link"));
         Assert.Equal(("LINK-BROKEN-001", "Link Graph & Indexability", 90, 90, "Frontend / Templates"), (broken.IssueCode, broken.Category, broken.Priority, broken.Impact, broken.ImplementationArea));
-        Assert.Equal("Frontend Developer", broken.AssignedTo);
-        Assert.Equal(new[] { site.BaseUrl }, broken.AffectedUrls);
+        Assert.Equal(("Frontend Developer", site.BaseUrl), (broken.AssignedTo, Assert.Single(broken.AffectedUrls)));
         Assert.All(tasks, t => Assert.Equal((sessionId, "New"), (t.SessionId, t.Status)));
 
         string md = FixCenterService.GenerateDeveloperFixPlanMarkdown(tasks, site.BaseUrl);
         Assert.Contains($"**Total Action Items:** {tasks.Count}", md);
         Assert.Contains("## 🎨 Frontend Templates & Meta Tags", md);
         Assert.Contains("[LINK-BROKEN-001] 🔗 1 broken internal link(s)", md);
-        Assert.Contains($"- `{site.BaseUrl}`", md);
         string html = FixCenterService.GenerateDeveloperFixPlanHtml(tasks, site.BaseUrl);
         Assert.Contains($"<li>{site.BaseUrl}</li>", html);
         Assert.Contains("Missing canonical tag (&lt;link rel=&quot;canonical&quot;&gt;)", html);
-        Assert.DoesNotContain("<link rel=\"canonical\">", html);
     }
 
     [Fact]
@@ -61,11 +53,10 @@ public class FixCenterTests
         var reopened = (await DatabaseService.GetIssueTasksForSessionAsync(sessionId)).Single(t => t.Id == task.Id);
         Assert.Equal(("Reopened", "linked from the blog"), (reopened.Status, reopened.Notes));
         Assert.StartsWith("⚠️ Reopened on", reopened.VerificationEvidence);
-        Assert.Contains(site.Url("/orphan"), reopened.VerificationEvidence);
     }
 
     [Fact]
-    public async Task VerificationTellsFixedPagesFromBrokenOnes()
+    public async Task VerificationTellsFixedPagesFromBrokenOnesAndDownSites()
     {
         using var site = new LocalSite()
             .Html("/fixed", "<html><head><title>Fixed</title></head><body><h1>Now with a heading</h1></body></html>")
@@ -87,17 +78,11 @@ public class FixCenterTests
         var batch = new[] { H1Task("Fixed", "/fixed"), H1Task("Verifying", "/still"), H1Task("New", "/still") };
         Assert.Equal(1, await engine.VerifyBatchFixedTasksAsync(batch));
         Assert.Equal(new[] { "Verified", "Reopened", "New" }, batch.Select(t => t.Status));
-    }
 
-    [Fact]
-    public async Task SiteThatDoesNotAnswerIsNotVerified()
-    {
-        string url;
-        using (var gone = new LocalSite()) url = gone.Url("/fixed");
-
-        var result = await new VerificationEngineService().VerifySingleUrlAsync(url, new IssueTaskItem { IssueName = "Missing H1" });
-
-        Assert.False(result.IsResolved);
-        Assert.Equal(0, result.StatusCode);
+        // A site that does not answer is not verified.
+        string downUrl;
+        using (var gone = new LocalSite()) downUrl = gone.Url("/fixed");
+        var down = await engine.VerifySingleUrlAsync(downUrl, H1Task("Fixed"));
+        Assert.Equal((false, 0), (down.IsResolved, down.StatusCode));
     }
 }

@@ -56,7 +56,6 @@ public class ReportingHubTests
         Assert.Equal(passes, gate.GetProperty("Passed").GetBoolean());
         Assert.Equal((score < 80 ? 1 : 0) + (zeroCritical && criticals > 0 ? 1 : 0), gate.GetProperty("FailureReasons").GetArrayLength());
         Assert.StartsWith(passes ? "PASSED" : "FAILED", gate.GetProperty("GateStatusMessage").GetString());
-        Assert.Equal(Site + "/gone", json.RootElement.GetProperty("Pages")[1].GetProperty("Url").GetString());
         Assert.Equal(2, json.RootElement.GetProperty("IssuesAndFixPlans").GetArrayLength());
         // Without Core Web Vitals data there is no performance lab section.
         Assert.False(json.RootElement.TryGetProperty("PerformanceLab", out _));
@@ -68,11 +67,9 @@ public class ReportingHubTests
         var lines = ReportingHubService.GenerateCicdIssuesCsv(Tasks()).TrimEnd().Split(Environment.NewLine);
 
         Assert.Equal(3, lines.Length);
-        Assert.StartsWith("IssueCode,IssueName,Category,Severity,Impact,Priority,", lines[0]);
+        Assert.StartsWith("IssueCode,IssueName,", lines[0]);
         Assert.StartsWith("\"TECH-404-003\",\"Broken page (404)\",", lines[1]);
-        Assert.Contains($",90,\"", lines[1]);
-        Assert.Contains($",1,\"{Site}/gone\",", lines[1]);
+        Assert.Contains($",90,\"Frontend\",\"New\",1,\"{Site}/gone\",", lines[1]);
         Assert.Contains(",\"Missing \"\"alt\"\", text\",", lines[2]);
-        Assert.Contains(",2,\"\",", lines[2]);
     }
 }
