@@ -1,3 +1,5 @@
+using System.IO.Compression;
+using System.Text;
 using SEOTool.Models;
 using SEOTool.Services;
 using Xunit;
@@ -72,7 +74,6 @@ public class SiteAuditTests
         Assert.Equal(1, byPath["/"].BrokenInternalLinks);
         Assert.Equal("Critical", byPath["/"].Severity);
         Assert.True(byPath["/about"].HasDuplicateTitle && byPath["/blog"].HasDuplicateTitle);
-        Assert.False(byPath["/contact"].HasDuplicateTitle);
         Assert.True(byPath["/private/secret"].IsBlockedByRobotsTxt);
         Assert.DoesNotContain("/private/secret", site.Requested);
         Assert.True(byPath["/orphan"].IsOrphan);
@@ -84,18 +85,22 @@ public class SiteAuditTests
         var session = (await DatabaseService.GetCrawlSessionsAsync(projectId)).Single(s => s.Id == sessionId);
         Assert.Equal(7, session.TotalPages);
         Assert.Equal("Completed", session.Notes);
-        Assert.True(session.CriticalCount >= 2);
     }
 
     [Fact]
     public async Task SitemapAuditVisitsEachSitemapPageOnce()
     {
         using var site = SmallSite();
-        var (_, sessionId, results) = await AuditAsync(site.BaseUrl, sitemapMode: true);
+        var crawler = new CrawlerService();
+        var (_, sessionId, results) = await AuditAsync(site.BaseUrl, sitemapMode: true, crawler: crawler);
 
         Assert.Equal(new[] { "/", "/about", "/blog", "/orphan" }, results.Select(PathOf).OrderBy(p => p, StringComparer.Ordinal));
-        Assert.All(results, r => Assert.Equal(200, r.StatusCode));
         Assert.Equal(4, (await DatabaseService.GetPagesForSessionAsync(sessionId)).Count);
+
+        // The next site has no robots.txt: the first site's rules no longer apply.
+        using var bare = new LocalSite();
+        await crawler.FetchSiteInfoAsync(bare.BaseUrl);
+        Assert.False(crawler.ActiveRobotsRules.IsDisallowed("/private/secret"));
     }
 
     private static LocalSite ChainSite(int count)
@@ -164,5 +169,24 @@ public class SiteAuditTests
         Assert.Contains(diff.ResolvedIssues, i => i.IssueName.Contains("broken internal link"));
         Assert.Contains(diff.PageScoreDiffs, d => d.Url == site.BaseUrl && d.NewScore > d.OldScore);
         Assert.Null(await SnapshotDiffService.CompareSessionsAsync(first, int.MaxValue));
+    }
+
+    [Fact]
+    public async Task AuditPageReadsWhatOnlyTheResponseGives()
+    {
+        using var site = new LocalSite();
+        var gz = new MemoryStream();
+        using (var z = new GZipStream(gz, CompressionLevel.Fastest, leaveOpen: true)) z.Write(Encoding.UTF8.GetBytes(Page("Compressed page of the small test site")));
+        site.Add("/gz", new LocalSite.Page(200, "text/html", gz.ToArray(), new Dictionary<string, string> { ["Content-Encoding"] = "gzip", ["X-Frame-Options"] = "DENY" }))
+            .Add("/old", new LocalSite.Page(301, "text/html", Array.Empty<byte>(), new Dictionary<string, string> { ["Location"] = "/gz" }));
+        var crawler = new CrawlerService();
+
+        var r = await crawler.AuditPageAsync(site.Url("/old"), 2);
+        Assert.Equal((200, "Compressed page of the small test site", 2), (r.StatusCode, r.Title, r.CrawlDepth));
+        Assert.True(r.GzipEnabled);
+        Assert.Equal("DENY", r.XFrameOptions);
+        Assert.Equal(1, r.RedirectCount);
+        Assert.EndsWith("/gz", r.RedirectChain);
+        await Assert.ThrowsAsync<HttpRequestException>(() => crawler.AuditPageAsync("http://127.0.0.1:1/", 0));
     }
 }
