@@ -155,17 +155,19 @@ public static class ReportingHubService
             AllTasks = tList
         };
 
-        // Group by technical domain/category
-        var devopsTasks = tList.Where(t => t.ImplementationArea == "Server/DevOps" || t.ImplementationArea == "Server" || t.ImplementationArea == "DevOps" || t.Category == "Security" || t.Category == "Architecture").ToList();
-        // The exclusion applies only to the category clause. A task whose ImplementationArea is
-        // "Backend" is taken even if an earlier group already holds it, so a task can appear in
+        // Group by technical domain/category. Areas are matched on the part before any '/', so the
+        // registry's "Frontend / Templates" is Frontend.
+        static string Area(IssueTaskItem t) => t.ImplementationArea?.Split('/')[0].Trim() ?? "";
+        var devopsTasks = tList.Where(t => Area(t) == "Server" || Area(t) == "DevOps" || t.Category == "Security" || t.Category == "Architecture").ToList();
+        // The exclusion applies only to the category clause. A task whose area is Backend is
+        // taken even if an earlier group already holds it, so a task can appear in
         // more than one group.
-        var backendTasks = tList.Where(t => t.ImplementationArea == "Backend" || (t.Category == "Technical" && !devopsTasks.Contains(t))).ToList();
+        var backendTasks = tList.Where(t => Area(t) == "Backend" || (t.Category == "Technical" && !devopsTasks.Contains(t))).ToList();
         // The lists are built in order (devops, backend, frontend, content) because each category
         // clause excludes tasks already claimed by earlier lists. Reordering these lines changes
         // which group a task falls into.
-        var frontendTasks = tList.Where(t => t.ImplementationArea == "Frontend" || ((t.Category == "On-Page" || t.Category == "Performance") && !backendTasks.Contains(t) && !devopsTasks.Contains(t))).ToList();
-        var contentTasks = tList.Where(t => t.ImplementationArea == "Content" || (t.Category == "Content" && !frontendTasks.Contains(t))).ToList();
+        var frontendTasks = tList.Where(t => Area(t) == "Frontend" || ((t.Category == "On-Page" || t.Category == "Performance") && !backendTasks.Contains(t) && !devopsTasks.Contains(t))).ToList();
+        var contentTasks = tList.Where(t => Area(t) == "Content" || (t.Category == "Content" && !frontendTasks.Contains(t))).ToList();
         // Whatever no group claimed lands here. Except is a set difference, so each leftover task
         // appears once.
         var generalTasks = tList.Except(devopsTasks).Except(backendTasks).Except(frontendTasks).Except(contentTasks).ToList();

@@ -40,6 +40,19 @@ public class ReportingHubTests
         Assert.DoesNotContain("Missing &quot;alt&quot;", html);
     }
 
+    [Fact]
+    public void DeveloperReportGroupsRegistryTasksByTheirArea()
+    {
+        // The view model gives each aggregated issue its registry area, such as "Backend / Routing".
+        var issues = new[] { "Broken page (404)", "Missing \"alt\", text" }.Select(name => IssueRegistry.GetDefinition(name))
+            .Select(def => new AggregatedIssue { IssueName = def.Name, Severity = def.Severity, ImplementationArea = def.ImplementationArea, AffectedCount = 1 });
+
+        var report = ReportingHubService.BuildDeveloperReport(FixCenterService.CreateTasksFromAggregatedIssues(issues), Site);
+
+        Assert.DoesNotContain(report.DomainGroups, g => g.DomainName.Contains("General"));
+        Assert.Equal(2, report.DomainGroups.Sum(g => g.Tasks.Count));
+    }
+
     [Theory]
     [InlineData(85, 0, true, true)]
     [InlineData(85, 2, true, false)]
