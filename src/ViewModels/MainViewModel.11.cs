@@ -12,9 +12,17 @@ using System.Net.Http;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
+using iText.Kernel.Pdf;
+using iText.Kernel.Font;
+using iText.IO.Font.Constants;
+using iText.Layout;
+using iText.Layout.Element;
+using iText.Layout.Properties;
+using iText.Layout.Borders;
 using SEOTool.Models;
 using SEOTool.Services;
 using SEOTool.Services.Licensing;
+using iText.Kernel.Colors;
 
 namespace SEOTool.ViewModels
 {
