@@ -1107,7 +1107,7 @@ public static class ReportingHubService
         return name.Trim();
     }
 
-    private static string EscapeCsv(string field)
+    internal static string EscapeCsv(string field)
     {
         // Null and empty both become a quoted empty field, and every text field is quoted. For
         // example, He said "hi" becomes "He said ""hi""".

@@ -46,14 +46,14 @@ namespace SEOTool.Services
         public static Task WriteCsvAsync(string path, TabularReport report)
         {
             var sb = new StringBuilder();
-            sb.AppendLine(Csv(report.Title));
-            foreach (var (label, value) in report.Facts) sb.AppendLine(Csv(label) + "," + Csv(value));
+            sb.AppendLine(ReportingHubService.EscapeCsv(report.Title));
+            foreach (var (label, value) in report.Facts) sb.AppendLine(ReportingHubService.EscapeCsv(label) + "," + ReportingHubService.EscapeCsv(value));
             foreach (var table in report.Tables)
             {
                 sb.AppendLine();
-                sb.AppendLine(Csv(table.Name));
-                sb.AppendLine(string.Join(",", table.Headers.Select(Csv)));
-                foreach (var row in table.Rows) sb.AppendLine(string.Join(",", row.Select(c => Csv(Text(c)))));
+                sb.AppendLine(ReportingHubService.EscapeCsv(table.Name));
+                sb.AppendLine(string.Join(",", table.Headers.Select(ReportingHubService.EscapeCsv)));
+                foreach (var row in table.Rows) sb.AppendLine(string.Join(",", row.Select(c => ReportingHubService.EscapeCsv(Text(c)))));
             }
             return File.WriteAllTextAsync(path, sb.ToString(), new UTF8Encoding(true));
         }
@@ -156,8 +156,6 @@ namespace SEOTool.Services
             IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
             _ => value.ToString() ?? ""
         };
-
-        private static string Csv(string value) => "\"" + (value ?? "").Replace("\"", "\"\"") + "\"";
 
         private static string H(string value) => WebUtility.HtmlEncode(value ?? "");
 

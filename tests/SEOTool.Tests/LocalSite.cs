@@ -20,14 +20,22 @@ internal sealed class LocalSite : IDisposable
 
     public LocalSite()
     {
+        BaseUrl = $"http://127.0.0.1:{FreePort()}";
+        _listener.Prefixes.Add(BaseUrl + "/");
+        _listener.Start();
+        _ = Task.Run(LoopAsync);
+    }
+
+    /// <summary>
+    /// A port on 127.0.0.1 that nothing listens on now.
+    /// </summary>
+    internal static int FreePort()
+    {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        BaseUrl = $"http://127.0.0.1:{port}";
-        _listener.Prefixes.Add(BaseUrl + "/");
-        _listener.Start();
-        _ = Task.Run(LoopAsync);
+        return port;
     }
 
     public LocalSite Html(string path, string html, int status = 200) =>

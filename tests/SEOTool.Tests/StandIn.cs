@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using SEOTool.Services;
@@ -26,10 +24,7 @@ internal sealed class StandIn : IDisposable
 
     public StandIn(object data)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = LocalSite.FreePort();
         BaseUrl = $"http://127.0.0.1:{port}";
         string file = Path.Combine(TestEnvironment.Root, $"standin-{port}.json");
         File.WriteAllText(file, JsonSerializer.Serialize(data));
