@@ -54,5 +54,34 @@ namespace SEOTool.Services
         {
             await DatabaseService.UpdateRankKeywordPositionAsync(keywordId, newPosition);
         }
+
+        /// <summary>
+        /// The project of the input's domain, the input read as a site audit reads it (no scheme:
+        /// http:// for local hosts, https:// otherwise); created when it does not exist yet.
+        /// </summary>
+        public static Task<ProjectRecord> GetProjectForInputAsync(string input)
+        {
+            input = input.Trim();
+            if (!input.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !input.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                input = (SitemapGeneratorService.IsLocalhostOrLoopback(input) ? "http://" : "https://") + input;
+            return DatabaseService.GetOrCreateProjectAsync(input);
+        }
+
+        /// <summary>
+        /// Looks each keyword of the project up (its country as gl) and stores the position of the
+        /// first organic result on its domain (with or without "www."), 0 when none is. A keyword
+        /// the search gives no result for (no key, provider failure) keeps its stored position.
+        /// </summary>
+        public static async Task CheckPositionsAsync(int projectId, SerpService serp)
+        {
+            foreach (var k in await GetKeywordsAsync(projectId))
+            {
+                var result = await serp.SearchAsync(k.Keyword, k.Country.ToLowerInvariant());
+                if (result == null) continue;
+                var hit = result.OrganicResults.FirstOrDefault(r => Uri.TryCreate(r.Url, UriKind.Absolute, out var u) &&
+                    (u.Host.Equals(k.TargetDomain, StringComparison.OrdinalIgnoreCase) || u.Host.Equals("www." + k.TargetDomain, StringComparison.OrdinalIgnoreCase)));
+                await UpdatePositionAsync(k.Id, hit?.Position ?? 0);
+            }
+        }
     }
 }

@@ -413,13 +413,11 @@ namespace SEOTool.ViewModels
                 return;
             }
 
-            // Without a selected project, the keyword goes to project 1. The domain is taken from
-            // AuditInput, which then has to parse as an absolute URI.
-            int projectId = SelectedProject?.Id ?? 1;
-            string domain = SelectedProject?.Domain
-                ?? (string.IsNullOrWhiteSpace(AuditInput) ? "example.com" : new Uri(AuditInput.Trim()).Host);
+            // Without a selected project, the keyword goes to the project of AuditInput's domain,
+            // which becomes the selected project, so Refresh lists that project's keywords.
+            SelectedProject ??= await RankTrackingService.GetProjectForInputAsync(string.IsNullOrWhiteSpace(AuditInput) ? "example.com" : AuditInput);
 
-            var item = await RankTrackingService.AddKeywordAsync(projectId, NewRankKeywordText.Trim(), domain, NewRankSearchEngine, NewRankCountry);
+            var item = await RankTrackingService.AddKeywordAsync(SelectedProject.Id, NewRankKeywordText.Trim(), SelectedProject.Domain, NewRankSearchEngine, NewRankCountry);
             TrackedKeywordsList.Insert(0, item);
             NewRankKeywordText = "";
         }

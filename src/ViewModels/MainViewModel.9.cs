@@ -34,7 +34,7 @@ namespace SEOTool.ViewModels
             AddRankKeywordCommand = new RelayCommand(async _ => await AddRankKeywordAsync());
             // Parameters that are not a RankKeywordItem are ignored.
             DeleteRankKeywordCommand = new RelayCommand(async k => { if (k is RankKeywordItem item) await DeleteRankKeywordAsync(item); });
-            RefreshRankingsCommand = new RelayCommand(async _ => await RefreshRankingsAsync());
+            RefreshRankingsCommand = new RelayCommand(async _ => await RefreshRankingsAsync(true));
 
             SyncBingDataCommand = new RelayCommand(async _ => await SyncBingDataAsync());
             SubmitBingUrlCommand = new RelayCommand(async _ => await SubmitBingUrlAsync());
@@ -308,12 +308,17 @@ namespace SEOTool.ViewModels
             TrackedKeywordsList.Remove(item);
         }
 
-        private async Task RefreshRankingsAsync()
+        /// <summary>
+        /// The Refresh button first checks the positions with the saved SERP keys; the startup
+        /// load only reads them.
+        /// </summary>
+        private async Task RefreshRankingsAsync(bool checkPositions = false)
         {
             try
             {
                 // With no project selected, keywords for project id 1 are loaded.
                 int projectId = SelectedProject?.Id ?? 1;
+                if (checkPositions) await RankTrackingService.CheckPositionsAsync(projectId, new SerpService(ApiSettings.Instance.ValueSerpKey, ApiSettings.Instance.SerpApiKey));
                 var keywords = await RankTrackingService.GetKeywordsAsync(projectId);
                 TrackedKeywordsList.Clear();
                 foreach (var k in keywords) TrackedKeywordsList.Add(k);

@@ -3,6 +3,7 @@ using Xunit;
 
 namespace SEOTool.Tests;
 
+[Collection(StandInCollection.Name)]
 public class RankTrackingTests
 {
     [Fact]
@@ -24,5 +25,27 @@ public class RankTrackingTests
         await RankTrackingService.DeleteKeywordAsync(second.Id);
         Assert.Equal(new[] { first.Id }, (await RankTrackingService.GetKeywordsAsync(project.Id)).Select(k => k.Id));
         Assert.Single(await RankTrackingService.GetKeywordsAsync(other.Id));
+    }
+
+    [Fact]
+    public async Task AKeywordAddedForAnInputWithoutSchemeGetsThePositionOfItsDomainsFirstResult()
+    {
+        using var _ = new StandIn(new
+        {
+            valueSerp = new
+            {
+                keys = new Dictionary<string, int> { ["vs-key"] = 200 },
+                searches = new Dictionary<string, object>
+                {
+                    ["rank shoes"] = new { organic_results = new[] { "https://rank3.test.example/", "https://other.test/", "https://www.rank3.test/shoes", "https://rank3.test/" }.Select((l, i) => new { position = i + 1, link = l }) }
+                }
+            }
+        });
+        var project = await RankTrackingService.GetProjectForInputAsync(" Rank3.test/shop ");
+        await RankTrackingService.AddKeywordAsync(project.Id, "rank shoes", project.Domain);
+
+        await RankTrackingService.CheckPositionsAsync(project.Id, new SerpService("vs-key", null));
+        await RankTrackingService.CheckPositionsAsync(project.Id, new SerpService(null, null));
+        Assert.Equal(3, (await RankTrackingService.GetKeywordsAsync(project.Id)).Single().CurrentPosition);
     }
 }
