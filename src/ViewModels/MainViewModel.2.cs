@@ -615,7 +615,7 @@ public partial class MainViewModel : INotifyPropertyChanged
     public string GscUserEmail
     {
         get => _gscUserEmail;
-        set { _gscUserEmail = value; OnPropertyChanged(nameof(GscUserEmail)); OnPropertyChanged(nameof(GscConnectedDisplay)); }
+        set { _gscUserEmail = value; OnPropertyChanged(nameof(GscUserEmail)); OnPropertyChanged(nameof(GscConnectedDisplay)); OnPropertyChanged(nameof(GscAccountEmail)); }
     }
 
     /// <summary>

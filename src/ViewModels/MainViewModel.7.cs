@@ -608,7 +608,6 @@ namespace SEOTool.ViewModels
                     // Uses the same larger-of rule as the live summary: the report's indexed total
                     // when positive, or the current indexed list count.
                     int totalIndexed = (int)Math.Max(res.TotalIndexed > 0 ? res.TotalIndexed : GscIndexedPages.Count, GscIndexedPages.Count);
-                    if (totalIndexed == 0) totalIndexed = 101;
                     // The not-indexed total comes from the report, not from the imported list
                     // count.
                     int totalNotIndexed = res.TotalNotIndexed;
