@@ -309,7 +309,7 @@ public partial class CrawlerService
         {
             // The flags in this method are only ever set to true, so a rerun on the same results
             // keeps earlier flags.
-            foreach (var r in g) r.HasDuplicateTitle = true;
+            foreach (var r in g) { r.HasDuplicateTitle = true; AddIssue(r, "Duplicate title detected"); }
         }
 
         // Duplicate metas — same meta description on 2+ pages
@@ -318,7 +318,7 @@ public partial class CrawlerService
             .GroupBy(r => r.MetaDescription.ToLower().Trim())
             .Where(g => g.Count() > 1))
         {
-            foreach (var r in g) r.HasDuplicateMeta = true;
+            foreach (var r in g) { r.HasDuplicateMeta = true; AddIssue(r, "Duplicate meta description"); }
         }
 
         // Pagination duplicate titles
@@ -330,7 +330,7 @@ public partial class CrawlerService
         foreach (var r in realPages.Where(r => r.IsPaginationPage && !string.IsNullOrEmpty(r.Title)))
         {
             if (nonPaginationTitles.Contains(r.Title.ToLower().Trim()))
-                r.HasPaginationDuplicateTitle = true;
+            { r.HasPaginationDuplicateTitle = true; AddIssue(r, "Pagination page has duplicate title (add page number to title)"); }
         }
 
         // Parameter duplicates — same page different params, both indexed

@@ -63,6 +63,10 @@ public class CrawlResultsTests
         Assert.Equal("Boxes and crates from the Acme workshop", Assert.Single(titles).Title);
         Assert.Equal(pair, titles[0].Urls.Order());
         Assert.Equal(pair, Assert.Single(metas).Urls.Order());
+        // Both pages carry the duplicates as issues, so the Fix Center has a task for each.
+        var tasks = await DatabaseService.GetIssueTasksForSessionAsync(sessionId);
+        Assert.Equal(pair, tasks.Single(t => t.IssueName == "Duplicate title detected").AffectedUrls.Order());
+        Assert.Equal(pair, tasks.Single(t => t.IssueName == "Duplicate meta description").AffectedUrls.Order());
 
         // The summary counts the duplicates as the view model's summary does.
         var summary = JsonSerializer.Deserialize<AuditSummary>((await DatabaseService.GetCrawlSessionByIdAsync(sessionId))!.SummaryJson)!;
