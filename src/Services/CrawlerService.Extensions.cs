@@ -117,10 +117,10 @@ namespace SEOTool.Services
                 // 6. Sitemap Gap Analysis
                 if (sitemapUrls != null && sitemapUrls.Count > 0)
                 {
-                    // A page counts as listed if the crawl flagged it, or if the set holds either
-                    // its normalized URL or its raw URL without a trailing slash, since the set
-                    // may hold either form.
-                    bool inSitemap = r.InSitemap || sitemapUrls.Contains(normUrl) || sitemapUrls.Contains(r.Url.TrimEnd('/'));
+                    // A page counts as listed if the crawl flagged it, or if the set holds its
+                    // normalized URL (with or without a trailing slash) or its raw URL without a
+                    // trailing slash, since the set may hold any of these forms.
+                    bool inSitemap = r.InSitemap || sitemapUrls.Contains(normUrl) || sitemapUrls.Contains(normUrl + "/") || sitemapUrls.Contains(r.Url.TrimEnd('/'));
                     if (inSitemap && r.IsOrphan)
                     {
                         // There are four outcomes. A listed orphan and an unlisted linked page

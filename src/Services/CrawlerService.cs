@@ -160,7 +160,7 @@ namespace SEOTool.Services
                 Url = url,
                 CrawlDepth = depth,
                 StatusCode = (int)response.StatusCode,
-                InSitemap = sitemapUrls != null && (sitemapUrls.Contains(norm) || sitemapUrls.Contains(url.TrimEnd('/'))),
+                InSitemap = sitemapUrls != null && (sitemapUrls.Contains(norm) || sitemapUrls.Contains(norm + "/") || sitemapUrls.Contains(url.TrimEnd('/'))),
                 LoadTime = Math.Round(elapsedSec, 2),
                 TtfbMs = Math.Round(ttfbMs),
                 PageSizeBytes = htmlLength,

@@ -79,6 +79,7 @@ public class SiteAuditTests
         Assert.True(byPath["/orphan"].IsOrphan);
         Assert.Equal("Orphan in Sitemap", byPath["/orphan"].SitemapGapStatus);
         Assert.Equal("Missing from Sitemap", byPath["/contact"].SitemapGapStatus);
+        Assert.DoesNotContain("Missing from Sitemap", byPath["/"].Issues); // typed without the sitemap's trailing slash
         Assert.Equal(1, byPath["/about"].CrawlDepth);
         Assert.Single(site.Requested, p => p == "/about");
 
@@ -96,6 +97,7 @@ public class SiteAuditTests
 
         Assert.Equal(new[] { "/", "/about", "/blog", "/orphan" }, results.Select(PathOf).OrderBy(p => p, StringComparer.Ordinal));
         Assert.Equal(4, (await DatabaseService.GetPagesForSessionAsync(sessionId)).Count);
+        Assert.DoesNotContain("Missing from Sitemap", results.Single(r => PathOf(r) == "/").Issues);
 
         // The next site has no robots.txt: the first site's rules no longer apply.
         using var bare = new LocalSite();
