@@ -146,9 +146,9 @@ namespace SEOTool.Services
                 result.IsClientRenderedOnly = IsSpaCandidate(html, result.StatusCode, url) && VisibleTextLength(rendered) > VisibleTextLength(raw);
 
                 var diff = new List<string>();
-                if (result.TitleInjectedByJs) diff.Add("title set by JS");
-                if (result.MetaInjectedByJs) diff.Add("meta description set by JS");
-                if (result.CanonicalInjectedByJs) diff.Add("canonical set by JS");
+                if (result.TitleInjectedByJs) diff.Add("Title injected via JS");
+                if (result.MetaInjectedByJs) diff.Add("Meta description injected via JS");
+                if (result.CanonicalInjectedByJs) diff.Add("Canonical injected via JS");
                 if (result.DiscoveredDynamicLinks.Count > 0) diff.Add($"{result.DiscoveredDynamicLinks.Count} links added by JS");
                 diff.Add($"HTML {result.RawHtmlLength:N0} → {result.RenderedHtmlLength:N0} chars");
                 result.HydrationDiffSummary = string.Join("; ", diff);

@@ -66,6 +66,7 @@ public class JsRenderingTests
         var home = Assert.Single(results, r => r.Url.TrimEnd('/') == site.BaseUrl);
         Assert.Equal("Built by script", home.Title);
         Assert.True(home.WasJsRendered);
+        Assert.Contains("SEO Metadata Injected Exclusively via JS", home.Issues);
         Assert.Equal(2, home.JsDynamicLinksDiscovered);
         Assert.Contains(home.OutboundInternalLinkTargets, l => l.EndsWith("/js-one"));
         Assert.Contains(home.OutboundInternalLinkTargets, l => l.EndsWith("/js-two"));
