@@ -449,9 +449,11 @@ namespace SEOTool.ViewModels
                 // With no sitemap URLs, UseSitemapMode is switched off and stays off for later
                 // runs until changed again.
                 SitemapModeAvailable = sitemapUrls.Count > 0;
+                // The set holds each sitemap URL with and without www; the count is of the URLs.
+                int sitemapUrlCount = sitemapUrls.Count(u => !u.Contains("://www."));
 
                 if (sitemapUrls.Count > 0)
-                    AuditStatus = $"✅ Sitemap: {sitemapUrls.Count} URLs loaded → Mode: {(UseSitemapMode ? "📋 Sitemap" : "🕷️ Spider")}";
+                    AuditStatus = $"✅ Sitemap: {sitemapUrlCount} URLs loaded → Mode: {(UseSitemapMode ? "📋 Sitemap" : "🕷️ Spider")}";
                 else
                 {
                     AuditStatus = "⚠️ No sitemap found — falling back to spider crawl";
@@ -466,7 +468,7 @@ namespace SEOTool.ViewModels
 
                 CrawlStateText = isSitemapAudit ? "Auditing Sitemap" : "Discovering & Auditing";
                 // A spider crawl starts with one discovered page, the base URL.
-                CrawlDiscoveredCount = isSitemapAudit ? sitemapUrls.Count : 1;
+                CrawlDiscoveredCount = isSitemapAudit ? sitemapUrlCount : 1;
                 CrawlPendingCount = CrawlDiscoveredCount;
 
                 var rateSampleQueue = new Queue<(DateTime Time, int Audited)>();
@@ -527,7 +529,7 @@ namespace SEOTool.ViewModels
                 }
                 else
                 {
-                    AuditStatus = $"📋 Auditing {sitemapUrls.Count} sitemap URLs directly...";
+                    AuditStatus = $"📋 Auditing {sitemapUrlCount} sitemap URLs directly...";
                 }
 
                 // Create or retrieve Project & start SQLite Crawl Session
