@@ -620,7 +620,10 @@ namespace SEOTool.ViewModels
                         DashboardSummary = AuditSummary;
                         await LoadHistoryFromDatabaseAsync();
 
-                        var newTasks = FixCenterService.CreateTasksFromAggregatedIssues(AuditSummary.AllIssues, sessionId);
+                        // The stored tasks keep their ids for saving and verifying; as when a
+                        // snapshot is loaded, tasks are generated only when none are stored.
+                        var newTasks = await DatabaseService.GetIssueTasksForSessionAsync(sessionId);
+                        if (newTasks.Count == 0) newTasks = FixCenterService.CreateTasksFromAggregatedIssues(AuditSummary.AllIssues, sessionId);
                         FixTasks.Clear();
                         foreach (var t in newTasks) FixTasks.Add(t);
                         ApplyFixTasksFilter();

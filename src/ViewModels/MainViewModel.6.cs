@@ -596,8 +596,8 @@ namespace SEOTool.ViewModels
             try
             {
                 SelectedFixTask.UpdatedAt = DateTime.UtcNow;
-                // Only tasks with a positive Id are written to the database. Others change in
-                // memory only, yet the saved message is shown either way.
+                // Only stored tasks (positive Id) are written to the database; tasks generated for
+                // a session without stored ones change in memory only.
                 if (SelectedFixTask.Id > 0)
                 {
                     await DatabaseService.UpdateIssueTaskAsync(
