@@ -1055,8 +1055,10 @@ namespace SEOTool.Services
         /// Updates page rows in place, matched by session id and exact url. A page with no stored
         /// row changes nothing and is not inserted, and all rows sharing a url receive the same
         /// values. Only the listed columns change, so the stored sub-scores keep their earlier
-        /// values. A null or empty list returns before anything is opened. Any failure rolls back
-        /// the whole batch and is swallowed, so the caller sees no error.
+        /// values. Each stored link to a page takes that page's status (a followed redirect counts
+        /// as 301); links to pages not crawled keep 200. A null or empty list returns before
+        /// anything is opened. Any failure rolls back the whole batch and is swallowed, so the
+        /// caller sees no error.
         /// </summary>
         public static async Task UpdateCrawlPagesPostAnalysisAsync(int sessionId, IList<SiteAuditResult> pages)
         {
@@ -1102,9 +1104,19 @@ namespace SEOTool.Services
 
                     pSessId.Value = sessionId;
 
+                    using var linkCmd = conn.CreateCommand();
+                    linkCmd.Transaction = transaction;
+                    linkCmd.CommandText = "UPDATE crawl_internal_links SET status_code = @status WHERE session_id = @sessId AND target_url = @url;";
+                    var lStatus = linkCmd.Parameters.Add("@status", SqliteType.Integer);
+                    var lUrl = linkCmd.Parameters.Add("@url", SqliteType.Text);
+                    linkCmd.Parameters.AddWithValue("@sessId", sessionId);
+
                     foreach (var p in pages)
                     {
                         pUrl.Value = p.Url ?? "";
+                        lUrl.Value = p.Url ?? "";
+                        lStatus.Value = p.RedirectCount > 0 ? 301 : p.StatusCode;
+                        linkCmd.ExecuteNonQuery();
                         pBroken.Value = p.BrokenInternalLinks;
                         pInbound.Value = p.InboundInternalLinks;
                         pOrphan.Value = p.IsOrphan ? 1 : 0;
