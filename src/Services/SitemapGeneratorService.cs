@@ -150,11 +150,13 @@ namespace SEOTool.Services
 
         /// <summary>
         /// Builds the sitemap from an audit's results, with the same inclusion rules and without
-        /// any request.
+        /// any request. The images stored for <paramref name="sessionId"/> are added to the
+        /// results' own (RunSiteAudit clears those after the crawl).
         /// </summary>
-        public Task<SitemapGenResult> GenerateFromAuditResultsAsync(IEnumerable<SiteAuditResult> results, string siteUrl, SitemapGenOptions options)
+        public async Task<SitemapGenResult> GenerateFromAuditResultsAsync(IEnumerable<SiteAuditResult> results, string siteUrl, SitemapGenOptions options, int? sessionId = null)
         {
             var sw = Stopwatch.StartNew();
+            var storedImages = (sessionId is int sid ? await DatabaseService.GetImageAssetsForSessionAsync(sid).ConfigureAwait(false) : new List<ImageSeoItem>()).ToLookup(i => i.PageUrl, i => i.ImageUrl);
             var included = new List<SitemapUrlEntry>();
             var excluded = new List<SitemapExcludedEntry>();
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -163,18 +165,19 @@ namespace SEOTool.Services
             {
                 if (!seen.Add(Normalize(r.Url))) continue;
                 bool selfCanonical = string.IsNullOrEmpty(r.CanonicalUrl) || r.IsSelfCanonical || Normalize(r.CanonicalUrl) == Normalize(r.Url);
-                string? reason = ExclusionReason(r.StatusCode, r.IsNoIndex, r.IsBlockedByRobotsTxt, r.CanonicalUrl, selfCanonical);
+                // The crawl follows redirects and keeps only the chain, so a redirect counts as 301.
+                string? reason = r.RedirectCount > 0 ? $"Redirect (301) to {r.RedirectChain.Split(" → ")[^1]}" : ExclusionReason(r.StatusCode, r.IsNoIndex, r.IsBlockedByRobotsTxt, r.CanonicalUrl, selfCanonical);
                 if (reason != null) excluded.Add(new SitemapExcludedEntry { Url = r.Url, Reason = reason });
                 else included.Add(new SitemapUrlEntry
                 {
                     Url = r.Url,
                     Title = r.Title ?? "",
                     LastModified = r.LastModifiedHeader ?? "",
-                    ImageUrls = (r.ImageAssets ?? new List<ImageAssetInfo>()).Select(i => i.SourceUrl).Where(s => !string.IsNullOrEmpty(s)).Distinct().ToList()
+                    ImageUrls = (r.ImageAssets ?? new List<ImageAssetInfo>()).Select(i => i.SourceUrl).Concat(storedImages[r.Url]).Where(s => !string.IsNullOrEmpty(s)).Distinct().ToList()
                 });
             }
 
-            return Task.FromResult(Build(included, excluded, options, IsLocalhostOrLoopback(siteUrl), sw));
+            return Build(included, excluded, options, IsLocalhostOrLoopback(siteUrl), sw);
         }
 
         /// <summary>

@@ -158,7 +158,7 @@ namespace SEOTool.ViewModels
             
             try
             {
-                var result = await _sitemapGeneratorService.GenerateFromAuditResultsAsync(AuditResults, siteUrl, SitemapGenOptions);
+                var result = await _sitemapGeneratorService.GenerateFromAuditResultsAsync(AuditResults, siteUrl, SitemapGenOptions, CurrentSessionId);
                 PopulateSitemapResult(result);
                 SitemapGenStatus = $"⚡ Instant! Generated sitemap for {result.TotalIncluded} URLs in {result.DurationSeconds:F2}s";
             }
