@@ -43,7 +43,7 @@ namespace SEOTool.Services
                     progress?.Report(new ImageExportProgress { ProcessedCount = i, TotalCount = images.Count, CurrentItem = asset.SourceUrl, StatusText = $"Optimising image {i + 1} of {images.Count}..." });
                     try
                     {
-                        byte[] original = await _httpClient.GetByteArrayAsync(ServiceEndpoints.Resolve(asset.SourceUrl)).ConfigureAwait(false);
+                        byte[] original = await _httpClient.GetByteArrayAsync(asset.SourceUrl).ConfigureAwait(false);
                         using var image = Image.Load(original);
                         if (asset.Width is int shownWidth && shownWidth > 0 && image.Width > shownWidth)
                             image.Mutate(x => x.Resize(shownWidth, 0));
