@@ -485,9 +485,10 @@ namespace SEOTool.Models
         /// </summary>
         public bool HasExplicitDimensions => Width > 0 && Height > 0;
         /// <summary>
-        /// The comparison ignores case, so "webp" and "WebP" both match.
+        /// The comparison ignores case and a leading dot (the crawl stores ".webp"), so "webp",
+        /// ".webp" and "WebP" all match.
         /// </summary>
-        public bool IsModernFormat => Format.Equals("WEBP", StringComparison.OrdinalIgnoreCase) || Format.Equals("AVIF", StringComparison.OrdinalIgnoreCase) || Format.Equals("SVG", StringComparison.OrdinalIgnoreCase);
+        public bool IsModernFormat => Format.TrimStart('.').ToUpperInvariant() is "WEBP" or "AVIF" or "SVG";
         public bool ClsRisk => !HasExplicitDimensions;
         public bool HasClsRisk => ClsRisk;
         /// <summary>
