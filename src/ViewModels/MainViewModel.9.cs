@@ -117,8 +117,9 @@ namespace SEOTool.ViewModels
             string testUrl = string.IsNullOrWhiteSpace(RobotsTestUrl) ? "/" : RobotsTestUrl.Trim();
             string ua = string.IsNullOrWhiteSpace(RobotsTestUserAgent) ? "Googlebot" : RobotsTestUserAgent.Trim();
 
-            // A path is tested against the site the robots.txt was fetched for; a full URL stays as typed.
-            var result = RobotsTxtService.TestUrlAccess(Uri.TryCreate(new Uri(_robotsSiteUrl), testUrl, out var absoluteUrl) ? absoluteUrl.AbsoluteUri : testUrl, ua, RawRobotsContent);
+            // A path is tested against the site the robots.txt was fetched for; a full URL, or any
+            // path when nothing was fetched (pasted robots text), stays as typed.
+            var result = RobotsTxtService.TestUrlAccess(_robotsSiteUrl != "" && Uri.TryCreate(new Uri(_robotsSiteUrl), testUrl, out var absoluteUrl) ? absoluteUrl.AbsoluteUri : testUrl, ua, RawRobotsContent);
 
             HasRobotsTestResult = true;
             if (result.IsAllowed)
