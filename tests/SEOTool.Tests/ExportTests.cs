@@ -8,6 +8,7 @@ using Xunit;
 
 namespace SEOTool.Tests;
 
+[Collection(StandInCollection.Name)]
 public class ExportTests
 {
     private static string NewDir()
@@ -152,6 +153,7 @@ public class ExportTests
         page.ImageAssets.Add(new ImageAssetInfo { SourceUrl = site.Url("/img/missing.png"), RelativeOutputPath = "img/missing.png" });
         var reports = new List<ImageExportProgress>();
         string zipPath = Path.Combine(NewDir(), "images.zip");
+        using var _ = new StandIn(new { }); // the site's images are fetched from the site, not through the stand-in
 
         var (exported, skipped) = await ImageOptimizationExportService.ExportToZipAsync(new[] { page }, site.BaseUrl, zipPath, new SyncProgress(reports.Add));
 

@@ -172,6 +172,28 @@ public class SiteAuditTests
     }
 
     [Fact]
+    public async Task StoredLinksImagesAndTheSitemapFromTheAuditReflectTheCrawl()
+    {
+        using var site = new LocalSite();
+        site.Html("/", Page("Home of the link and image test site", "/missing", "/old", "/about").Replace("</body>", "<img src=\"/a.png\"><img src=\"/b.webp\"></body>"))
+            .Html("/about", Page("About the link and image test site", "/"))
+            .Add("/old", new LocalSite.Page(301, "text/html", Array.Empty<byte>(), new Dictionary<string, string> { ["Location"] = "/about" }));
+        var (_, sessionId, results) = await AuditAsync(site.BaseUrl);
+
+        // Link analysis: each stored link takes its crawled target's status.
+        var links = await DatabaseService.GetInternalLinksForSessionAsync(sessionId);
+        Assert.Equal(404, links.Single(l => l.TargetUrl.EndsWith("/missing")).StatusCode);
+        Assert.Equal(301, links.Single(l => l.TargetUrl.EndsWith("/old")).StatusCode);
+        // Image SEO: the stored ".webp" counts as a modern format, ".png" does not.
+        Assert.Equal(new[] { false, true }, (await DatabaseService.GetImageAssetsForSessionAsync(sessionId)).Select(i => i.IsModernFormat));
+        // Sitemap from the audit: the stored images (RunSiteAudit clears the results' own), the redirect left out.
+        results.ForEach(r => r.ImageAssets.Clear());
+        var sitemap = await new SitemapGeneratorService().GenerateFromAuditResultsAsync(results, site.BaseUrl, new SitemapGenOptions(), sessionId);
+        Assert.Equal(2, sitemap.TotalImages);
+        Assert.Equal($"Redirect (301) to {site.Url("/about")}", sitemap.ExcludedEntries.Single(e => e.Url.EndsWith("/old")).Reason);
+    }
+
+    [Fact]
     public async Task AuditPageReadsWhatOnlyTheResponseGives()
     {
         using var site = new LocalSite();
