@@ -256,6 +256,11 @@ namespace SEOTool.Models
         /// </summary>
         public static ApiSettings Instance => _instance ??= Load();
 
+        /// <summary>
+        /// Reads settings.json again into Instance, as after a backup restore replaced the file.
+        /// </summary>
+        public static void Reload() => _instance = Load();
+
         public static ApiSettings Load()
         {
             try

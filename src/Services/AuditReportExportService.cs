@@ -26,16 +26,21 @@ namespace SEOTool.Services
             TabularReportWriter.BuildHtml(AuditReport.Build(results, summary, baseUrl));
 
         /// <summary>
-        /// Writes the report without a dialog into ApiSettings.ReportsExportDirectory, else
-        /// Documents\SEOTool\Reports, and returns its path ("" when it could not be written).
+        /// The reports folder: ApiSettings.ReportsExportDirectory, else Documents\SEOTool\Reports.
+        /// </summary>
+        public static string ReportsFolder => string.IsNullOrWhiteSpace(ApiSettings.Instance.ReportsExportDirectory)
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "SEOTool", "Reports")
+            : ApiSettings.Instance.ReportsExportDirectory;
+
+        /// <summary>
+        /// Writes the report without a dialog into ReportsFolder and returns its path ("" when it
+        /// could not be written).
         /// </summary>
         public static string AutoExport(IEnumerable<SiteAuditResult> results, AuditSummary summary, string baseUrl)
         {
             try
             {
-                string dir = string.IsNullOrWhiteSpace(ApiSettings.Instance.ReportsExportDirectory)
-                    ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "SEOTool", "Reports")
-                    : ApiSettings.Instance.ReportsExportDirectory;
+                string dir = ReportsFolder;
                 Directory.CreateDirectory(dir);
                 string host = Uri.TryCreate(baseUrl.Contains("://") ? baseUrl : "https://" + baseUrl, UriKind.Absolute, out var uri) ? uri.Host : "site";
                 string path = Path.Combine(dir, $"SEO_Audit_{host}_{DateTime.Now:yyyyMMdd_HHmmss}.html");

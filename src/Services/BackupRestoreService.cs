@@ -247,9 +247,7 @@ namespace SEOTool.Services
             }
             catch { }
 
-            var reportsPath = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "SEOTool", "Reports");
+            var reportsPath = HtmlExportService.ReportsFolder;
             if (Directory.Exists(reportsPath))
             {
                 try
@@ -590,14 +588,13 @@ namespace SEOTool.Services
                     }
                     var configFile = Path.Combine(configDir, "settings.json");
                     File.Copy(extractedConfig, configFile, overwrite: true);
+                    ApiSettings.Reload();
                 }
 
                 var extractedReports = Path.Combine(stagingDir, "reports");
                 if (Directory.Exists(extractedReports))
                 {
-                    var reportsPath = Path.Combine(
-                        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                        "SEOTool", "Reports");
+                    var reportsPath = HtmlExportService.ReportsFolder;
                     if (!Directory.Exists(reportsPath))
                     {
                         Directory.CreateDirectory(reportsPath);

@@ -102,6 +102,12 @@ namespace SEOTool.Services
                             size += new FileInfo(walPath).Length;
                         }
                         info.DatabaseSizeBytes = size;
+
+                        using var conn = new SqliteConnection($"Data Source={dbPath}");
+                        conn.Open();
+                        using var countCmd = conn.CreateCommand();
+                        countCmd.CommandText = "SELECT COUNT(*) FROM crawl_sessions;";
+                        info.TotalCrawlSnapshots = Convert.ToInt32(countCmd.ExecuteScalar());
                     }
                     catch
                     {
@@ -126,10 +132,7 @@ namespace SEOTool.Services
                 info.TemporaryFilesSizeBytes = tempTotal;
 
                 // 3. Generated Reports directory size
-                string reportsDir = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                    "SEOTool",
-                    "Reports");
+                string reportsDir = HtmlExportService.ReportsFolder;
 
                 if (Directory.Exists(reportsDir))
                 {
@@ -479,8 +482,6 @@ namespace SEOTool.Services
                             // Checkpoint and truncate WAL first to release file locks
                             using (var checkpointCmd = conn.CreateCommand())
                             {
-                                // After TRUNCATE the -wal file is zero bytes, so the final
-                                // measurement, which adds the -wal size, reflects the purge.
                                 checkpointCmd.CommandText = "PRAGMA wal_checkpoint(TRUNCATE);";
                                 checkpointCmd.ExecuteNonQuery();
                             }
@@ -531,9 +532,11 @@ namespace SEOTool.Services
 
                             using (var vacuumCmd = conn.CreateCommand())
                             {
-                                vacuumCmd.CommandText = "VACUUM;";
-                                // VACUUM rewrites the file to drop the freed pages. Without it the
-                                // .db file would keep its size after the deletes.
+                                vacuumCmd.CommandText = "VACUUM; PRAGMA wal_checkpoint(TRUNCATE);";
+                                // VACUUM rewrites the file to drop the freed pages; in WAL mode it
+                                // writes them to the -wal file, which the checkpoint moves into
+                                // the .db file and empties. Without them the .db file would keep
+                                // its size after the deletes.
                                 vacuumCmd.ExecuteNonQuery();
                             }
                         }
@@ -554,10 +557,7 @@ namespace SEOTool.Services
                     ElapsedTime = totalTimer.Elapsed
                 });
 
-                string reportsDir = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                    "SEOTool",
-                    "Reports");
+                string reportsDir = HtmlExportService.ReportsFolder;
 
                 int reportsDeleted = 0;
                 if (Directory.Exists(reportsDir))

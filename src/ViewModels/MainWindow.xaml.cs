@@ -317,7 +317,9 @@ namespace SEOTool.ViewModels
             }
             catch (Exception ex)
             {
-                // Unregisters the operation so a failed reset does not leave it marked as active.
+                // Closes the window and unregisters the operation so a failed reset does not leave
+                // it marked as active.
+                CurrentProgressWindow?.Complete();
                 ClearActiveBackgroundOperation();
                 NestSeoDialog.ShowWarning("Reset Error", "An error occurred during data reset: " + ex.Message, System.Windows.Application.Current?.MainWindow);
             }
@@ -376,7 +378,9 @@ namespace SEOTool.ViewModels
             }
             catch (Exception ex)
             {
-                // Unregisters the operation so a failed backup does not leave it marked as active.
+                // Closes the window and unregisters the operation so a failed backup does not leave
+                // it marked as active.
+                CurrentProgressWindow?.Complete();
                 ClearActiveBackgroundOperation();
                 NestSeoDialog.ShowWarning("Backup Error", "Backup failed with error: " + ex.Message, System.Windows.Application.Current?.MainWindow);
             }
@@ -466,6 +470,7 @@ namespace SEOTool.ViewModels
 
                 progressWindow.Complete();
                 ClearActiveBackgroundOperation();
+                ApiSettings = ApiSettings.Instance;
 
                 string successMsg = $"Backup Restored Successfully!\n\n" +
                                     $"• Files Restored: {manifest.Files.Count}\n" +
@@ -481,8 +486,9 @@ namespace SEOTool.ViewModels
             }
             catch (Exception ex)
             {
-                // Unregisters the operation so a failed restore does not leave it marked as
-                // active.
+                // Closes the window and unregisters the operation so a failed restore does not
+                // leave it marked as active.
+                CurrentProgressWindow?.Complete();
                 ClearActiveBackgroundOperation();
                 NestSeoDialog.ShowWarning("Restore Error", "Restore operation failed: " + ex.Message, System.Windows.Application.Current?.MainWindow);
             }
