@@ -75,6 +75,8 @@ namespace SEOTool.Models
             var wildCardRules = new List<List<string>>();
 
             List<string>? currentGroup = null;
+            List<string> runGroup = new();
+            bool prevWasAgent = false;
 
             foreach (var lineRaw in lines)
             {
@@ -92,23 +94,27 @@ namespace SEOTool.Models
                     // "Googlebot".
                     bool isTargetMatch = string.Equals(agent, targetAgent, StringComparison.OrdinalIgnoreCase);
                     bool isWildcard = (agent == "*");
+                    bool startsGroup = !prevWasAgent;
+                    prevWasAgent = true;
+                    if (startsGroup) runGroup = new List<string>();
 
                     if (isTargetMatch || isWildcard)
                     {
-                        currentGroup = new List<string>();
-                        // Each matching User-agent line opens a new group; lines before any group
+                        currentGroup = runGroup;
+                        // Consecutive User-agent lines share one group; lines before any group
                         // or under other agents are skipped.
-                        if (isTargetMatch) targetRules.Add(currentGroup);
-                        else wildCardRules.Add(currentGroup);
+                        if (isTargetMatch) { if (!targetRules.Contains(currentGroup)) targetRules.Add(currentGroup); }
+                        else if (!wildCardRules.Contains(currentGroup)) wildCardRules.Add(currentGroup);
                     }
                     else
                     {
-                        currentGroup = null;
+                        if (startsGroup) currentGroup = null;
                     }
                 }
-                else if (currentGroup != null)
+                else
                 {
-                    currentGroup.Add(line);
+                    prevWasAgent = false;
+                    if (currentGroup != null) currentGroup.Add(line);
                 }
             }
 
