@@ -206,9 +206,9 @@ namespace SEOTool.Services
                     using var conn = new SqliteConnection($"Data Source={dbPath}");
                     conn.Open();
                     using var cmd = conn.CreateCommand();
-                    // TRUNCATE merges the WAL into the main file and empties it, so archiving only
-                    // the .db file captures committed data. A failed checkpoint is ignored and the
-                    // file is archived as it stands.
+                    // TRUNCATE merges the WAL into the main file and empties it. A failed
+                    // checkpoint is ignored, because the archived database is a copy taken through
+                    // the SQLite backup API, which includes committed WAL content.
                     cmd.CommandText = "PRAGMA wal_checkpoint(TRUNCATE);";
                     cmd.ExecuteNonQuery();
                 }
@@ -259,11 +259,22 @@ namespace SEOTool.Services
 
             // 3. List files to archive
             var filesToArchive = new List<(string SourcePath, string RelativePath)>();
+            string? dbSnapshotPath = null;
             if (File.Exists(dbPath))
             {
                 // These entry names are fixed. Restore looks up "database/seotool_master.db",
                 // "config/settings.json" and the "reports" folder by these exact paths.
-                filesToArchive.Add((dbPath, "database/seotool_master.db"));
+                // The database is archived from a consistent copy made with the SQLite backup
+                // API, so concurrent writes cannot leave a torn file in the archive.
+                dbSnapshotPath = targetZipPath + ".db.tmp";
+                using (var srcConn = new SqliteConnection($"Data Source={dbPath}"))
+                using (var dstConn = new SqliteConnection($"Data Source={dbSnapshotPath};Pooling=False"))
+                {
+                    srcConn.Open();
+                    dstConn.Open();
+                    srcConn.BackupDatabase(dstConn);
+                }
+                filesToArchive.Add((dbSnapshotPath, "database/seotool_master.db"));
             }
 
             var configJson = Path.Combine(
@@ -380,6 +391,11 @@ namespace SEOTool.Services
                 {
                     await writer.WriteAsync(manifestJson).ConfigureAwait(false);
                 }
+            }
+
+            if (dbSnapshotPath != null)
+            {
+                try { File.Delete(dbSnapshotPath); } catch { }
             }
 
             progress?.Report(new OperationProgressReport
