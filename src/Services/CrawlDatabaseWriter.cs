@@ -98,8 +98,12 @@ public sealed class CrawlDatabaseWriter : IAsyncDisposable
 
                 if (batch.Count > 0)
                 {
-                    PersistBatchDirect(conn, batch);
-                    Interlocked.Add(ref _totalPersistedCount, batch.Count);
+                    try
+                    {
+                        PersistBatchDirect(conn, batch);
+                        Interlocked.Add(ref _totalPersistedCount, batch.Count);
+                    }
+                    catch (Exception) { }
                     itemsSinceCheckpoint += batch.Count;
 
                     // Passive WAL checkpoint every ~1000 rows to keep the sidecar file small
@@ -137,15 +141,23 @@ public sealed class CrawlDatabaseWriter : IAsyncDisposable
                 batch.Add(item);
                 if (batch.Count >= 50)
                 {
-                    PersistBatchDirect(conn, batch);
-                    Interlocked.Add(ref _totalPersistedCount, batch.Count);
+                    try
+                    {
+                        PersistBatchDirect(conn, batch);
+                        Interlocked.Add(ref _totalPersistedCount, batch.Count);
+                    }
+                    catch (Exception) { }
                     batch.Clear();
                 }
             }
             if (batch.Count > 0)
             {
-                PersistBatchDirect(conn, batch);
-                Interlocked.Add(ref _totalPersistedCount, batch.Count);
+                try
+                {
+                    PersistBatchDirect(conn, batch);
+                    Interlocked.Add(ref _totalPersistedCount, batch.Count);
+                }
+                catch (Exception) { }
             }
 
             // Final passive WAL checkpoint
@@ -354,6 +366,7 @@ public sealed class CrawlDatabaseWriter : IAsyncDisposable
         catch (Exception)
         {
             transaction.Rollback();
+            throw;
         }
     }
 
