@@ -62,9 +62,9 @@ public class CrawlerResourceManager
 
         // Starts at the minimum and changes only through the adaptive evaluation.
         _currentConcurrency = _minWorkers;
-        // Semaphore capacity is fixed at _maxWorkers, so at most that many slots can be held at
-        // once.
-        _concurrencySemaphore = new SemaphoreSlim(_maxWorkers, _maxWorkers);
+        // Semaphore permits follow _currentConcurrency, so at most that many slots (never more than
+        // _maxWorkers) can be held at once.
+        _concurrencySemaphore = new SemaphoreSlim(_minWorkers, _maxWorkers);
 
         _currentProcess = Process.GetCurrentProcess();
         _lastCpuTime = _currentProcess.TotalProcessorTime;
@@ -167,6 +167,8 @@ public class CrawlerResourceManager
             if (_currentConcurrency > _minWorkers)
             {
                 Interlocked.Decrement(ref _currentConcurrency);
+                // Withdraw one permit as soon as a slot becomes free.
+                _ = _concurrencySemaphore.WaitAsync();
             }
         }
         else if (cpu < 50.0 && memMb < 550.0 && _emaLatencyMs < 600.0 && !isBacklog)
@@ -174,6 +176,7 @@ public class CrawlerResourceManager
             if (_currentConcurrency < _maxWorkers)
             {
                 Interlocked.Increment(ref _currentConcurrency);
+                _concurrencySemaphore.Release();
             }
         }
 
