@@ -106,6 +106,7 @@ public partial class CrawlerService
             var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, IgnoreComments = true, IgnoreWhitespace = true, Async = true };
             using var reader = XmlReader.Create(new System.IO.StringReader(xml), settings);
             bool inSitemapTag = false;
+            string rootNs = null;
 
             while (await reader.ReadAsync())
             {
@@ -116,6 +117,7 @@ public partial class CrawlerService
                     continue;
                 }
 
+                rootNs ??= reader.NamespaceURI;
                 var ln = reader.LocalName;
                 if (string.Equals(ln, "sitemap", StringComparison.OrdinalIgnoreCase))
                 {
@@ -123,7 +125,7 @@ public partial class CrawlerService
                     continue;
                 }
 
-                if (string.Equals(ln, "loc", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(ln, "loc", StringComparison.OrdinalIgnoreCase) && reader.NamespaceURI == rootNs)
                 {
                     var val = (await reader.ReadElementContentAsStringAsync())?.Trim();
                     if (string.IsNullOrEmpty(val)) continue;
