@@ -87,21 +87,31 @@ namespace SEOTool.Services
             if (el.ValueKind != JsonValueKind.Object) return;
 
             // Validate @context
-            if (!el.TryGetProperty("@context", out var ctx) || string.IsNullOrEmpty(ctx.GetString()))
+            if (!el.TryGetProperty("@context", out var ctx) || ctx.ValueKind == JsonValueKind.Null
+                || (ctx.ValueKind == JsonValueKind.String && string.IsNullOrEmpty(ctx.GetString())))
                 errors.Add("JSON-LD validation: missing @context");
-            else if (!ctx.GetString()!.Contains("schema.org", StringComparison.OrdinalIgnoreCase))
-                errors.Add($"JSON-LD validation: @context '{ctx.GetString()}' doesn't reference schema.org");
+            else if (!(ctx.ValueKind == JsonValueKind.String ? ctx.GetString()! : ctx.GetRawText()).Contains("schema.org", StringComparison.OrdinalIgnoreCase))
+                errors.Add($"JSON-LD validation: @context '{(ctx.ValueKind == JsonValueKind.String ? ctx.GetString() : ctx.GetRawText())}' doesn't reference schema.org");
 
             // Validate @type
             if (!el.TryGetProperty("@type", out var typeProp))
             {
                 // Without @type the type-specific checks cannot run, so validation of this node
                 // stops here.
+                if (el.TryGetProperty("@graph", out var graph))
+                {
+                    var inner = new List<string>();
+                    ValidateJsonLdNode(graph, inner);
+                    errors.AddRange(inner.Where(e => e != "JSON-LD validation: missing @context"));
+                    return;
+                }
                 errors.Add("JSON-LD validation: missing @type");
                 return;
             }
 
-            var type = typeProp.GetString() ?? "";
+            var type = typeProp.ValueKind == JsonValueKind.Array
+                ? (typeProp.EnumerateArray().Select(t => t.ValueKind == JsonValueKind.String ? t.GetString() : null).FirstOrDefault(t => !string.IsNullOrEmpty(t)) ?? "")
+                : typeProp.ValueKind == JsonValueKind.String ? typeProp.GetString() ?? "" : "";
             // Type names match case-insensitively, but messages keep the type as written. Only the
             // presence of each property is checked, not its value. Types not listed here get only
             // the @context and @type checks.
