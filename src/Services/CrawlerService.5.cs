@@ -36,6 +36,8 @@ namespace SEOTool.Services {
                     continue;
                 }
 
+                // Counted as active from the dequeue on, so others do not see an idle crawl.
+                Interlocked.Increment(ref activeWorkers);
                 var (rawUrl, depth) = current;
                 var normalized = NormalizeUrl(rawUrl);
 
@@ -43,15 +45,14 @@ namespace SEOTool.Services {
                 ulong urlHash = GetUrlHash64(normalized);
                 // TryAdd lets only the first worker to claim a hash process the URL. Later
                 // duplicates are dropped here rather than when they are enqueued.
-                if (!visitedHashes.TryAdd(urlHash, 0)) continue;
+                if (!visitedHashes.TryAdd(urlHash, 0)) { Interlocked.Decrement(ref activeWorkers); continue; }
 
                 // Acquire a worker slot from the resource manager
                 using var resourceLease = await resourceManager.AcquireWorkerSlotAsync(ct).ConfigureAwait(false);
 
                 SiteAuditResult result;
-                // Paired with the decrement in finally, so every path out of the try, including
-                // continue, releases the count.
-                Interlocked.Increment(ref activeWorkers);
+                // The count taken after the dequeue is paired with the decrement in finally, so
+                // every path out of the try, including continue, releases the count.
                 try {
                     await resourceManager.WaitBackpressureAsync(ct).ConfigureAwait(false);
 
