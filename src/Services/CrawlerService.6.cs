@@ -123,13 +123,21 @@ public partial class CrawlerService
                     using var jsonDoc = System.Text.Json.JsonDocument.Parse(content);
                     if (jsonDoc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object)
                     {
-                        if (jsonDoc.RootElement.TryGetProperty("@type", out var val)) schemaTypes.Add(val.GetString() ?? "");
+                        if (jsonDoc.RootElement.TryGetProperty("@type", out var val))
+                        {
+                            if (val.ValueKind == System.Text.Json.JsonValueKind.Array) { foreach (var t in val.EnumerateArray()) if (t.ValueKind == System.Text.Json.JsonValueKind.String) schemaTypes.Add(t.GetString() ?? ""); }
+                            else if (val.ValueKind == System.Text.Json.JsonValueKind.String) schemaTypes.Add(val.GetString() ?? "");
+                        }
                     }
                     else if (jsonDoc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Array)
                     {
                         foreach (var item in jsonDoc.RootElement.EnumerateArray())
                         {
-                            if (item.TryGetProperty("@type", out var val)) schemaTypes.Add(val.GetString() ?? "");
+                            if (item.TryGetProperty("@type", out var val))
+                            {
+                                if (val.ValueKind == System.Text.Json.JsonValueKind.Array) { foreach (var t in val.EnumerateArray()) if (t.ValueKind == System.Text.Json.JsonValueKind.String) schemaTypes.Add(t.GetString() ?? ""); }
+                                else if (val.ValueKind == System.Text.Json.JsonValueKind.String) schemaTypes.Add(val.GetString() ?? "");
+                            }
                         }
                     }
                 }
@@ -349,7 +357,10 @@ public partial class CrawlerService
         }
 
         // Featured snippet answer extraction — first paragraph
-        var firstParaNode = doc.DocumentNode.SelectSingleNode("//main//p | //article//p | //div[contains(@class,'content')]//p | //p");
+        var firstParaNode = doc.DocumentNode.SelectSingleNode("//main//p")
+                            ?? doc.DocumentNode.SelectSingleNode("//article//p")
+                            ?? doc.DocumentNode.SelectSingleNode("//div[contains(@class,'content')]//p")
+                            ?? doc.DocumentNode.SelectSingleNode("//p");
         // Whitespace is collapsed before entities are decoded.
         facts.FirstParagraphText = firstParaNode != null ? HtmlEntity.DeEntitize(Regex.Replace(firstParaNode.InnerText, @"\s+", " ").Trim()) : "";
 
