@@ -173,10 +173,10 @@ namespace SEOTool.Services
         // ==========================================
         public async Task<List<BacklinkResult>> FindBacklinksAsync(string targetDomain)
         {
-            // Accepts either a bare domain or a full URL. A value starting with "http" must parse
-            // as an absolute URI, or the Uri constructor throws.
+            // Accepts either a bare domain or a full URL. A value starting with "http://" or
+            // "https://" must parse as an absolute URI, or the Uri constructor throws.
             targetDomain = targetDomain.Trim().TrimEnd('/');
-            if (targetDomain.StartsWith("http")) targetDomain = new Uri(targetDomain).Host;
+            if (targetDomain.StartsWith("http://") || targetDomain.StartsWith("https://")) targetDomain = new Uri(targetDomain).Host;
 
             var results = new List<BacklinkResult>();
 
