@@ -84,15 +84,15 @@ namespace SEOTool.Services
                         results.Add(new KeywordResult
                         {
                             Keyword = keyword,
-                            SearchVolume = item.TryGetProperty("search_volume", out var vol) ? vol.GetInt32() : 0,
-                            CPC = item.TryGetProperty("cpc", out var cpc) ? Math.Round(cpc.GetDouble(), 2) : 0,
+                            SearchVolume = item.TryGetProperty("search_volume", out var vol) && vol.ValueKind == JsonValueKind.Number ? vol.GetInt32() : 0,
+                            CPC = item.TryGetProperty("cpc", out var cpc) && cpc.ValueKind == JsonValueKind.Number ? Math.Round(cpc.GetDouble(), 2) : 0,
                             Competition = MapCompetition(
-                                item.TryGetProperty("competition_index", out var comp) ? comp.GetDouble() : 50),
-                            KeywordDifficulty = item.TryGetProperty("competition_index", out var diff)
+                                item.TryGetProperty("competition_index", out var comp) && comp.ValueKind == JsonValueKind.Number ? comp.GetDouble() : 50),
+                            KeywordDifficulty = item.TryGetProperty("competition_index", out var diff) && diff.ValueKind == JsonValueKind.Number
                                 ? Math.Round(diff.GetDouble(), 1) : 0,
                             Trend = ExtractTrend(item),
                             Intent = DetectIntent(keyword),
-                            Clicks = item.TryGetProperty("search_volume", out var v2)
+                            Clicks = item.TryGetProperty("search_volume", out var v2) && v2.ValueKind == JsonValueKind.Number
                                 ? (int)(v2.GetInt32() * 0.6) : 0
                         });
                     }
@@ -227,9 +227,9 @@ namespace SEOTool.Services
         private static string ExtractTrend(JsonElement item)
         {
             // Compare the first three monthly volumes with the next three
-            if (!item.TryGetProperty("monthly_searches", out var months)) return "Stable";
+            if (!item.TryGetProperty("monthly_searches", out var months) || months.ValueKind != JsonValueKind.Array) return "Stable";
             var vols = months.EnumerateArray()
-                .Select(m => m.TryGetProperty("search_volume", out var v) ? v.GetInt32() : 0)
+                .Select(m => m.TryGetProperty("search_volume", out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : 0)
                 .ToList();
             // Fewer than four volumes would leave the second group empty, and Average throws on an
             // empty sequence. With exactly four, the second group is a single month.
