@@ -508,13 +508,13 @@ namespace SEOTool.Services
                     {
                         findCmd.Transaction = transaction;
                         // A session is picked when it belongs to the project id, or when a
-                        // non-empty domain occurs anywhere in its base_url. LIKE compares ASCII
-                        // letters without regard to case. With an empty or null domain, only the
-                        // project id decides.
+                        // non-empty domain is exactly the host of its base_url (or the whole
+                        // base_url). LIKE compares ASCII letters without regard to case. With an
+                        // empty or null domain, only the project id decides.
                         findCmd.CommandText = @"
                             SELECT id FROM crawl_sessions 
                             WHERE project_id = @pid 
-                               OR (@domain != '' AND (base_url LIKE '%' || @domain || '%' OR base_url = @domain));
+                               OR (@domain != '' AND (base_url = @domain OR base_url LIKE '%://' || @domain OR base_url LIKE '%://' || @domain || '/%' OR base_url LIKE '%://' || @domain || ':%'));
                         ";
                         findCmd.Parameters.AddWithValue("@pid", projectId);
                         findCmd.Parameters.AddWithValue("@domain", cleanDomain);
@@ -568,7 +568,7 @@ namespace SEOTool.Services
                         cmdSessions.CommandText = @"
                             DELETE FROM crawl_sessions 
                             WHERE project_id = @pid 
-                               OR (@domain != '' AND (base_url LIKE '%' || @domain || '%' OR base_url = @domain));
+                               OR (@domain != '' AND (base_url = @domain OR base_url LIKE '%://' || @domain OR base_url LIKE '%://' || @domain || '/%' OR base_url LIKE '%://' || @domain || ':%'));
                         ";
                         cmdSessions.Parameters.AddWithValue("@pid", projectId);
                         cmdSessions.Parameters.AddWithValue("@domain", cleanDomain);
