@@ -28,7 +28,7 @@ namespace SEOTool.Services
                 if (string.IsNullOrWhiteSpace(rawHref) || rawHref.StartsWith("#") || rawHref.StartsWith("javascript:") || 
                     rawHref.StartsWith("mailto:") || rawHref.StartsWith("tel:")) continue;
 
-                if (Uri.TryCreate(baseSiteUri, rawHref, out var resolvedUri))
+                if (Uri.TryCreate(Uri.TryCreate(sourceUrl, UriKind.Absolute, out var pageUri) ? pageUri : baseSiteUri, rawHref, out var resolvedUri))
                 {
                     string normalizedTarget = resolvedUri.GetLeftPart(UriPartial.Path);
                     bool isInternal = string.Equals(resolvedUri.Host, baseSiteUri.Host, StringComparison.OrdinalIgnoreCase);
