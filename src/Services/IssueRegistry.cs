@@ -416,15 +416,16 @@ namespace SEOTool.Services
             // "https" and "404", maps to the earlier rule. Each code string here must stay in step
             // with a Code in the catalogue, or the lookup falls back to the first entry.
             if (cleanInput.Contains("404") || cleanInput.Contains("dead url")) return FindByCode("TECH-404-003");
-            // Any input containing "title" that missed the name stage maps to the missing-title
-            // entry. This covers length, duplicate and other title variants whose wording differs
-            // from the catalogue names. Because this rule precedes the "meta description" and "h1"
+            // Any input containing "title" that missed the name stage maps to a title entry.
+            // Short, long and duplicate variants map to their own entries, and other title
+            // wording maps to the missing-title entry. Because this rule precedes the "meta description" and "h1"
             // rules, mixed inputs that mention a title resolve here.
-            if (cleanInput.Contains("title")) return FindByCode("ONPAGE-TITLE-001");
+            if (cleanInput.Contains("title")) return FindByCode(cleanInput.Contains("short") ? "ONPAGE-TITLE-002" : cleanInput.Contains("long") ? "ONPAGE-TITLE-003" : cleanInput.Contains("duplicate") ? "ONPAGE-TITLE-004" : "ONPAGE-TITLE-001");
             // This rule fires only for the exact phrase "meta description". Any input that also
             // contains "title" was already claimed by the rule above. Length and duplicate
-            // variants with different wording map to the missing-description entry.
-            if (cleanInput.Contains("meta description")) return FindByCode("ONPAGE-META-001");
+            // variants with different wording map to the too-long or duplicate entry, and other
+            // wording maps to the missing-description entry.
+            if (cleanInput.Contains("meta description")) return FindByCode(cleanInput.Contains("long") ? "ONPAGE-META-002" : cleanInput.Contains("duplicate") ? "ONPAGE-META-003" : "ONPAGE-META-001");
             // The input is lowercased, so "H1" and "h1" both hit this rule. The substring test
             // also fires on any longer token that contains "h1".
             if (cleanInput.Contains("h1")) return FindByCode("ONPAGE-H1-001");
