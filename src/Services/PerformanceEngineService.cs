@@ -246,7 +246,7 @@ namespace SEOTool.Services
                 AverageLoadTimeSec = validPages.Average(p => p.LoadTime),
                 TotalRequests = validPages.Sum(p => p.HttpRequestCount),
                 TotalSiteWeightMb = validPages.Sum(p => p.PageSizeBytes) / (1024.0 * 1024.0),
-                PagesPassingVitals = validPages.Count(p => p.LcpSec <= 2.5 && p.ClsScore <= 0.1 && p.TtfbMs <= 800),
+                PagesPassingVitals = validPages.Count(p => (p.LcpSec > 0 ? p.LcpSec : Math.Max(1.0, p.LoadTime * 0.8)) <= 2.5 && p.ClsScore <= 0.1 && (p.TtfbMs > 0 ? p.TtfbMs : Math.Max(50, p.LoadTime * 350)) <= 800),
                 SlowestPages = validPages.OrderByDescending(p => p.LoadTime).Take(10).ToList(),
                 HeaviestPages = validPages.OrderByDescending(p => p.PageSizeBytes).Take(10).ToList(),
                 PoorClsPages = validPages.Where(p => p.ClsScore > 0.1).OrderByDescending(p => p.ClsScore).Take(10).ToList()
