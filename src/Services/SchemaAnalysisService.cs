@@ -149,7 +149,9 @@ namespace SEOTool.Services
             }
             else
             {
-                string contextValue = contextEl.GetString() ?? "";
+                string contextValue = contextEl.ValueKind == JsonValueKind.String
+                    ? (contextEl.GetString() ?? "")
+                    : contextEl.GetRawText();
                 if (!contextValue.Contains("schema.org", StringComparison.OrdinalIgnoreCase))
                 {
                     item.ValidationWarnings.Add($"Unrecognized @context value: '{contextValue}'. Standard is 'https://schema.org'.");
@@ -158,14 +160,14 @@ namespace SEOTool.Services
 
             // Check for @type
             bool hasType = obj.TryGetProperty("@type", out JsonElement typeEl);
-            if (!hasType)
+            if (!hasType && !obj.TryGetProperty("@graph", out _))
             {
                 item.IsValid = false;
                 item.ValidationErrors.Add("Missing mandatory '@type' property.");
                 // This overwrites any type gathered from earlier array elements.
                 item.SchemaType = "Unknown";
             }
-            else
+            else if (hasType)
             {
                 // String elements are joined as their raw text, so ["Product","Thing"] gives
                 // "Product, Thing".
@@ -191,7 +193,9 @@ namespace SEOTool.Services
                 {
                     if (graphItem.ValueKind == JsonValueKind.Object && graphItem.TryGetProperty("@type", out var gType))
                     {
-                        string t = gType.GetString() ?? "";
+                        string t = gType.ValueKind == JsonValueKind.Array
+                            ? string.Join(", ", gType.EnumerateArray())
+                            : (gType.GetString() ?? "");
                         // This is a substring check, so a type already contained in the text, such
                         // as "Product" inside "ProductGroup", is not added again.
                         if (!item.SchemaType.Contains(t))
