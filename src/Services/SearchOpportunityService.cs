@@ -107,12 +107,12 @@ namespace SEOTool.Services
                 if (distinctPages > 1)
                 {
                     // At least two rows exist here because two distinct pages were found. Rows are
-                    // ordered by clicks, and the second is tested against 20% of the top row's
-                    // impressions. For example, a top row with 1,000 impressions needs 200 or more
-                    // on the second.
+                    // ordered by clicks, and the first row on a different page is tested against 20%
+                    // of the top row's impressions. For example, a top row with 1,000 impressions
+                    // needs 200 or more on that row.
                     var rowsInGroup = group.OrderByDescending(x => x.Clicks).ToList();
                     var topPage = rowsInGroup[0];
-                    var secondaryPage = rowsInGroup[1];
+                    var secondaryPage = rowsInGroup.First(x => NormalizeUrl(x.Page) != NormalizeUrl(topPage.Page));
 
                     // Only flag as cannibalization if secondary page gets noticeable share of impressions
                     if (secondaryPage.Impressions >= topPage.Impressions * 0.20)
