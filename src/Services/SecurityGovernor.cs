@@ -85,7 +85,9 @@ namespace SEOTool.Services
             }
             catch (Exception)
             {
-                // Ignore DNS parse errors here; let HTTP client handle DNS failures
+                // The host could not be checked, so it is not treated as safe
+                reason = $"SSRF Protection: Host '{host}' could not be verified.";
+                return false;
             }
 
             return true;
@@ -93,11 +95,11 @@ namespace SEOTool.Services
 
         private static bool IsPrivateOrLoopbackIp(IPAddress ip)
         {
-            if (IPAddress.IsLoopback(ip))
-                return true;
-
             if (ip.IsIPv4MappedToIPv6)
                 ip = ip.MapToIPv4();
+
+            if (IPAddress.IsLoopback(ip))
+                return true;
 
             if (ip.AddressFamily == AddressFamily.InterNetwork) // IPv4
             {
