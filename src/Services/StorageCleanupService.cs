@@ -469,6 +469,7 @@ namespace SEOTool.Services
                     ElapsedTime = totalTimer.Elapsed
                 });
 
+                string? dbPurgeError = null;
                 string dbPath = DatabaseService.DatabasePath;
                 if (File.Exists(dbPath))
                 {
@@ -499,7 +500,7 @@ namespace SEOTool.Services
                                 // There is no explicit transaction, so each DELETE commits on its
                                 // own. If one fails, for example on a missing table, the earlier
                                 // deletes stay done, the remaining ones and VACUUM are skipped,
-                                // and the catch below hides the error. Projects, crawl_sessions
+                                // and the catch below records the error. Projects, crawl_sessions
                                 // and crawl_pages are emptied after the tables listed before them.
                                 deleteCmd.CommandText = @"
                                 DELETE FROM background_jobs;
@@ -541,8 +542,9 @@ namespace SEOTool.Services
                             }
                         }
                     }
-                    catch (Exception)
+                    catch (Exception dbEx)
                     {
+                        dbPurgeError = dbEx.Message;
                         // Continue file cleanup if db-level purge fails
                     }
                 }
@@ -657,10 +659,12 @@ namespace SEOTool.Services
                     ElapsedTime = totalTimer.Elapsed
                 });
 
-                // Success is true whenever the backup step passed, even if the database purge or
-                // any deletion failed.
-                result.Success = true;
-                result.Message = $"Cleared {result.ProjectsCleared} projects, {reportsDeleted} stored reports, and purged crawl history. " +
+                // Success is false if the database purge failed, but stays true even if any file
+                // deletion failed.
+                result.Success = dbPurgeError == null;
+                result.Message = (dbPurgeError == null
+                                    ? $"Cleared {result.ProjectsCleared} projects, {reportsDeleted} stored reports, and purged crawl history. "
+                                    : $"Database purge failed ({dbPurgeError}); database records may remain. Deleted {reportsDeleted} stored reports. ") +
                                  $"Freed {actualFreed / 1024.0 / 1024.0:F2} MB." +
                                  (options.ResetApiCredentials ? " API credentials were also reset." : " API credentials were preserved.");
 
