@@ -44,8 +44,8 @@ namespace SEOTool.Services
 
                 string code = (task.IssueCode ?? "").ToUpperInvariant();
                 // Code is upper-cased and name lower-cased, so matching against the literals below
-                // ignores case. The first matching branch wins. For example, the name "HSTS
-                // missing on https pages" lands in the HTTPS branch, not the HSTS branch.
+                // ignores case. The first matching branch wins. HSTS and mixed-content names skip
+                // the HTTPS branch, so "HSTS missing on https pages" lands in the HSTS branch.
                 string name = (task.IssueName ?? "").ToLowerInvariant();
 
                 // Check if it contains terms indicating an HTTP Status / 404 / 5xx issue
@@ -62,7 +62,7 @@ namespace SEOTool.Services
                     passed = result.StatusCode >= 200 && result.StatusCode < 500;
                     reason = passed ? $"HTTP status is now {result.StatusCode}" : $"URL still returns HTTP {result.StatusCode}";
                 }
-                else if (code.Contains("HTTPS") || name.Contains("https"))
+                else if ((code.Contains("HTTPS") || name.Contains("https")) && !code.Contains("HSTS") && !name.Contains("hsts") && !code.Contains("MIXED") && !name.Contains("mixed content"))
                 {
                     passed = result.IsHttps && result.StatusCode >= 200 && result.StatusCode < 400;
                     reason = passed ? "URL successfully serves over HTTPS" : "URL still does not enforce HTTPS";
