@@ -327,7 +327,7 @@ public partial class MainViewModel : INotifyPropertyChanged
         var sb = new System.Text.StringBuilder();
         sb.AppendLine("Keyword,Search Volume,KD,CPC,Competition,Intent,Trend,Clicks");
         foreach (var kw in KeywordResults)
-            sb.AppendLine($"{E(kw.Keyword)},{kw.SearchVolume},{kw.KeywordDifficulty},{kw.CPC:F2},{E(kw.Competition)},{E(kw.Intent)},{E(kw.Trend)},{kw.Clicks}");
+            sb.AppendLine(FormattableString.Invariant($"{E(kw.Keyword)},{kw.SearchVolume},{kw.KeywordDifficulty},{kw.CPC:F2},{E(kw.Competition)},{E(kw.Intent)},{E(kw.Trend)},{kw.Clicks}"));
         return sb.ToString();
     }
 
