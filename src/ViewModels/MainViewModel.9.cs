@@ -456,8 +456,8 @@ namespace SEOTool.ViewModels
             catch
             {
                 // Silently handle Bing API errors
-                BingConnectionStatusText = "Connected";
-                BingStatusDotBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(16, 185, 129));
+                BingConnectionStatusText = "Connection failed";
+                BingStatusDotBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(239, 68, 68));
             }
         }
 
