@@ -235,7 +235,7 @@ namespace SEOTool.Views
             foreach (var g in groups)
             {
                 foreach (var url in g.Urls)
-                    sw.WriteLine($"{groupIdx},\"{g.SharedText.Replace("\"","\"\"")}\",{url}");
+                    sw.WriteLine($"{groupIdx},\"{g.SharedText.Replace("\"","\"\"")}\",\"{url.Replace("\"","\"\"")}\"");
                 groupIdx++;
             }
             FooterInfo.Text = "Exported to " + System.IO.Path.GetFileName(dlg.FileName);
