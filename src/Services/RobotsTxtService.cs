@@ -94,7 +94,8 @@ namespace SEOTool.Services
             using var reader = new StringReader(content);
             string? line;
             // Rules that come before any User-agent line are tagged "*".
-            string currentUserAgent = "*";
+            var currentUserAgents = new List<string> { "*" };
+            bool afterUserAgent = false;
             int lineCount = 0;
 
             while ((line = reader.ReadLine()) != null)
@@ -125,37 +126,38 @@ namespace SEOTool.Services
                     switch (directive)
                     {
                         case "user-agent":
-                            // Each User-agent line replaces the current agent. Following rules are
-                            // tagged with the most recent one only.
-                            currentUserAgent = value;
+                            // Consecutive User-agent lines form one group, and each following rule
+                            // is listed once for every agent of that group.
+                            if (!afterUserAgent) currentUserAgents = new List<string>();
+                            currentUserAgents.Add(value);
                             break;
                         case "allow":
-                            rules.Add(new RobotsRuleItem
+                            rules.AddRange(currentUserAgents.Select(agent => new RobotsRuleItem
                             {
-                                UserAgent = currentUserAgent,
+                                UserAgent = agent,
                                 Directive = "Allow",
                                 Path = value,
                                 LineNumber = lineCount
-                            });
+                            }));
                             break;
                         case "disallow":
-                            rules.Add(new RobotsRuleItem
+                            rules.AddRange(currentUserAgents.Select(agent => new RobotsRuleItem
                             {
-                                UserAgent = currentUserAgent,
+                                UserAgent = agent,
                                 Directive = "Disallow",
                                 Path = value,
                                 LineNumber = lineCount
-                            });
+                            }));
                             break;
                         case "crawl-delay":
                             // The delay is kept as raw text in Path and parsed only when tested.
-                            rules.Add(new RobotsRuleItem
+                            rules.AddRange(currentUserAgents.Select(agent => new RobotsRuleItem
                             {
-                                UserAgent = currentUserAgent,
+                                UserAgent = agent,
                                 Directive = "Crawl-delay",
                                 Path = value,
                                 LineNumber = lineCount
-                            });
+                            }));
                             break;
                         case "sitemap":
                             // Sitemaps are global to the file. Exact, case-sensitive duplicates
@@ -163,6 +165,7 @@ namespace SEOTool.Services
                             if (!sitemaps.Contains(value)) sitemaps.Add(value);
                             break;
                     }
+                    afterUserAgent = directive == "user-agent";
                 }
             }
 
