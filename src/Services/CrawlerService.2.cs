@@ -367,20 +367,20 @@ namespace SEOTool.Services
 
             var blocks = new List<(string agent, List<string> directives)>();
             // Lines before the first User-agent are ignored, except Sitemap, which is detected
-            // anywhere and never stored as a directive. Consecutive User-agent lines each open
-            // their own block. So with "User-agent: a", "User-agent: b", "Disallow: /x", only b
-            // gets the Disallow.
-            string currentAgent = ""; var currentDirectives = new List<string>();
+            // anywhere and never stored as a directive. Consecutive User-agent lines share their
+            // directives. So with "User-agent: a", "User-agent: b", "Disallow: /x", a and b each
+            // get a block with the Disallow.
+            var currentAgents = new List<string>(); var currentDirectives = new List<string>();
             foreach (var raw in lines)
             {
                 var t = raw.Trim(); if (string.IsNullOrEmpty(t) || t.StartsWith("#")) continue;
                 if (t.StartsWith("Sitemap:", StringComparison.OrdinalIgnoreCase)) hasSitemap = true;
                 else if (Regex.IsMatch(t, @"^User-[Aa]gent\s*:", RegexOptions.IgnoreCase))
-                { if (!string.IsNullOrEmpty(currentAgent)) blocks.Add((currentAgent, new List<string>(currentDirectives))); currentAgent = Regex.Replace(t, @"^User-[Aa]gent\s*:\s*", "", RegexOptions.IgnoreCase).Trim(); currentDirectives.Clear(); }
-                else if (!string.IsNullOrEmpty(currentAgent)) currentDirectives.Add(t);
+                { if (currentDirectives.Count > 0) { foreach (var a in currentAgents) blocks.Add((a, new List<string>(currentDirectives))); currentAgents.Clear(); } var agent = Regex.Replace(t, @"^User-[Aa]gent\s*:\s*", "", RegexOptions.IgnoreCase).Trim(); if (agent.Length > 0) currentAgents.Add(agent); currentDirectives.Clear(); }
+                else if (currentAgents.Count > 0) currentDirectives.Add(t);
             }
             // Flushes the last open block.
-            if (!string.IsNullOrEmpty(currentAgent)) blocks.Add((currentAgent, new List<string>(currentDirectives)));
+            foreach (var a in currentAgents) blocks.Add((a, new List<string>(currentDirectives)));
 
             // Per-block checks
             foreach (var block in blocks)
