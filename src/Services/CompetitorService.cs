@@ -32,7 +32,7 @@ namespace SEOTool.Services
         {
             // A bare domain or a full URL, as the backlink checker takes it.
             domain = domain.Trim().TrimEnd('/');
-            if (domain.StartsWith("http")) domain = new Uri(domain).Host;
+            if (domain.StartsWith("http://") || domain.StartsWith("https://")) domain = new Uri(domain).Host;
 
             var result = new CompetitorResult { Domain = domain };
             var sources = new List<string>();
