@@ -32,6 +32,7 @@ public class FixCenterTests
         string html = FixCenterService.GenerateDeveloperFixPlanHtml(tasks, site.BaseUrl);
         Assert.Contains($"<li>{site.BaseUrl}</li>", html);
         Assert.Contains("Missing canonical tag (&lt;link rel=&quot;canonical&quot;&gt;)", html);
+        Assert.Equal("ONPAGE-TITLE-004", IssueRegistry.GetDefinition("Pagination page has duplicate title (add page number to title)").Code);
     }
 
     [Fact]
@@ -78,6 +79,12 @@ public class FixCenterTests
         var batch = new[] { H1Task("Fixed", "/fixed"), H1Task("Verifying", "/still"), H1Task("New", "/still") };
         Assert.Equal(1, await engine.VerifyBatchFixedTasksAsync(batch));
         Assert.Equal(new[] { "Verified", "Reopened", "New" }, batch.Select(t => t.Status));
+
+        // Header and mixed-content tasks are checked for what they name, not for HTTPS.
+        var hsts = await engine.VerifySingleUrlAsync(site.Url("/fixed"), new IssueTaskItem { IssueName = "HSTS missing on https pages" });
+        var mixed = await engine.VerifySingleUrlAsync(site.Url("/fixed"), new IssueTaskItem { IssueCode = "TECH-MIXED-002", IssueName = "Mixed content (HTTP on HTTPS page)" });
+        Assert.Equal("Strict-Transport-Security header is missing", hsts.Message);
+        Assert.True(mixed.IsResolved);
 
         // A site that does not answer is not verified.
         string downUrl;

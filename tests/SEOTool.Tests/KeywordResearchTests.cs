@@ -26,7 +26,8 @@ public class KeywordResearchTests
                     new { keyword = "best seo tool", search_volume = 300, cpc = 1.104, competition_index = 20,
                           monthly_searches = new[] { 400, 400, 400, 300, 300, 300 }.Select(v => new { search_volume = v }) },
                     new { keyword = "seo tool", search_volume = 1000, cpc = 2.456, competition_index = 70 },
-                    new { keyword = "seo tool", search_volume = 5, location_code = 2826 }
+                    new { keyword = "seo tool", search_volume = 5, location_code = 2826 },
+                    new { keyword = "cheap seo tool", search_volume = (int?)null, cpc = (double?)null, competition_index = (int?)null, monthly_searches = (int[]?)null }
                 }
             }
         });
@@ -35,7 +36,8 @@ public class KeywordResearchTests
         Assert.Equal(new[]
         {
             ("seo tool", 1000, 70.0, 2.46, "High", "Informational", "Stable", 600, "DataForSEO"),
-            ("best seo tool", 300, 20.0, 1.1, "Low", "Commercial", "Rising", 180, "DataForSEO")
+            ("best seo tool", 300, 20.0, 1.1, "Low", "Commercial", "Rising", 180, "DataForSEO"),
+            ("cheap seo tool", 0, 0.0, 0.0, "Medium", "Transactional", "Stable", 0, "DataForSEO")
         }, rows.Select(Row));
     }
 

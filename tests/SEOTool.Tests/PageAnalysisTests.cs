@@ -21,6 +21,11 @@ public class PageAnalysisTests
         Assert.Contains(schemas, s => s.SchemaType == "Organization" && s.SchemaFormat == "JSON-LD" && s.IsValid);
         Assert.Contains(schemas, s => s.SchemaFormat == "JSON-LD" && !s.IsValid);
         Assert.Contains(schemas, s => s.SchemaType == "Product" && s.SchemaFormat == "Microdata");
+
+        // A graph of entities, one of them typed with an array.
+        var graph = Assert.Single(SchemaAnalysisService.ExtractAndValidateSchemas("https://acme.test/",
+            """<script type="application/ld+json">{"@context":"https://schema.org","@graph":[{"@type":["Product","Thing"],"name":"Box"}]}</script>"""));
+        Assert.Equal(("Product, Thing", true), (graph.SchemaType, graph.IsValid));
     }
 
     [Fact]
@@ -43,5 +48,8 @@ public class PageAnalysisTests
         Assert.Equal(new[] { "https://acme.test/", "https://acme.test/lost" }, orphans);
         Assert.Equal(new[] { "https://acme.test/about", "https://acme.test/lost" }, deadEnds);
         Assert.Equal(33.3, InternalLinksService.ComputeAnchorDistribution(links)[0].Percentage);
+        // A link relative to a page in a folder.
+        var sibling = Assert.Single(InternalLinksService.ExtractLinksFromHtml("https://acme.test/blog/first", "<a href=\"second\">Next</a>", site));
+        Assert.Equal("https://acme.test/blog/second", sibling.TargetUrl);
     }
 }

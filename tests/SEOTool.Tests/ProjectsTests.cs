@@ -36,4 +36,16 @@ public class ProjectsTests
         Assert.Null(await DatabaseService.GetCrawlSessionByIdAsync(session));
         Assert.Empty(await DatabaseService.GetCrawlSessionsForDomainAsync("retired.example", project.Id));
     }
+
+    [Fact]
+    public async Task DeletingAProjectKeepsTheCrawlsOfItsSubdomainsProject()
+    {
+        var parent = await DatabaseService.GetOrCreateProjectAsync("https://parent.example/");
+        var shop = await DatabaseService.GetOrCreateProjectAsync("https://shop.parent.example/");
+        int shopSession = await DatabaseService.CreateCrawlSessionAsync(shop.Id, "https://shop.parent.example/");
+
+        Assert.True(await DatabaseService.DeleteProjectAsync(parent.Id, parent.Domain));
+
+        Assert.NotNull(await DatabaseService.GetCrawlSessionByIdAsync(shopSession));
+    }
 }

@@ -36,6 +36,17 @@ public class RobotsTxtTests
     }
 
     [Fact]
+    public void ConsecutiveUserAgentLinesShareTheRulesBelowThem()
+    {
+        const string content = "User-agent: Googlebot\nUser-agent: Bingbot\nDisallow: /private\n";
+
+        Assert.False(RobotsTxtService.TestUrlAccess("http://localhost/private/x", "Googlebot", content).IsAllowed);
+        Assert.False(RobotsTxtService.TestUrlAccess("http://localhost/private/x", "Bingbot", content).IsAllowed);
+        // The rules the crawler follows.
+        Assert.True(SEOTool.Models.RobotsTxtRules.Parse(content).IsDisallowed("/private/x"));
+    }
+
+    [Fact]
     public async Task SiteThatDoesNotAnswerAndEmptyRobotsTxtMeanNoRules()
     {
         // "localhost", not the 127.0.0.1 that the other test fills the host cache for.

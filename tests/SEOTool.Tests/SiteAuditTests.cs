@@ -89,6 +89,17 @@ public class SiteAuditTests
     }
 
     [Fact]
+    public async Task SpiderResolvesALinkAgainstThePagesFolder()
+    {
+        using var site = new LocalSite().Html("/", Page("Home of the blog with posts in a folder", "/blog/first"))
+            .Html("/blog/first", Page("First post in the blog folder", "second")).Html("/blog/second", Page("Second post in the blog folder"));
+
+        var (_, _, results) = await AuditAsync(site.BaseUrl);
+
+        Assert.Equal(new[] { "/", "/blog/first", "/blog/second" }, results.Select(PathOf).Order(StringComparer.Ordinal));
+    }
+
+    [Fact]
     public async Task SitemapAuditVisitsEachSitemapPageOnce()
     {
         using var site = SmallSite();
