@@ -194,6 +194,7 @@ public partial class CrawlerService
         int intLinks = 0, extLinks = 0;
         var anchorTexts = new List<string>();
 
+        var pageUri = Uri.TryCreate(baseUri, finalUrl, out var resolvedPage) ? resolvedPage : baseUri;
         foreach (var lnk in linkNodes)
         {
             var href = lnk.GetAttributeValue("href", "").Trim();
@@ -204,9 +205,9 @@ public partial class CrawlerService
             var txt = lnk.InnerText?.Trim();
             if (!string.IsNullOrEmpty(txt)) anchorTexts.Add(txt);
 
-            // Relative hrefs resolve against baseUri; an href that fails to parse is counted
-            // neither internal nor external.
-            if (Uri.TryCreate(baseUri, href, out var u))
+            // Relative hrefs resolve against the page's own URL; an href that fails to parse is
+            // counted neither internal nor external.
+            if (Uri.TryCreate(pageUri, href, out var u))
             {
                 if (IsSameSiteHost(u.Host, baseUri.Host))
                 {
