@@ -65,7 +65,7 @@ namespace SEOTool.Services {
                         // Rules are matched against the raw URL's path and query. The sitemap
                         // lookup below uses the normalized URL instead.
                         if (ActiveRobotsRules.IsDisallowed(pathAndQuery)) {
-                            var regRpt = new SiteAuditResult {
+                            var blockedResult = new SiteAuditResult {
                                 Url = rawUrl,
                                 CrawlDepth = depth,
                                 StatusCode = 0,
@@ -76,25 +76,24 @@ namespace SEOTool.Services {
                                 Severity = "Notice",
                                 HealthScore = -1
                             };
-                            regRpt.InSitemap = sitemapUrls?.Contains(normalized) ?? false;
+                            blockedResult.InSitemap = sitemapUrls?.Contains(normalized) ?? false;
 
-                            if (dbWriter != null) await dbWriter.EnqueueAsync(regRpt, ct).ConfigureAwait(false);
+                            if (dbWriter != null) await dbWriter.EnqueueAsync(blockedResult, ct).ConfigureAwait(false);
                             // Callback failures are swallowed so one failing handler cannot stop
                             // the worker.
-                            try { await onPageAudited(regRpt).ConfigureAwait(false); } catch { }
+                            try { await onPageAudited(blockedResult).ConfigureAwait(false); } catch { }
                             // Leaving here still runs finally and disposes the lease.
                             continue;
                         }
                     }
 
-                    var (response, html, dnsMs, ttfbMs, retryCount, fetchError) = await FetchUrlWithRetryAsync(rawUrl, ct, 3).ConfigureAwait(false);
+                    var (response, html, elapsedSec, ttfbMs, retryCount, fetchError) = await FetchUrlWithRetryAsync(rawUrl, ct, 3).ConfigureAwait(false);
                     // The response is passed into the audit, so it is disposed only when this
                     // iteration ends.
                     using var responseScope = response;
                     int statusCode = response != null ? (int)response.StatusCode : 0;
-                    // The DNS time is scaled by 1000 before reporting, so 12 ms is reported as
-                    // 12000.
-                    resourceManager.RegisterRequestResult(statusCode, dnsMs * 1000.0);
+                    // The fetch time is reported in milliseconds, so 0.012 s is reported as 12.
+                    resourceManager.RegisterRequestResult(statusCode, elapsedSec * 1000.0);
 
                     if (response == null) {
                         result = new SiteAuditResult {
@@ -136,7 +135,7 @@ namespace SEOTool.Services {
                             effectiveHtml.Length,
                             sitemapUrls,
                             EmptyUrlSet,
-                            dnsMs,
+                            elapsedSec,
                             ttfbMs,
                             jsRenderResult: jsResult
                         ).ConfigureAwait(false);

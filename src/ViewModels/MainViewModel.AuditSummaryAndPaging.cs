@@ -30,7 +30,7 @@ public partial class MainViewModel : INotifyPropertyChanged
         int total = results.Count;
         if (total > 0)
         {
-            int bdlCount = results.Count(r => r.BrokenInternalLinks > 0);
+            int brokenLinkPagesCount = results.Count(r => r.BrokenInternalLinks > 0);
             int orphanCount = results.Count(r => r.IsOrphan);
             // Orphans are left out here because they already carry their own penalty above.
             int deepPagesCount = results.Count(r => r.CrawlDepth.HasValue && r.CrawlDepth.Value > 3 && !r.IsOrphan);
@@ -40,7 +40,7 @@ public partial class MainViewModel : INotifyPropertyChanged
             // Each penalty is the share of affected pages times its weight, and each is rounded on
             // its own. The weights add up to 130, so the clamp below keeps the result in 0..100.
             // Example: 20 of 200 pages with broken links gives 0.1 * 35 = 3.5, which rounds to 4.
-            crawlScore -= (int)Math.Round(((double)bdlCount / total) * 35.0);
+            crawlScore -= (int)Math.Round(((double)brokenLinkPagesCount / total) * 35.0);
             crawlScore -= (int)Math.Round(((double)orphanCount / total) * 25.0);
             crawlScore -= (int)Math.Round(((double)deepPagesCount / total) * 20.0);
             crawlScore -= (int)Math.Round(((double)deadUrlCount / total) * 35.0);

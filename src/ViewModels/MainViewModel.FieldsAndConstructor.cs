@@ -511,14 +511,14 @@ namespace SEOTool.ViewModels
             // throws stays inside the discarded task. It runs again on each session change below.
             _ = InitializeCustomerFeaturesAsync();
 
-            CustomerAuthService.Instance.SessionChanged += (unusedSession) =>
+            CustomerAuthService.Instance.SessionChanged += (session) =>
             {
                 // The profile reload and the feature refresh both run on the UI thread, in that
                 // order, on every session change. The session the event passes is the one loaded
                 // into the profile.
                 System.Windows.Application.Current?.Dispatcher?.Invoke(() =>
                 {
-                    LoadAccountProfile(unusedSession);
+                    LoadAccountProfile(session);
                     _ = InitializeCustomerFeaturesAsync();
                 });
             };
