@@ -303,7 +303,7 @@ namespace SEOTool.Services
             double ttfbSec = (result.TtfbMs > 0 ? result.TtfbMs : Math.Max(50.0, result.LoadTime * 350.0)) / 1000.0;
             // Adds one second per 400,000 bytes of HTML, capped at 0.4 s. 100,000 bytes adds 0.25
             // s, and anything from 160,000 bytes adds 0.4 s.
-            double htmlFetchPenalty = Math.Min(0.4, (double)result.HtmlSizeBytes / 400000.0);
+            double htmlFetchPenalty = Math.Min(0.4, result.HtmlSizeBytes / 400000.0);
             // FCP is never below TTFB + 0.08 s. With TTFB 0.3 s, 100,000 bytes of HTML, 2 blocking
             // styles and 1 blocking script: 0.3 + 0.25 + 0.24 + 0.16 = 0.95 s.
             result.FcpSec = Math.Round(Math.Max(ttfbSec + 0.08, ttfbSec + htmlFetchPenalty + (result.RenderBlockingStyles * 0.12) + (result.RenderBlockingScripts * 0.16)), 2);

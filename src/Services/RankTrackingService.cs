@@ -37,8 +37,7 @@ namespace SEOTool.Services
 
             // The database returns the new key, which is copied back so the caller can update or
             // delete this item.
-            int id = await DatabaseService.AddRankKeywordAsync(item);
-            item.Id = id;
+            item.Id = await DatabaseService.AddRankKeywordAsync(item);
             return item;
         }
 

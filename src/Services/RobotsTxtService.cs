@@ -211,8 +211,7 @@ namespace SEOTool.Services
             // sets are never merged.
             if (applicableRules.Count == 0)
             {
-                var wildcardRules = rules.FindAll(r => r.UserAgent == "*");
-                applicableRules = wildcardRules;
+                applicableRules = rules.FindAll(r => r.UserAgent == "*");
             }
 
             if (applicableRules.Count == 0)

@@ -435,8 +435,7 @@ namespace SEOTool.ViewModels
 
                 // Step 1: Fetch robots.txt
                 AuditStatus = "🤖 Fetching robots.txt...";
-                var siteInfo = await _crawlerService.FetchSiteInfoAsync(baseUrl);
-                SiteInfo = siteInfo;
+                SiteInfo = await _crawlerService.FetchSiteInfoAsync(baseUrl);
 
                 // Step 2+3: Fetch sitemap
                 AuditStatus = "🗺️ Fetching sitemap (full recursive)...";

@@ -81,8 +81,7 @@ namespace SEOTool.Views
             catch
             {
                 // On any load failure the built-in list is used and its first entry is selected.
-                var countries = CustomerAuthService.GetDefaultCountries();
-                CmbSignUpCountry.ItemsSource = countries;
+                CmbSignUpCountry.ItemsSource = CustomerAuthService.GetDefaultCountries();
                 CmbSignUpCountry.SelectedIndex = 0;
             }
         }

@@ -32,8 +32,7 @@ namespace SEOTool.Views
                 {
                     // The setting holds only the protected form. If decrypting it fails, the error
                     // is swallowed and the box stays empty.
-                    var dec = BingWebmasterService.UnprotectApiKey(settings.BingApiKey);
-                    BingApiKeyBox.Password = dec;
+                    BingApiKeyBox.Password = BingWebmasterService.UnprotectApiKey(settings.BingApiKey);
                 }
             }
             catch { }
@@ -93,8 +92,7 @@ namespace SEOTool.Views
             if (!string.IsNullOrWhiteSpace(key))
             {
                 // Only the protected form is stored; the plain key is never written to settings.
-                var enc = BingWebmasterService.ProtectApiKey(key);
-                ApiSettings.Instance.BingApiKey = enc;
+                ApiSettings.Instance.BingApiKey = BingWebmasterService.ProtectApiKey(key);
                 ApiSettings.Instance.Save();
                 BingStatusLabel.Text = "🔒 Key encrypted via Windows DPAPI and saved successfully.";
                 BingStatusLabel.Foreground = (Brush)Application.Current.FindResource("AccentGreen");
