@@ -77,7 +77,7 @@ namespace SEOTool.Services
                                 {
                                     await resourceManager.WaitBackpressureAsync(ct).ConfigureAwait(false);
 
-                                    // ── Phase 14: Robots.txt Guard ──
+                                    // ── Robots.txt Guard ──
                                     if (ActiveRobotsRules.HasRules)
                                     {
                                         string testPath = "";
@@ -288,7 +288,7 @@ namespace SEOTool.Services
                 var resp = await _httpClient.GetAsync(info.RobotsUrl);
                 if (resp.IsSuccessStatusCode) { info.RobotsExists = true; info.RobotsRawContent = await ReadResponseStringAsync(resp);
                     ValidateRobots(info);
-                    // Phase 14: Parse and populate active RobotsTxtRules
+                    // Parse and populate active RobotsTxtRules
                     info.RobotsRules = RobotsTxtRules.Parse(info.RobotsRawContent, "Googlebot");
                     // The crawl guard in AuditSitemapUrlsAsync reads these rules, so crawl
                     // blocking follows the file as parsed for Googlebot. Without a robots.txt

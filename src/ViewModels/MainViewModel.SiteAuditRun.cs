@@ -433,11 +433,11 @@ namespace SEOTool.ViewModels
                         baseUrl = "https://" + baseUrl;
                 }
 
-                // Step 1: Fetch robots.txt
+                // Fetch robots.txt
                 AuditStatus = "🤖 Fetching robots.txt...";
                 SiteInfo = await _crawlerService.FetchSiteInfoAsync(baseUrl);
 
-                // Step 2+3: Fetch sitemap
+                // Fetch sitemap
                 AuditStatus = "🗺️ Fetching sitemap (full recursive)...";
                 var (sitemapUrls, rawSitemapXml, sitemapTempFile) = await _crawlerService.FetchSitemapFullAsync(baseUrl);
                 SiteInfo.SitemapTempFile = sitemapTempFile;
@@ -601,7 +601,7 @@ namespace SEOTool.ViewModels
                     LighthouseReport = LighthouseService.Generate(rawResults, SiteInfo);
                     SitePerformance = PerformanceEngineService.AnalyzeSitePerformance(rawResults);
 
-                    // ── STEP 6: Finalize Audit & Statistics ──
+                    // ── Finalize Audit & Statistics ──
                     bool wasCancelled;
                     string formattedElapsed;
                     TimeSpan elapsedTimeSpan;

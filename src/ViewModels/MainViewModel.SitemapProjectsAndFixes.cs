@@ -265,7 +265,7 @@ namespace SEOTool.ViewModels
         }
         #endregion
 
-        #region Phase 50: SQLite Project Management & Dashboard Loaders 
+        #region SQLite Project Management & Dashboard Loaders 
 
         public async Task AddProjectDomainAsync()
         {
@@ -460,7 +460,7 @@ namespace SEOTool.ViewModels
         }
         #endregion
 
-        #region Phase 51: Google Lighthouse Real-Time Bridge & FixCenter Verification
+        #region Google Lighthouse Real-Time Bridge & FixCenter Verification
 
         private async Task RunLiveLighthouseAsync()
         {
