@@ -110,6 +110,12 @@ public partial class CrawlerService
         var schemaTypes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var jsonLds = new List<string>();
         bool hasMalformedJson = false;
+        // An @type is one name or a list of names; names that are not strings are left out.
+        void AddSchemaTypes(System.Text.Json.JsonElement val)
+        {
+            if (val.ValueKind == System.Text.Json.JsonValueKind.Array) { foreach (var t in val.EnumerateArray()) if (t.ValueKind == System.Text.Json.JsonValueKind.String) schemaTypes.Add(t.GetString() ?? ""); }
+            else if (val.ValueKind == System.Text.Json.JsonValueKind.String) schemaTypes.Add(val.GetString() ?? "");
+        }
         // Scans the raw HTML rather than the DOM. The type value must be quoted, and the lazy
         // match ends each block at the first closing script tag.
         foreach (Match m in Regex.Matches(html, @"<script[^>]+type=[""']application/ld\+json[""'][^>]*>(.*?)</script>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
@@ -123,21 +129,13 @@ public partial class CrawlerService
                     using var jsonDoc = System.Text.Json.JsonDocument.Parse(content);
                     if (jsonDoc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object)
                     {
-                        if (jsonDoc.RootElement.TryGetProperty("@type", out var val))
-                        {
-                            if (val.ValueKind == System.Text.Json.JsonValueKind.Array) { foreach (var t in val.EnumerateArray()) if (t.ValueKind == System.Text.Json.JsonValueKind.String) schemaTypes.Add(t.GetString() ?? ""); }
-                            else if (val.ValueKind == System.Text.Json.JsonValueKind.String) schemaTypes.Add(val.GetString() ?? "");
-                        }
+                        if (jsonDoc.RootElement.TryGetProperty("@type", out var val)) AddSchemaTypes(val);
                     }
                     else if (jsonDoc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Array)
                     {
                         foreach (var item in jsonDoc.RootElement.EnumerateArray())
                         {
-                            if (item.TryGetProperty("@type", out var val))
-                            {
-                                if (val.ValueKind == System.Text.Json.JsonValueKind.Array) { foreach (var t in val.EnumerateArray()) if (t.ValueKind == System.Text.Json.JsonValueKind.String) schemaTypes.Add(t.GetString() ?? ""); }
-                                else if (val.ValueKind == System.Text.Json.JsonValueKind.String) schemaTypes.Add(val.GetString() ?? "");
-                            }
+                            if (item.TryGetProperty("@type", out var val)) AddSchemaTypes(val);
                         }
                     }
                 }
