@@ -781,10 +781,10 @@ namespace SEOTool.Services
                 seoScore -= 8;
             }
             // Orphan and sitemap issues carry no score deduction. They only feed the issue text
-            // and the severity.
+            // and the severity. Without a sitemap no page is missing from it.
             if (r.IsOrphan)
                 issues.Add("Orphan page (not reachable from homepage)");
-            if (!r.InSitemap)
+            if (!r.InSitemap && sitemapUrls?.Count > 0)
                 issues.Add("Missing from Sitemap");
 
             // === JAVASCRIPT RENDERING & ERROR PENALTIES ===

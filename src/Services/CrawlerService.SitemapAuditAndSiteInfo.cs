@@ -20,6 +20,8 @@ namespace SEOTool.Services
             CrawlMode crawlMode = CrawlMode.Balanced, CrawlDatabaseWriter dbWriter = null)
         {
             ClearCrawlCaches();
+            // The page scoring reads the crawl's sitemap from the field.
+            this.sitemapUrls = sitemapUrls;
 
             var resourceManager = new CrawlerResourceManager(crawlMode);
 
@@ -257,18 +259,29 @@ namespace SEOTool.Services
         }
 
         /// <summary>
-        /// Runs a full spider and returns each reported URL with its depth, using 0 when the depth
-        /// is unset. The ConcurrentBag tolerates concurrent callbacks, and the returned list has no
-        /// defined order.
+        /// Runs a spider that stops once maxPages URLs are reported, and returns each reported URL
+        /// with its depth, using 0 when the depth is unset. The ConcurrentBag tolerates concurrent
+        /// callbacks, and the returned list has no defined order.
         /// </summary>
         public async Task<List<(string url, int depth)>> GetAllLinksAsync(string baseUrl, int maxPages = 10000)
         {
             var results = new ConcurrentBag<(string url, int depth)>();
             var localCts = new CancellationTokenSource();
             var pauseLock = new SemaphoreSlim(1, 1);
-            await SpiderAndAuditAsync(baseUrl, new HashSet<string>(),
-                r => { results.Add((r.Url, r.CrawlDepth ?? 0)); return Task.CompletedTask; },
-                pauseLock, localCts.Token);
+            int reported = 0;
+            try
+            {
+                await SpiderAndAuditAsync(baseUrl, new HashSet<string>(),
+                    r =>
+                    {
+                        int count = Interlocked.Increment(ref reported);
+                        if (count <= maxPages) results.Add((r.Url, r.CrawlDepth ?? 0));
+                        if (count >= maxPages) localCts.Cancel();
+                        return Task.CompletedTask;
+                    },
+                    pauseLock, localCts.Token);
+            }
+            catch (OperationCanceledException) when (localCts.IsCancellationRequested) { }
             return results.ToList();
         }
 

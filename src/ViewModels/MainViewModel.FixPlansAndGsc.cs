@@ -101,11 +101,12 @@ namespace SEOTool.ViewModels
 
         private async Task RunGscLoginAsync()
         {
-            // Ignores repeated clicks. The flag stays set while verified sites are loaded after a
-            // successful sign-in.
+            // Ignores repeated clicks. The flag is released before the verified sites load after a
+            // successful sign-in, so the automatic fetch they start can take it.
             if (IsGscLoading) return;
             IsGscLoading = true;
             GscStatusText = "Opening browser for Google Search Console sign-in...";
+            bool signedIn = false;
 
             try
             {
@@ -115,7 +116,7 @@ namespace SEOTool.ViewModels
                     IsGscConnected = true;
                     GscUserEmail = res.Email;
                     GscStatusText = $"✅ Connected as {res.Email}. Loading verified properties...";
-                    await LoadGscSitesAsync();
+                    signedIn = true;
                 }
                 else
                 {
@@ -130,6 +131,7 @@ namespace SEOTool.ViewModels
             {
                 IsGscLoading = false;
             }
+            if (signedIn) await LoadGscSitesAsync();
         }
 
         private void RunGscDisconnect()

@@ -97,6 +97,8 @@ public class SiteAuditTests
         var (_, _, results) = await AuditAsync(site.BaseUrl);
 
         Assert.Equal(new[] { "/", "/blog/first", "/blog/second" }, results.Select(PathOf).Order(StringComparer.Ordinal));
+        Assert.DoesNotContain(results, r => r.Issues.Contains("Missing from Sitemap")); // the site has no sitemap
+        Assert.Equal(2, (await new CrawlerService().GetAllLinksAsync(site.BaseUrl, maxPages: 2)).Count);
     }
 
     [Fact]
